@@ -44,22 +44,14 @@ namespace GarbeBex.Syndication
 						Uri foundUri = null;
                         try
                         {
-                            foundUri = new Uri(foundUrl);
+                            // A relative href, root-relative ones included, is resolved against
+                            // the page URL; an absolute href stays as it is. An invalid page URL
+                            // throws UriFormatException, which this handler catches.
+                            foundUri = new Uri(new Uri(url), foundUrl);
                         }
                         catch (UriFormatException)
                         {
-                            // one more attempt
-                            try
-                            {
-                                // A relative href is resolved against the page URL. An invalid
-                                // page URL still throws UriFormatException, which this handler
-                                // catches.
-                                foundUri = new Uri(new Uri(url), foundUrl);
-                            }
-                            catch (UriFormatException)
-                            {
-                                foundUri = null;
-                            }
+                            foundUri = null;
                         }
                         if (foundUri != null)
                             feedUrls.Add(foundUri.AbsoluteUri);
@@ -73,7 +65,7 @@ namespace GarbeBex.Syndication
 				if (includeBestGuessFeeds) 
 				{
 					Uri nUrl = new Uri(url);
-					string urlNoFileName = nUrl.GetLeftPart(UriPartial.Path);
+					string urlNoFileName = new Uri(nUrl, "./").AbsoluteUri;
 					feedUrls.Add(urlNoFileName + "rss.xml");
 					feedUrls.Add(urlNoFileName + "index.xml");
 					feedUrls.Add(urlNoFileName + "index.rdf");

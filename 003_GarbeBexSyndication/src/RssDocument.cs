@@ -483,8 +483,8 @@ namespace GarbeBex.Syndication
 					string baseUriNode = permalinkFlag ? itemGuidPath_ : itemLinkPath_;
 					try
 					{
-						Uri baseUri = new Uri(StringUtils.GetBaseUriForXPath(nsm_, item, baseUriNode));
-						Uri absoluteUri = new Uri(baseUri, link);
+						Uri linkBaseUri = new Uri(StringUtils.GetBaseUriForXPath(nsm_, item, baseUriNode));
+						Uri absoluteUri = new Uri(linkBaseUri, link);
 						link = absoluteUri.AbsoluteUri;
 					}
 					catch(Exception)
@@ -497,8 +497,8 @@ namespace GarbeBex.Syndication
 				{
 					try
 					{
-						Uri baseUri = new Uri(StringUtils.GetBaseUriForXPath(nsm_, item, itemCommentLinkPath_));
-						Uri absoluteUri = new Uri(baseUri, commentlink);
+						Uri commentBaseUri = new Uri(StringUtils.GetBaseUriForXPath(nsm_, item, itemCommentLinkPath_));
+						Uri absoluteUri = new Uri(commentBaseUri, commentlink);
 						commentlink = absoluteUri.AbsoluteUri;
 					}
 					catch(Exception)

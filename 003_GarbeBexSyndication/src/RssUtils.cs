@@ -1,10 +1,6 @@
 using System;
 using System.IO.Compression;
 
-using GarbeBex.Syndication.Opml;
-using GarbeBex.Syndication.MicrosoftRss;
-using GarbeBex.Syndication.GarbeBexRss;
-using GarbeBex.Syndication.Atom;
 
 namespace GarbeBex.Syndication
 {

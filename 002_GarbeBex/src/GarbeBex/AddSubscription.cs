@@ -122,7 +122,7 @@ namespace GarbeBex
 			{
 				if (mFolder != null)
 				{
-					Marshal.ReleaseComObject(mFolder);
+					NGUtils.ReleaseComObject(mFolder);
 					mFolder = null;
 				}
 
@@ -1034,14 +1034,14 @@ namespace GarbeBex
 						MsgBox(MessageBoxButtons.OK, MessageBoxIcon.Error, "SelectedFolderNoUnderNews");
 						// A folder outside the news folder is released and rejected at once, so it
 						// is never kept as the target.
-						Marshal.ReleaseComObject(mFolder);
+						NGUtils.ReleaseComObject(mFolder);
 						mFolder = null;
 						return;
 					}
 
 					if (tempFolder != null)
 					{
-						Marshal.ReleaseComObject(tempFolder);
+						NGUtils.ReleaseComObject(tempFolder);
 					}
 
 					txtFolderName.Text = mFolder.Name;
@@ -1056,7 +1056,7 @@ namespace GarbeBex
 			{
 				// The namespace COM object is released on every path, including a cancelled pick
 				// and exceptions.
-				Marshal.ReleaseComObject(nameSpace);
+				NGUtils.ReleaseComObject(nameSpace);
 				nameSpace = null;
 			}
 		}

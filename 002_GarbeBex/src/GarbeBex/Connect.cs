@@ -51,7 +51,7 @@ namespace GarbeBex
         }
 
 
-        private MapiHelp.Class1 _mapiHelp = null;
+        private MapiHelp.MapiHelper _mapiHelp = null;
 		private bool _initialized = false;
 		private Microsoft.Office.Interop.Outlook.Explorers	exps = null;
 		private Microsoft.Office.Interop.Outlook.Application applicationObject = null;
@@ -263,7 +263,7 @@ namespace GarbeBex
 				{
 					// The ActiveExplorer reference is released here. The wrapper keeps its own use
 					// of it.
-					System.Runtime.InteropServices.Marshal.ReleaseComObject (explorer);
+					NGUtils.ReleaseComObject (explorer);
 				}
 				explorer = null;
 			}
@@ -505,7 +505,7 @@ namespace GarbeBex
 				{
 					// The selected item is released after posting. A null item, meaning no quote,
 					// is posted as a new entry.
-					System.Runtime.InteropServices.Marshal.ReleaseComObject (curNewsItemObject);
+					NGUtils.ReleaseComObject (curNewsItemObject);
                     curNewsItemObject = null;
 				}
 			}
@@ -960,7 +960,7 @@ namespace GarbeBex
                                 // copied into the subscription.
                                 if (folder != null)
                                 {
-                                    System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+                                    NGUtils.ReleaseComObject(folder);
                                 }
                             }
 
@@ -1211,7 +1211,7 @@ namespace GarbeBex
 												}
 												if (folder != null)
 												{
-													System.Runtime.InteropServices.Marshal.ReleaseComObject (folder);
+													NGUtils.ReleaseComObject (folder);
 												}
 											}
 											
@@ -1292,7 +1292,7 @@ namespace GarbeBex
 					// The item is looked up by entry and store ID. The namespace is released right
 					// after, and the item once posting is done.
 					curNewsItemObject = ns.GetItemFromID(entryId, storeId);
-					System.Runtime.InteropServices.Marshal.ReleaseComObject (ns);
+					NGUtils.ReleaseComObject (ns);
 					ns = null;
 				}
 				post.PostThisItem (curNewsItemObject);
@@ -1369,7 +1369,7 @@ namespace GarbeBex
 		}
 
 		// give outside applications access to some internal objects.
-		public MapiHelp.Class1 GetMapiHelp ()
+		public MapiHelp.MapiHelper GetMapiHelp ()
 		{
 			return _mapiHelp;
 		}

@@ -92,7 +92,7 @@ namespace GarbeBex
             {
                 if(mFolder != null)
                 {
-                    Marshal.ReleaseComObject(mFolder);
+                    NGUtils.ReleaseComObject(mFolder);
                     mFolder = null;
                 }
                 
@@ -615,15 +615,15 @@ namespace GarbeBex
                         txtInterval.Enabled = false;
                     }
 
-                    string renderPath = EditSites[0].RenderTransformPath;
-                    if(renderPath.Length == 0)
+                    string siteRenderPath = EditSites[0].RenderTransformPath;
+                    if(siteRenderPath.Length == 0)
                     {
                         radUseDefaultStylesheet.Checked = true;
                     }
                     else
                     {
                         radUseSpecificStylesheet.Checked = true;
-                        cboStylesheet.SelectedItem = renderPath;
+                        cboStylesheet.SelectedItem = siteRenderPath;
                     }
                     cboStylesheet.Enabled = radUseSpecificStylesheet.Checked;
 
@@ -1269,14 +1269,14 @@ namespace GarbeBex
                     if (! postManager.IsFolderUnderNewsFolder(mFolder))
                     {
                         MsgBox(MessageBoxButtons.OK, MessageBoxIcon.Error, "SelectedFolderNoUnderNews");
-                        Marshal.ReleaseComObject(mFolder);
+                        NGUtils.ReleaseComObject(mFolder);
                         mFolder = temp;
                     }
                     else
                     {
                         if(temp != null)	//Not likely, but handle it anyway
                         {
-                            Marshal.ReleaseComObject(temp);
+                            NGUtils.ReleaseComObject(temp);
                         }
 
                         txtFolderName.Text = mFolder.Name;
@@ -1291,7 +1291,7 @@ namespace GarbeBex
             }
             finally
             {
-                Marshal.ReleaseComObject(ns);
+                NGUtils.ReleaseComObject(ns);
                 ns = null;
             }
         }

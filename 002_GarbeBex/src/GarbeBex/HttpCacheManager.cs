@@ -162,7 +162,7 @@ namespace GarbeBex
                             resStream = new InflaterInputStream( tmpStream );
                             resMemStream = MemStreamFromStream( resStream );
                         }
-                        catch ( ICSharpCode.SharpZipLib.ZipException )
+                        catch ( ICSharpCode.SharpZipLib.SharpZipBaseException )
                         {
                             // if that's not it, then try it with headers...
                             if ( resMemStream != null )

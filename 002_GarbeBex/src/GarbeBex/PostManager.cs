@@ -27,7 +27,7 @@ namespace GarbeBex
         private SyncData syncData = null;
 
         Connect _connect = null;
-        MapiHelp.Class1 _mapiHelp = null;
+        MapiHelp.MapiHelper _mapiHelp = null;
 
         ArrayList RenamedFolders = new ArrayList();
 
@@ -72,7 +72,7 @@ namespace GarbeBex
 			}
             if (outlookApp != null)
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(outlookApp);
+				NGUtils.ReleaseComObject(outlookApp);
 				outlookApp = null;
 			}
         }
@@ -125,7 +125,7 @@ namespace GarbeBex
             }
             finally
             {
-			    System.Runtime.InteropServices.Marshal.ReleaseComObject(ns);
+			    NGUtils.ReleaseComObject(ns);
                 ns = null;
             }
 			
@@ -143,7 +143,7 @@ namespace GarbeBex
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(ns);
+                NGUtils.ReleaseComObject(ns);
             }
         }
 
@@ -176,7 +176,7 @@ namespace GarbeBex
                 }
                 finally
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(ns);
+                    NGUtils.ReleaseComObject(ns);
                     ns = null;
                 }
 			    if (newFolder != null)
@@ -189,7 +189,7 @@ namespace GarbeBex
 						    // valid
 						    break;
 					    default:
-						    System.Runtime.InteropServices.Marshal.ReleaseComObject(newFolder);
+						    NGUtils.ReleaseComObject(newFolder);
 						    MsgBox( MessageBoxIcon.Warning, "MailOrPost" );
 						    return;
 				    }
@@ -299,7 +299,7 @@ namespace GarbeBex
                 {
                     NameSpace session = Application.Session;
                     newsFolder = session.GetFolderFromID(ConfigInfo.NewsFolderEntryID, ConfigInfo.NewsFolderStoreID);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(session);
+                    NGUtils.ReleaseComObject(session);
                 }
                 else
                 {
@@ -353,7 +353,7 @@ namespace GarbeBex
                     rv = folders.Add("Posted Items", OlDefaultFolders.olFolderInbox);
                 }
 
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(folders);
+                NGUtils.ReleaseComObject(folders);
                 folders = null;
             }
 
@@ -403,7 +403,7 @@ namespace GarbeBex
 			finally
 			{
 				if (ns != null)
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(ns);
+					NGUtils.ReleaseComObject(ns);
 			}
 		}
 
@@ -542,7 +542,7 @@ namespace GarbeBex
                                     }
                                 }
                             }
-                            Marshal.ReleaseComObject(userProperties);
+                            NGUtils.ReleaseComObject(userProperties);
                             userProperties = null;
 
                             // Post() commits the item before attachments are added. Each
@@ -567,7 +567,7 @@ namespace GarbeBex
                                                 attachment.DisplayName);
 
                                             post.Save();
-                                            System.Runtime.InteropServices.Marshal.ReleaseComObject(att);
+                                            NGUtils.ReleaseComObject(att);
                                         }
                                         catch (System.Exception ex)
                                         {
@@ -579,7 +579,7 @@ namespace GarbeBex
                                             }
                                         }
                                     }
-                                    System.Runtime.InteropServices.Marshal.ReleaseComObject(atts);
+                                    NGUtils.ReleaseComObject(atts);
                                 }
                             }
 
@@ -607,7 +607,7 @@ namespace GarbeBex
 
                             thisPost.EntryID = post.EntryID;
 
-                            Marshal.ReleaseComObject(post);
+                            NGUtils.ReleaseComObject(post);
                             post = null;
 
                             // A full collection runs after every created post so released COM
@@ -660,14 +660,14 @@ namespace GarbeBex
 				folderMonitor.CurrentSyncFolderEID = "";
 				if (ns != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(
+					NGUtils.ReleaseComObject(
 						ns);
 					ns = null;
 				}
                 // Not released when it is the same object as newsFolder, which stays in use.
                 if (folder != null && folder != newsFolder)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+                    NGUtils.ReleaseComObject(folder);
                     folder = null;
                 }
                 if (currentSyncFolderInfo != null)
@@ -685,7 +685,7 @@ namespace GarbeBex
 			Microsoft.Office.Interop.Outlook.UserProperty newProp =
 				props.Add(propName, propType, true, 1);
 			newProp.Value = propValue;
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(newProp);
+			NGUtils.ReleaseComObject(newProp);
 			newProp = null;
 		}
 
@@ -733,7 +733,7 @@ namespace GarbeBex
                             {
                                 post.UnRead = false;
                                 post.Delete();
-                                Marshal.ReleaseComObject(post);
+                                NGUtils.ReleaseComObject(post);
                             }
                         }
                     }
@@ -748,7 +748,7 @@ namespace GarbeBex
                 }
             }
 
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(ns);
+			NGUtils.ReleaseComObject(ns);
 			ns = null;
 		}
 
@@ -757,7 +757,7 @@ namespace GarbeBex
 			NameSpace ns = outlookApp.GetNamespace("MAPI");
 			MarkPostRead(ns, storeId, entryId, read);
 
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(ns);
+			NGUtils.ReleaseComObject(ns);
 			ns = null;
 		}
 
@@ -771,9 +771,9 @@ namespace GarbeBex
                     PostItem post = (PostItem)ns.GetItemFromID(entryId, storeId);
                     post.Delete();
 
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(post);
+                    NGUtils.ReleaseComObject(post);
                     post = null;
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(ns);
+                    NGUtils.ReleaseComObject(ns);
                     ns = null;
                 }
                 catch (System.Exception ex)
@@ -791,7 +791,7 @@ namespace GarbeBex
                 {
                     PostItem post = (PostItem)ns.GetItemFromID(entryId, storeId);
                     post.UnRead = !read;
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(post);
+                    NGUtils.ReleaseComObject(post);
                     post = null;
                 }
                 catch (System.Exception ex)
@@ -844,11 +844,11 @@ namespace GarbeBex
                 {
                     if (outlookApp != null)
                     {
-                        Marshal.ReleaseComObject(outlookApp);
+                        NGUtils.ReleaseComObject(outlookApp);
                     }
                     if (ns != null)
                     {
-                        Marshal.ReleaseComObject(ns);
+                        NGUtils.ReleaseComObject(ns);
                     }
                 }
             }
@@ -883,7 +883,7 @@ namespace GarbeBex
 						MAPIFolder wasteBasket =
 							session.GetDefaultFolder( OlDefaultFolders.olFolderDeletedItems );
 						wasteBasketId = wasteBasket.EntryID;
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(wasteBasket);
+						NGUtils.ReleaseComObject(wasteBasket);
 					}
 				}
 				catch (System.Exception error)
@@ -897,11 +897,11 @@ namespace GarbeBex
 			{
 				if (newsFolder != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(newsFolder);
+					NGUtils.ReleaseComObject(newsFolder);
 				}
 				if (session != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(session);
+					NGUtils.ReleaseComObject(session);
 				}
 			}
 		}
@@ -938,17 +938,17 @@ namespace GarbeBex
 
 					Microsoft.Office.Interop.Outlook.Folders folders = currentFolder.Folders;
 					parentEID = currentFolder.EntryID.Equals( newsFolderEID ) ? "0" : currentFolder.EntryID;
-					System.Runtime.InteropServices.Marshal.ReleaseComObject( currentFolder );
+					NGUtils.ReleaseComObject( currentFolder );
 					currentFolder = folders.GetFirst();
 					while (currentFolder != null)
 					{
 						WalkOutlookFolder(currentFolder, parentEID, subNames, newsFolderEID, delItemsEID);
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(currentFolder);
+						NGUtils.ReleaseComObject(currentFolder);
 						currentFolder = folders.GetNext();
 					}
 					if (folders != null)
 					{
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(folders);
+						NGUtils.ReleaseComObject(folders);
 					}
 				}
 			}
@@ -1333,17 +1333,17 @@ namespace GarbeBex
                 }
 
                 if (folders != null) 
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(folders);
+                    NGUtils.ReleaseComObject(folders);
                 folders = null;
             }
 
             if (parentFolder != null && parentFolder != newsFolder)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(parentFolder);
+                NGUtils.ReleaseComObject(parentFolder);
             }
             if (childFolder != null && childFolder != newsFolder)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(childFolder);
+                NGUtils.ReleaseComObject(childFolder);
             }
 
             parentFolder = null;
@@ -1414,7 +1414,7 @@ namespace GarbeBex
  			}
 			if (newFolder != null && newFolder != newsFolder)
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(newFolder);
+				NGUtils.ReleaseComObject(newFolder);
 			}
 			newFolder = null;
 		}
@@ -1580,7 +1580,7 @@ namespace GarbeBex
                                 break;
                             }
                         }
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+                        NGUtils.ReleaseComObject(folder);
                         folder = subFolders.GetNext();
                     }
                     if (folder == null)
@@ -1622,15 +1622,15 @@ namespace GarbeBex
 			{
                 if (folder != null)
                 {
-			        System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+			        NGUtils.ReleaseComObject(folder);
                 }
 				if (subFolders != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(subFolders);
+					NGUtils.ReleaseComObject(subFolders);
 				}
 				if (parentFolder != null && parentFolder != newsFolder)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(parentFolder);
+					NGUtils.ReleaseComObject(parentFolder);
 				}
 				folderSyncData.UnlockFolder(newFolderEID);
                 folderSyncData.UnlockFolderSyncData();
@@ -1670,17 +1670,17 @@ namespace GarbeBex
 						    if (subFolder.Name.Equals(folderParts[i]))
 						    {
 							    subFolderEID = subFolder.EntryID;
-							    System.Runtime.InteropServices.Marshal.ReleaseComObject(subFolders);
+							    NGUtils.ReleaseComObject(subFolders);
 							    subFolders = subFolder.Folders;
 							    if (folder != newsFolder)
 							    {
-								    System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+								    NGUtils.ReleaseComObject(folder);
 							    }
 							    folder = subFolder;
                                 Logger.Info("BuildFolderTree - Folder Part '{0}' found!!", folderParts[i]);
 							    break;
 						    }
-						    System.Runtime.InteropServices.Marshal.ReleaseComObject(subFolder);
+						    NGUtils.ReleaseComObject(subFolder);
 						    subFolder = subFolders.GetNext();
 					    }
 
@@ -1745,11 +1745,11 @@ namespace GarbeBex
 				{
 					if (view != null)
 					{
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(view);
+						NGUtils.ReleaseComObject(view);
 					}
 					if (views != null)
 					{
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(views);
+						NGUtils.ReleaseComObject(views);
 					}
 				}
 			}
@@ -1906,7 +1906,7 @@ namespace GarbeBex
 					folderMonitor.UpdateFolderItems(folder.EntryID, -1);
 				}
 
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(outlookApp);
+				NGUtils.ReleaseComObject(outlookApp);
 			}
 		}
 
@@ -1915,7 +1915,7 @@ namespace GarbeBex
 			MAPIFolder testFolder = FindFolder(newsFolder, folderName);
 			if (testFolder != null)
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(testFolder);
+				NGUtils.ReleaseComObject(testFolder);
 				testFolder = null;
 				return true;
 			}
@@ -1936,7 +1936,7 @@ namespace GarbeBex
                 try
                 {
 				    folder.Delete();
-				    System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+				    NGUtils.ReleaseComObject(folder);
 				    folder = null;
                 }
                 catch (System.Exception ex)
@@ -1952,7 +1952,7 @@ namespace GarbeBex
 			if (testFolder != null)
 			{
 				testFolder.Delete();
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(testFolder);
+				NGUtils.ReleaseComObject(testFolder);
 				testFolder = null;
 			}
         }

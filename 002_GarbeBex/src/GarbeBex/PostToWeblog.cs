@@ -7,9 +7,8 @@ using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 using Syndication.Extensibility;
-using Outlook = Microsoft.Office.Interop.Outlook;
+using OutlookInterop = Microsoft.Office.Interop.Outlook;
 
-using RAI_Interop9;
 using Office = Microsoft.Office.Core;
 
 namespace GarbeBex
@@ -19,7 +18,7 @@ namespace GarbeBex
 #pragma warning restore 618
     {
         PostManager postManager;
-        RAI_Interop9.PostItem thePost;
+        OutlookInterop.PostItem thePost;
         IBlogExtension plugIn;
 
         string saveFeedName = "";
@@ -30,7 +29,7 @@ namespace GarbeBex
 
         private static ArrayList pendingList = new ArrayList();
         Connect _connect = null;
-        MapiHelp.Class1 _mapiHelp = null;
+        MapiHelp.MapiHelper _mapiHelp = null;
         
         /// <summary>
         /// Takes the MAPI helper from the connection once, so every body read in this instance goes
@@ -124,7 +123,7 @@ namespace GarbeBex
 
                 // Only Outlook post and mail items are read. Any other object leaves every field
                 // empty, so an empty post is built.
-                Outlook.PostItem qp = quoteItem as Outlook.PostItem;
+                OutlookInterop.PostItem qp = quoteItem as OutlookInterop.PostItem;
                 if (qp != null)
                 {
                     body = _mapiHelp.GetHtmlBody(qp.MAPIOBJECT);
@@ -140,7 +139,7 @@ namespace GarbeBex
                 }
                 else
                 {
-                    Outlook.MailItem qm = quoteItem as Outlook.MailItem;
+                    OutlookInterop.MailItem qm = quoteItem as OutlookInterop.MailItem;
                     if (qm != null)
                     {
                         body = _mapiHelp.GetHtmlBody(qm.MAPIOBJECT);
@@ -190,13 +189,13 @@ namespace GarbeBex
         /// Returns the FeedName user property, or "" when it is absent. Both COM wrappers are
         /// released before returning.
         /// </summary>
-        protected string GetFeedNameFromPost(Outlook.PostItem pi)
+        protected string GetFeedNameFromPost(OutlookInterop.PostItem pi)
         {
             string feedName = "";
-            Outlook.UserProperties userProps = pi.UserProperties;
+            OutlookInterop.UserProperties userProps = pi.UserProperties;
             if (userProps != null)
             {
-                Outlook.UserProperty userProp = userProps[_S("FeedName")];
+                OutlookInterop.UserProperty userProp = userProps[_S("FeedName")];
                 if (userProp != null)
                 {
                     feedName = (string)userProp.Value;
@@ -213,13 +212,13 @@ namespace GarbeBex
         /// <summary>
         /// Same pattern as GetFeedNameFromPost, for the PostLink property.
         /// </summary>
-        protected string GetPostLinkFromPost(Outlook.PostItem pi)
+        protected string GetPostLinkFromPost(OutlookInterop.PostItem pi)
         {
             string link = "";
-            Outlook.UserProperties userProps = pi.UserProperties;
+            OutlookInterop.UserProperties userProps = pi.UserProperties;
             if (userProps != null)
             {
-                Outlook.UserProperty userProp = userProps[_S("PostLink")];
+                OutlookInterop.UserProperty userProp = userProps[_S("PostLink")];
                 if (userProp != null)
                 {
                     link = (string)userProp.Value;
@@ -236,13 +235,13 @@ namespace GarbeBex
         /// <summary>
         /// This property name is looked up as a literal, not through _S like the other two.
         /// </summary>
-        protected string GetCustomDataFromPost(Outlook.PostItem pi)
+        protected string GetCustomDataFromPost(OutlookInterop.PostItem pi)
         {
             string customData = "";
-            Outlook.UserProperties userProps = pi.UserProperties;
+            OutlookInterop.UserProperties userProps = pi.UserProperties;
             if (userProps != null)
             {
-                Outlook.UserProperty userProp = userProps["PostCustomData"];
+                OutlookInterop.UserProperty userProp = userProps["PostCustomData"];
                 if (userProp != null)
                 {
                     customData = (string)userProp.Value;

@@ -870,7 +870,7 @@ namespace GarbeBex
 								if(this.news.duplicateSubscriptionURL(url) == false)
 								{
 									// discover the subscription info from each url
-									Subscription.CredentialMode mode = feedInfo.NORLAZA ? Subscription.CredentialMode.NORLAZA : Subscription.CredentialMode.SubscriptionURL;
+									Subscription.CredentialMode mode = feedInfo.NORLAZA ? Subscription.CredentialMode.NORLAZA : Subscription.CredentialMode.Custom;
 									GarbeBex.Aggregator.Subscription newSub = Subscription.Discover(url, mode, feedInfo.Username, feedInfo.Password, ""); 
 									// Feeds whose discovery did not succeed are dropped without a
 									// message.
@@ -921,7 +921,7 @@ namespace GarbeBex
 											// EntryID have been copied, so the add-in does not
 											// keep the COM reference.
 											if(destinationFolder != null)
-												System.Runtime.InteropServices.Marshal.ReleaseComObject(destinationFolder); 
+												NGUtils.ReleaseComObject(destinationFolder); 
 										}
 
 										// add the item to the list in the form

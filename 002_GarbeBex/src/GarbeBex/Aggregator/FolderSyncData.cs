@@ -581,7 +581,7 @@ namespace GarbeBex.Aggregator
 		{
 			foreach(DataRow dr in _dvFldr.Table.Rows)
 			{
-				Logger.Log(Logger.Level.Info,
+				Logger.Log(Logger.Level.INFO,
 					dr[FOLDER_NAME_COL] + " | " +
 					dr[FOLDER_PARENT_ID_COL] + " | " +
 					dr[FOLDER_LOCAL_EID_COL] + " | " +
@@ -868,7 +868,7 @@ namespace GarbeBex.Aggregator
 			}
 			catch(Exception e)
 			{
-				Logger.Log(Logger.Level.Error, "Error getting EID by path - {0} : '{1}'", FOLDER_FULL_PATH_COL + " = '" + filter + "'", e);
+				Logger.Log(Logger.Level.ERROR, "Error getting EID by path - {0} : '{1}'", FOLDER_FULL_PATH_COL + " = '" + filter + "'", e);
 			}
 
 			return folderEID;
@@ -1264,7 +1264,7 @@ namespace GarbeBex.Aggregator
 
 				if(_dvFldr.Count > 0)
 				{
-					Logger.Log(Logger.Level.Info,"Renaming folder {0} from {1} to {2}", 
+					Logger.Log(Logger.Level.INFO,"Renaming folder {0} from {1} to {2}", 
 						folderID, _dvFldr[0][FOLDER_NAME_COL], folderName);
 					_dvFldr[0][FOLDER_NAME_COL] = folderName;
 				}
@@ -1290,7 +1290,7 @@ namespace GarbeBex.Aggregator
 					}
 					catch
 					{
-						Logger.Log(Logger.Level.Error, "******************** COULD NOT BUILD FULL PATH FOR FOLDER ID {0}", folderID);
+						Logger.Log(Logger.Level.ERROR, "******************** COULD NOT BUILD FULL PATH FOR FOLDER ID {0}", folderID);
 					}
 				}
 			}

@@ -73,7 +73,7 @@ namespace GarbeBex.Aggregator
 					id = Int32.MaxValue;
 				}
 
-				GarbeBex.Aggregator.NntpManager.Download(this.url, un, pw, this.DownloadAttachments, ref id, out stream);
+				GarbeBex.NntpManager.Download(this.url, un, pw, this.DownloadAttachments, ref id, out stream);
 
 				if (addToCache) 
 				{

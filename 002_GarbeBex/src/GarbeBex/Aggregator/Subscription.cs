@@ -889,7 +889,7 @@ namespace GarbeBex.Aggregator
       }
       else
       {
-        Logger.Log(Logger.Level.WARNING, "Subscription.CopyServerProperties - Subscription info from the server has a blank title.  Leaving old title ('{0}')", this.title_);
+        Logger.Log(Logger.Level.WARN, "Subscription.CopyServerProperties - Subscription info from the server has a blank title.  Leaving old title ('{0}')", this.title_);
       }
       // Only server-owned fields are copied. Credentials, folder name and local settings stay as
       // they are.
@@ -1116,7 +1116,7 @@ namespace GarbeBex.Aggregator
       catch (SocketException e)
       {
         // This runs when the host cannot be resolved. The result stays false.
-        Logger.Log(Logger.Level.WARNING, "Error resolving host {0} : {1} ({2})", url, e.Message, e.ErrorCode);
+        Logger.Log(Logger.Level.WARN, "Error resolving host {0} : {1} ({2})", url, e.Message, e.ErrorCode);
         // this happens a lot - we don't know if someone is trying to
         // hook us up to a rogue site or if it's a broken subscription
         // in either case, it's not private....

@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 
 using GarbeBex.Util;
-using GarbeBex.NewsProcessor;
+using static GarbeBex.NewsProcessor;
 using GarbeBex.PostService;
 
 namespace GarbeBex.Aggregator
@@ -68,7 +68,7 @@ namespace GarbeBex.Aggregator
             WebProxy proxy = null;
             ConfigInfo.ProxyType proxyType = ConfigInfo.ProxyServerType;
 
-            if (proxyType == ConfigInfo.ProxyType.SystemDefault)
+            if (proxyType == ConfigInfo.ProxyType.DefaultProxy)
             {
                 proxy = WebProxy.GetDefaultProxy();
             }
@@ -574,7 +574,7 @@ namespace GarbeBex.Aggregator
 		}
 
 		/// <summary>
-		/// In Normal mode, a single synchronized subscription that did not succeed fails the whole
+		/// In All mode, a single synchronized subscription that did not succeed fails the whole
 		/// sync; in every other mode the sync counts as succeeded. On failure the token goes back
 		/// to the copy taken in ReadSynchronize, so the next sync asks for the same changes again,
 		/// and the outline is not rewritten. On success the file is backed up and rewritten with
@@ -584,7 +584,7 @@ namespace GarbeBex.Aggregator
 		{
             bool success = true;
 
-            if (retrieveMode == RetrieveMode.Normal)
+            if (retrieveMode == RetrieveMode.All)
             {
                 lock (siteList_)
                 {
@@ -786,9 +786,9 @@ namespace GarbeBex.Aggregator
 			{
 				foreach (Subscription sub in siteList_)
 				{
-                    // Privacy follows the credential mode: LocalUser is always private, NORLAZA never
+                    // Privacy follows the credential mode: Default is always private, NORLAZA never
                     // is, and any other mode is decided by the URL.
-                    if (sub.SubscriptionCredentialMode == Subscription.CredentialMode.LocalUser)
+                    if (sub.SubscriptionCredentialMode == Subscription.CredentialMode.Default)
                         sub.IsPrivate = true;
                     else if (sub.SubscriptionCredentialMode == Subscription.CredentialMode.NORLAZA)
                         sub.IsPrivate = false;

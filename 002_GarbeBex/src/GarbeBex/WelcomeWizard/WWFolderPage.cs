@@ -177,7 +177,7 @@ namespace GarbeBex.WelcomeWizard
 								string InboxStoreID = InboxFolder.StoreID;
 								// The IDs are copied out first so the Inbox COM object can be
 								// released before the prompt.
-								System.Runtime.InteropServices.Marshal.ReleaseComObject(InboxFolder);
+								NGUtils.ReleaseComObject(InboxFolder);
 
 								if (mapiFolder.EntryID == InboxEntryID && mapiFolder.StoreID == InboxStoreID)
 								{
@@ -188,7 +188,7 @@ namespace GarbeBex.WelcomeWizard
 									else
 									{
 										// Release the ComObject
-										GarbeBex.Util.NGUtils.ReleaseComObject(mapiFolder);
+										NGUtils.ReleaseComObject(mapiFolder);
 										mapiFolder = null;
 										PickAgain = true;
 										// continue goes back to the loop test with PickAgain true
@@ -233,13 +233,13 @@ namespace GarbeBex.WelcomeWizard
 								entryId = mapiFolder.EntryID;
 								lblFolder.Text = mapiFolder.Name;
 								// Release the ComObject
-								GarbeBex.Util.NGUtils.ReleaseComObject(mapiFolder);
+								NGUtils.ReleaseComObject(mapiFolder);
 							}
 						}
 						else
 						{
 							// User picked a bad folder type...
-							GarbeBex.Util.NGUtils.ReleaseComObject(mapiFolder);
+							NGUtils.ReleaseComObject(mapiFolder);
 							mapiFolder = null;
 							MsgBox(MessageBoxIcon.Warning, "MailOrPost");
 							PickAgain = true;
@@ -248,7 +248,7 @@ namespace GarbeBex.WelcomeWizard
 				}
 
 				// Release the ComObject
-				if (ns != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(ns);
+				if (ns != null) NGUtils.ReleaseComObject(ns);
 			}
 			catch (System.Exception ex)
 			{
