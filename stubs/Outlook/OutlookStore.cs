@@ -62,7 +62,18 @@ namespace Microsoft.Office.Interop.Outlook
 			FilePath = Path.GetFullPath(filePath);
 			AttachmentDir = Path.Combine(Path.GetDirectoryName(FilePath), "attachments");
 			App = app;
-			saveTimer = new Timer(delegate { Save(); }, null, Timeout.Infinite, Timeout.Infinite);
+			saveTimer = new Timer(delegate
+			{
+				try
+				{
+					Save();
+				}
+				catch (Exception ex)
+				{
+					// The store stays marked changed and is written at the next change or at exit.
+					System.Diagnostics.Trace.WriteLine("Outlook stand-in: cannot save the store: " + ex.Message);
+				}
+			}, null, Timeout.Infinite, Timeout.Infinite);
 			if (File.Exists(FilePath))
 			{
 				Load();
