@@ -32,6 +32,7 @@ namespace Microsoft.Office.Interop.Outlook
 			session = new NameSpaceImpl(this);
 			explorers = new ExplorersImpl(this);
 			Store = new OutlookStore(storePath, this);
+			MapiBridge.RegisterStore(Store);
 		}
 
 		public Explorer ActiveExplorer()
