@@ -1474,7 +1474,7 @@ namespace GarbeBex
 
 			// Open the windows registry as current user
 			Microsoft.Win32.RegistryKey applicationRegistry =
-				Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Classes");
+				Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Classes");
 			// Open the location which defines the prefix
 			Microsoft.Win32.RegistryKey feedRegistry =
 				applicationRegistry.OpenSubKey(@"feed\shell\open\command");
@@ -1549,7 +1549,7 @@ namespace GarbeBex
 		{
 			// Open the windows registry as current user
 			Microsoft.Win32.RegistryKey applicationRegistry =
-				Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Classes", true);
+				Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Classes");
 			
 			try
 			{
