@@ -19,6 +19,7 @@ namespace GarbeBex.WelcomeWizard
 		private System.Windows.Forms.Label label2;
 		private System.Windows.Forms.Label label4;
 		private System.Windows.Forms.LinkLabel lnkNorlaza;
+		private System.Windows.Forms.Button btnBrowse;
 		private System.ComponentModel.Container components = null;
 
 		public WWManualActivatePage()
@@ -55,6 +56,7 @@ namespace GarbeBex.WelcomeWizard
 			this.label2 = new System.Windows.Forms.Label();
 			this.label4 = new System.Windows.Forms.Label();
 			this.lnkNorlaza = new System.Windows.Forms.LinkLabel();
+			this.btnBrowse = new System.Windows.Forms.Button();
 			this.SuspendLayout();
 			
 			// 
@@ -85,12 +87,22 @@ namespace GarbeBex.WelcomeWizard
 			this.lnkNorlaza.TabStop = true;
 			this.lnkNorlaza.Text = "[lnkNorlaza]";
 			this.lnkNorlaza.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.lnkNorlaza_LinkClicked);
+			// 
+			// btnBrowse
+			// 
+			this.btnBrowse.Location = new System.Drawing.Point(336, 270);
+			this.btnBrowse.Name = "btnBrowse";
+			this.btnBrowse.Size = new System.Drawing.Size(152, 23);
+			this.btnBrowse.TabIndex = 12;
+			this.btnBrowse.Text = "[btnBrowse]";
+			this.btnBrowse.Click += new System.EventHandler(this.btnBrowse_Click);
 			
 			// 
 			// WWManualActivatePage
 			// 
 			this.Controls.AddRange(new System.Windows.Forms.Control[] {
 				this.lnkNorlaza,
+				this.btnBrowse,
 				this.headerPicture,
 				this.subtitleLabel,
 				this.titleLabel,
@@ -144,9 +156,17 @@ namespace GarbeBex.WelcomeWizard
                     using (Stream fstream = openFileDialog1.OpenFile())
                     using (StreamReader reader = new StreamReader(fstream))
                     { 
+                        GarbeBex.Activation.Activation.ParseActivationString(reader.ReadToEnd());
                         reader.Close();
                         fstream.Close();
                     }
+                    // The file holds the activation service's answer; it is stored and verified
+                    // like one. One that does not verify is refused here.
+                    Licensing.LicenseUpdated();
+                    if (Licensing.IsLicensed)
+                        Wizard.ActivatePage("WWMachinePage");
+                    else
+                        label4.Text = InternalData.ErrorMessage = _S("ActivationFileRefused");
                 }
                 catch (Exception ex)
                 {
