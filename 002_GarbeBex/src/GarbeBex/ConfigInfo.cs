@@ -118,7 +118,12 @@ namespace GarbeBex
 				else
 					return ReadCurrentUserString("ProxyPassword", "");
 			}
-			set { WriteCurrentUser("ProxyPasswordEnc", NGUtils.EncryptString(value)); }
+			set
+			{
+				WriteCurrentUser("ProxyPasswordEnc", NGUtils.EncryptString(value));
+				// the old clear-text value is dropped, so an emptied password stays empty
+				WriteCurrentUser("ProxyPassword", "");
+			}
 		}
 
 		public static string ProxyDomain
