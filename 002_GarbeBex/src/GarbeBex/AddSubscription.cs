@@ -102,10 +102,11 @@ namespace GarbeBex
 		/// </summary>
 		/// <param name="aggie"></param>
 		/// <param name="initUrl"></param>
-		public AddSubscription(GarbeBex.Aggregator.SubscriptionManager aggie, string initUrl)
+		public AddSubscription(GarbeBex.Aggregator.SubscriptionManager aggie, PostManager _postManager, string initUrl)
 		{
 			InitializeComponent();
 			news = aggie;
+			postManager = _postManager;
 			txtUrl.Text = initUrl;
 			chkSynchronize.Checked = ConfigInfo.NORLAZASyncSubscriptions;
 		}
