@@ -1,0 +1,378 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using Extensibility;
+using Microsoft.Office.Core;
+using Microsoft.Office.Interop.Outlook;
+using Xunit;
+using Exception = System.Exception;
+
+namespace GarbeBex.Tests
+{
+	public class SubscriptionsDialogTests
+	{
+		private const string MoodNs = "urn:test:mood";
+
+		private static byte[] Rss(string title, params string[] items)
+		{
+			StringBuilder sb = new StringBuilder();
+			sb.Append("<?xml version='1.0'?><rss version='2.0' xmlns:m='" + MoodNs + "'><channel><title>" + title + "</title><link>http://example.com/</link><description>d</description>");
+			foreach (string item in items)
+				sb.Append("<item><title>" + item + "</title><link>http://example.com/" + item + "</link><guid>urn:" + title + ":" + item + "</guid><description>About " + item + "</description><m:mood>happy " + item + "</m:mood></item>");
+			sb.Append("</channel></rss>");
+			return Encoding.UTF8.GetBytes(sb.ToString());
+		}
+
+		// The program's Subscriptions button, with the dialogs driven the way a user would.
+		[Fact]
+		public void SubscriptionsButtonAddsEditsMapsDeletesAndImports()
+		{
+			using (LocalHttpServer server = new LocalHttpServer())
+			{
+				string[] moodItems = { "One", "Two" };
+				server.On("/page.html", "text/html", Encoding.UTF8.GetBytes("<html><head><title>Moods</title><link rel=\"alternate\" type=\"application/rss+xml\" title=\"RSS\" href=\"moods.xml\"></head><body>Moods</body></html>"));
+				server.On("/moods.xml", (req, res) => { byte[] b = Rss("Moods", moodItems); res.ContentType = "text/xml"; res.OutputStream.Write(b, 0, b.Length); });
+				server.On("/plain.html", "text/html", Encoding.UTF8.GetBytes("<html><head><title>Nothing</title></head><body>No feed here</body></html>"));
+				server.On("/a.xml", "text/xml", Rss("Feed A", "A1"));
+				server.On("/b.xml", "text/xml", Rss("Feed B", "B1"));
+				string opml = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".opml");
+				File.WriteAllText(opml, "<?xml version='1.0'?><opml version='1.1'><head><title>two</title></head><body>"
+					+ "<outline text='Feed A' type='rss' xmlUrl='" + server.BaseUrl + "a.xml'/>"
+					+ "<outline text='Feed B' type='rss' xmlUrl='" + server.BaseUrl + "b.xml'/></body></opml>");
+
+				ApplicationClass app = new ApplicationClass();
+				app.Explorers.Add(app.Session.GetDefaultFolder(OlDefaultFolders.olFolderInbox), OlFolderDisplayMode.olFolderDisplayNormal).Display();
+				Connect addIn = new Connect();
+				Ui ui = new Ui();
+				try
+				{
+					// The column mapping: namespace prefix m, column Mood from m:mood.
+					ui.Top("ColMappingDlg", f => Click(f, "btnAddNamespace"));
+					ui.Top("EditNamespace", f => { Set(f, "txtPrefix", "m"); Set(f, "txtURI", MoodNs); Click(f, "btnOk"); });
+					ui.Top("ColMappingDlg", f => Click(f, "btnAddColumn"));
+					ui.Top("EditColumnDlg", f => { Set(f, "txtName", "Mood"); Set(f, "txtXPath", "m:mood"); Click(f, "btnOk"); });
+					ui.Top("ColMappingDlg", f => Click(f, "btnOk"));
+					ui.Run(delegate { using (ColMappingDlg dlg = new ColMappingDlg()) dlg.ShowDialog(); });
+
+					Array custom = new object[0];
+					addIn.OnConnection(app, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+					addIn.OnAddInsUpdate(ref custom);
+					addIn.OnStartupComplete(ref custom);
+					CommandBarButton subscriptionsButton = FindButton(app, "Subscriptions");
+
+					ListView list = null;
+					// Add by the web page's address: the feed is found, subscribed and retrieved.
+					ui.Top("Subscriptions", f => { list = Get<ListView>(f, "lstSubscriptions"); Menu(f, "mnuAddFeed"); });
+					ui.Top("AddSubscription", f => { Set(f, "txtUrl", server.BaseUrl + "page.html"); Get<RadioButton>(f, "chkAuto").Checked = true; Click(f, "btnOk"); });
+					ui.Until(() => Posts(app, "Moods").Count == 2);
+					ui.Top("Subscriptions", f =>
+					{
+						Assert.Equal(1, list.Items.Count);
+						Assert.Equal("Moods", list.Items[0].Text);
+						Assert.Equal(server.BaseUrl + "moods.xml", list.Items[0].SubItems[1].Text);
+						PostItem post = Posts(app, "Moods").Find(p => p.Subject == "Two");
+						Assert.Equal("happy Two", post.UserProperties["Mood"].Value);
+						// Edit: the feed goes into a folder of its own under the news folder.
+						list.Items[0].Selected = true;
+						Click(f, "btnEdit");
+					});
+					ui.Top("EditSubscription", f => Click(f, "btnChooseFolder"));
+					ui.Top("FolderPickerForm", f => { PickNewFolder(f, NewsFolder(app).Name, "Moved"); });
+					ui.Top("EditSubscription", f =>
+					{
+						Assert.Equal("Moved", Get<TextBox>(f, "txtFolderName").Text);
+						Click(f, "btnOk");
+					});
+					ui.Top("Subscriptions", f =>
+					{
+						Assert.Equal("Moved", list.Items[0].SubItems[2].Text);
+						moodItems = new string[] { "One", "Two", "Three" };
+						list.Items[0].Selected = true;
+						Click(f, "btnRetrieve");
+					});
+					ui.Until(() => Posts(app, "Moved").Count == 1);
+					ui.Top("Subscriptions", f =>
+					{
+						Assert.Equal("Three", Posts(app, "Moved")[0].Subject);
+						Assert.Equal("happy Three", Posts(app, "Moved")[0].UserProperties["Mood"].Value);
+						// Delete, keeping the folder.
+						list.Items[0].Selected = true;
+						Click(f, "btnDelete");
+					});
+					ui.Message(text => Assert.Contains("Delete the selected subscription", text), DialogResult.Yes);
+					ui.Message(text => Assert.Contains("Moved", text), DialogResult.No);
+					ui.Top("Subscriptions", f =>
+					{
+						Assert.Equal(0, list.Items.Count);
+						Click(f, "btnImport");
+					});
+					// Import an OPML file with two feeds.
+					ui.Top("ImportSubs", f => { Set(f, "txtFile", opml); Click(f, "btnOk"); });
+					ui.Top("Subscriptions", f =>
+					{
+						Assert.Equal(2, list.Items.Count);
+						Assert.Equal("Feed A", list.Items[0].Text);
+						Assert.Equal("Feed B", list.Items[1].Text);
+						Menu(f, "mnuAddFeed");
+					});
+					// A page without a feed: the message, and nothing added.
+					ui.Top("AddSubscription", f => { Set(f, "txtUrl", server.BaseUrl + "plain.html"); Click(f, "btnOk"); });
+					ui.Message(text => Assert.Contains("could not be loaded", text), DialogResult.OK);
+					ui.Top("AddSubscription", f => Click(f, "btnCancel"));
+					ui.Top("Subscriptions", f =>
+					{
+						Assert.Equal(2, list.Items.Count);
+						Click(f, "btnClose");
+					});
+					ui.Run(delegate { subscriptionsButton.Execute(); });
+
+					string saved = File.ReadAllText(Path.Combine(NGUtils.GetUserAppDataPath(), "GarbeBexSubs.opml"));
+					Assert.Contains(server.BaseUrl + "a.xml", saved);
+					Assert.Contains(server.BaseUrl + "b.xml", saved);
+					Assert.DoesNotContain("moods.xml", saved);
+					Assert.DoesNotContain("plain.html", saved);
+				}
+				finally
+				{
+					Array custom = new object[0];
+					try { addIn.OnBeginShutdown(ref custom); } catch (Exception) { }
+					try { addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom); } catch (Exception) { }
+					File.Delete(opml);
+				}
+			}
+		}
+
+		private static CommandBarButton FindButton(ApplicationClass app, string name)
+		{
+			CommandBarControls controls = app.ActiveExplorer().CommandBars[Connect.APP_NAME].Controls;
+			for (int i = 1; i <= controls.Count; i++)
+			{
+				CommandBarControl c = controls[i];
+				if (c.Tag == Connect.APP_NAME + "." + name)
+					return (CommandBarButton) c;
+			}
+			throw new InvalidOperationException("no button " + name);
+		}
+
+		private static MAPIFolder NewsFolder(ApplicationClass app)
+		{
+			return app.Session.GetFolderFromID(ConfigInfo.NewsFolderEntryID, ConfigInfo.NewsFolderStoreID);
+		}
+
+		// The posts of the folder of that name anywhere under the news folder.
+		private static List<PostItem> Posts(ApplicationClass app, string folderName)
+		{
+			List<PostItem> posts = new List<PostItem>();
+			MAPIFolder folder = Find(NewsFolder(app), folderName);
+			if (folder != null)
+			{
+				Items items = folder.Items;
+				for (object o = items.GetFirst(); o != null; o = items.GetNext())
+				{
+					if (o is PostItem)
+						posts.Add((PostItem) o);
+				}
+			}
+			return posts;
+		}
+
+		private static MAPIFolder Find(MAPIFolder folder, string name)
+		{
+			Folders children = folder.Folders;
+			for (MAPIFolder c = children.GetFirst(); c != null; c = children.GetNext())
+			{
+				if (c.Name == name)
+					return c;
+				MAPIFolder below = Find(c, name);
+				if (below != null)
+					return below;
+			}
+			return null;
+		}
+
+		// The Outlook stand-in's Select Folder dialog: a new folder under the given one, picked.
+		private static void PickNewFolder(Form picker, string parentName, string name)
+		{
+			TreeView tree = Get<TreeView>(picker, "tree");
+			tree.SelectedNode = FindNode(tree.Nodes, parentName);
+			Get<TextBox>(picker, "newName").Text = name;
+			Button create = FindButtonText(picker, "New Folder");
+			create.PerformClick();
+			Assert.Equal(name, tree.SelectedNode.Text);
+			picker.BeginInvoke((Action) delegate { FindButtonText(picker, "OK").PerformClick(); });
+		}
+
+		private static TreeNode FindNode(TreeNodeCollection nodes, string text)
+		{
+			foreach (TreeNode n in nodes)
+			{
+				if (n.Text == text)
+					return n;
+				TreeNode below = FindNode(n.Nodes, text);
+				if (below != null)
+					return below;
+			}
+			return null;
+		}
+
+		private static Button FindButtonText(Control parent, string text)
+		{
+			foreach (Control c in parent.Controls)
+			{
+				if (c is Button && c.Text == text)
+					return (Button) c;
+				Button below = FindButtonText(c, text);
+				if (below != null)
+					return below;
+			}
+			return null;
+		}
+
+		private static T Get<T>(Form form, string field) where T : class
+		{
+			for (Type t = form.GetType(); t != null; t = t.BaseType)
+			{
+				FieldInfo fi = t.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+				if (fi != null)
+					return (T) fi.GetValue(form);
+			}
+			throw new InvalidOperationException(form.GetType().Name + " has no " + field);
+		}
+
+		private static void Set(Form form, string field, string text)
+		{
+			Get<Control>(form, field).Text = text;
+		}
+
+		// Clicks after the current step returns, as a dialog the click opens runs its own loop.
+		private static void Click(Form form, string button)
+		{
+			Button b = Get<Button>(form, button);
+			form.BeginInvoke((Action) delegate { b.PerformClick(); });
+		}
+
+		private static void Menu(Form form, string item)
+		{
+			MenuItem m = Get<MenuItem>(form, item);
+			form.BeginInvoke((Action) delegate { m.PerformClick(); });
+		}
+
+		/// <summary>
+		/// Plays a user at the dialogs: each step waits until its window is the one on top (or its
+		/// condition holds) and then acts. A step that waits too long, or fails, closes every
+		/// window so the modal loops end, and the test fails with the reason.
+		/// </summary>
+		private class Ui
+		{
+			private readonly Queue<KeyValuePair<string, Func<bool>>> steps = new Queue<KeyValuePair<string, Func<bool>>>();
+			private Exception error;
+			private DateTime stepStart;
+
+			public void Top(string formType, Action<Form> act)
+			{
+				steps.Enqueue(new KeyValuePair<string, Func<bool>>(formType, () =>
+				{
+					Form top = TopForm();
+					if (top == null || top.GetType().Name != formType)
+						return false;
+					act(top);
+					return true;
+				}));
+			}
+
+			public void Message(Action<string> check, DialogResult answer)
+			{
+				steps.Enqueue(new KeyValuePair<string, Func<bool>>("message box", () =>
+				{
+					Form top = TopForm();
+					if (top == null || top.GetType().Name != "MessageBoxForm")
+						return false;
+					FieldInfo fi = top.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+					string text = (string) fi.GetValue(top);
+					check(text);
+					top.DialogResult = answer;
+					top.Close();
+					return true;
+				}));
+			}
+
+			public void Until(Func<bool> condition)
+			{
+				steps.Enqueue(new KeyValuePair<string, Func<bool>>("condition", condition));
+			}
+
+			private static Form TopForm()
+			{
+				Form top = null;
+				foreach (Form f in Application.OpenForms)
+				{
+					if (f.Visible)
+						top = f;
+				}
+				return top;
+			}
+
+			// Runs the action (which opens the first dialog) with the steps played beside it.
+			public void Run(Action open)
+			{
+				error = null;
+				stepStart = DateTime.Now;
+				Timer timer = new Timer();
+				timer.Interval = 100;
+				bool busy = false;
+				timer.Tick += delegate
+				{
+					if (busy || steps.Count == 0)
+						return;
+					busy = true;
+					try
+					{
+						if (steps.Peek().Value())
+						{
+							steps.Dequeue();
+							stepStart = DateTime.Now;
+						}
+						else if ((DateTime.Now - stepStart).TotalSeconds > 60)
+						{
+							throw new TimeoutException("waited a minute for " + steps.Peek().Key + "; on top: " + (TopForm() == null ? "nothing" : TopForm().GetType().Name));
+						}
+					}
+					catch (Exception ex)
+					{
+						error = ex;
+						steps.Clear();
+						List<Form> open = new List<Form>();
+						foreach (Form f in Application.OpenForms)
+							open.Add(f);
+						open.Reverse();
+						foreach (Form f in open)
+						{
+							if (f.Modal)
+								f.Close();
+						}
+					}
+					finally
+					{
+						busy = false;
+					}
+				};
+				timer.Start();
+				try
+				{
+					open();
+				}
+				finally
+				{
+					timer.Stop();
+					timer.Dispose();
+				}
+				if (error != null)
+					throw new Exception("UI step failed: " + error.Message, error);
+				Assert.Empty(steps);
+			}
+		}
+	}
+}
