@@ -7,7 +7,6 @@ using System.Globalization;
 using System.IO;
 
 using GarbeBex.Util;
-using GarbeBex.OutlookExtension;
 
 using OutlookApp = Microsoft.Office.Interop.Outlook.Application;
 using OutlookInspector = Microsoft.Office.Interop.Outlook.Inspector;
