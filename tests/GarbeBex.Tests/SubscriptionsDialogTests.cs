@@ -307,7 +307,7 @@ namespace GarbeBex.Tests
 			private static Form TopForm()
 			{
 				Form top = null;
-				foreach (Form f in Application.OpenForms)
+				foreach (Form f in System.Windows.Forms.Application.OpenForms)
 				{
 					if (f.Visible)
 						top = f;
@@ -344,11 +344,11 @@ namespace GarbeBex.Tests
 					{
 						error = ex;
 						steps.Clear();
-						List<Form> open = new List<Form>();
-						foreach (Form f in Application.OpenForms)
-							open.Add(f);
-						open.Reverse();
-						foreach (Form f in open)
+						List<Form> openForms = new List<Form>();
+						foreach (Form f in System.Windows.Forms.Application.OpenForms)
+							openForms.Add(f);
+						openForms.Reverse();
+						foreach (Form f in openForms)
 						{
 							if (f.Modal)
 								f.Close();
