@@ -1125,138 +1125,147 @@ namespace GarbeBex
 					DialogResult feedWizardResult					= feedWizard.ShowDialog ();
 					if (feedWizardResult == DialogResult.OK)
 					{
-						bool saveRequired = false;
-
-						// two things to do here:
-						// 1)  Delete feedUrls that need to be removed.
-						// 2)  Add new feedUrls to subscriptions, download them
-						//     from instance, and download initial news.
-
-						// remove feeds
-						foreach (GarbeBex.FeedWizard.FeedUrlInfo feedUrl in feedWizard.DeleteFeedUrls)
-						{
-							// The subscription list is read fresh for each deleted URL. The match
-							// ignores case, and only the first match is removed.
-							Aggregator.Subscription[] subs = news.localSubscriptionList;
-							foreach (Aggregator.Subscription sub in subs)
-							{
-								if (sub.url.ToLower () == feedUrl.Url.ToLower ())
-								{
-									news.Remove (sub, false);
-									saveRequired = true;
-									break;
-								}
-							}
-						}
-
-						// go through each new URL and add them to the list
-
-						int newFeedCount = feedWizard.FeedUrls.Count;
-						if (newFeedCount > 0)
-						{
-							System.Collections.ArrayList newAdds = new System.Collections.ArrayList ();
-							try
-							{
-								Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
-
-								// One I have a good list, so the user gets this immediately, loop
-								// through and discover the feeds.  When I get the subs, then
-								// add them using a NewsProcessor to force the new ones to refresh.
-								foreach(GarbeBex.FeedWizard.FeedUrlInfo info in feedWizard.FeedUrls)
-								{
-									// use the portal to authenticate.
-									string url = info.Url;
-
-									// URLs already subscribed are skipped without any message.
-									if (!news.duplicateSubscriptionURL(url))
-									{
-										GarbeBex.Aggregator.Subscription.CredentialMode mode = (info.NORLAZA) ? GarbeBex.Aggregator.Subscription.CredentialMode.NORLAZA : GarbeBex.Aggregator.Subscription.CredentialMode.Custom;
-										Aggregator.Subscription sub = GarbeBex.Aggregator.Subscription.Discover(url, mode, info.Username, info.Password, "");
-
-										if (sub.status == Aggregator.Subscription.State.Succeeded)
-										{
-											if (ConfigInfo.DefaultFolderTypeAuto)
-											{
-												sub.AutoFolderName = true;
-												sub.FolderName = "";
-											}
-											else
-											{
-												Microsoft.Office.Interop.Outlook.MAPIFolder folder = null;
-												try
-												{
-													if (!ConfigInfo.NewsFolderEntryID.Equals(ConfigInfo.DefaultFolderEntryID) && ConfigInfo.DefaultFolderEntryID != "")
-													{
-														folder = postManager.GetFolderFromEID(ConfigInfo.DefaultFolderEntryID, false);
-													}
-												}
-												catch
-												{
-												}
-												if (folder == null)
-												{
-													// this will make it dynamically adjust, it seems.
-													sub.AutoFolderName = false;
-													sub.FolderName = "";
-												}
-												else
-												{
-													sub.AutoFolderName = false;
-													sub.FolderName = folder.Name;
-													sub.LocalFolderEID = folder.EntryID;
-													if (ConfigInfo.NORLAZASyncSubscriptions)
-													{
-														news.MoveSusbcription(sub, folder.EntryID);
-													}
-												}
-												if (folder != null)
-												{
-													NGUtils.ReleaseComObject (folder);
-												}
-											}
-											
-											// The false argument adds without an immediate save.
-											// All adds and removals are written by the single
-											// WriteToOPML below.
-											news.Add (sub, false);
-											saveRequired = true;
-											newAdds.Add (sub);
-										}
-									}
-								}
-							}
-							finally
-							{
-								Cursor.Current = Cursors.Default;
-							}
-							news.WriteToOPML (true, true);
-							// The write above also covers the removals, so the flag is cleared to
-							// avoid a second write.
-							saveRequired = false;
-
-							// do a retrieve in a separate thread on the new guys, to force authorization, etc. to download.
-							if (newAdds.Count > 0)
-							{
-								// do a retrieve in a separate thread on the new guys.
-								NewsProcessor np = new NewsProcessor (postManager, news);
-								// Only feeds added in this run are retrieved, on a separate
-								// thread, so their first items and any sign-in prompts show up
-								// right away.
-								np.StartSpecificRetrieve ((Aggregator.Subscription[]) newAdds.ToArray (typeof (Aggregator.Subscription)));
-							}
-						}
-
-						// save changes if changes are made.
-						if (saveRequired)
-						{
-							news.WriteToOPML (true, true);
-						}
+						AddWizardFeeds (feedWizard);
 					}
 				}
 			}
 			catch (System.Exception e)
 			{
 				MsgBox ("ErrorAddingFeeds", e.Message);
+			}
+		}
+
+		/// <summary>
+		/// The feed wizard's OK: removes its DeleteFeedUrls from the subscriptions, then subscribes
+		/// to its FeedUrls and retrieves the new ones.
+		/// </summary>
+		internal void AddWizardFeeds (GarbeBex.FeedWizard.FeedWizardForm feedWizard)
+		{
+			bool saveRequired = false;
+
+			// two things to do here:
+			// 1)  Delete feedUrls that need to be removed.
+			// 2)  Add new feedUrls to subscriptions, download them
+			//     from instance, and download initial news.
+
+			// remove feeds
+			foreach (GarbeBex.FeedWizard.FeedUrlInfo feedUrl in feedWizard.DeleteFeedUrls)
+			{
+				// The subscription list is read fresh for each deleted URL. The match
+				// ignores case, and only the first match is removed.
+				Aggregator.Subscription[] subs = news.localSubscriptionList;
+				foreach (Aggregator.Subscription sub in subs)
+				{
+					if (sub.url.ToLower () == feedUrl.Url.ToLower ())
+					{
+						news.Remove (sub, false);
+						saveRequired = true;
+						break;
+					}
+				}
+			}
+
+			// go through each new URL and add them to the list
+
+			int newFeedCount = feedWizard.FeedUrls.Count;
+			if (newFeedCount > 0)
+			{
+				System.Collections.ArrayList newAdds = new System.Collections.ArrayList ();
+				try
+				{
+					Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
+
+					// One I have a good list, so the user gets this immediately, loop
+					// through and discover the feeds.  When I get the subs, then
+					// add them using a NewsProcessor to force the new ones to refresh.
+					foreach(GarbeBex.FeedWizard.FeedUrlInfo info in feedWizard.FeedUrls)
+					{
+						// use the portal to authenticate.
+						string url = info.Url;
+
+						// URLs already subscribed are skipped without any message.
+						if (!news.duplicateSubscriptionURL(url))
+						{
+							GarbeBex.Aggregator.Subscription.CredentialMode mode = (info.NORLAZA) ? GarbeBex.Aggregator.Subscription.CredentialMode.NORLAZA : GarbeBex.Aggregator.Subscription.CredentialMode.Custom;
+							Aggregator.Subscription sub = GarbeBex.Aggregator.Subscription.Discover(url, mode, info.Username, info.Password, "");
+
+							if (sub.status == Aggregator.Subscription.State.Succeeded)
+							{
+								if (ConfigInfo.DefaultFolderTypeAuto)
+								{
+									sub.AutoFolderName = true;
+									sub.FolderName = "";
+								}
+								else
+								{
+									Microsoft.Office.Interop.Outlook.MAPIFolder folder = null;
+									try
+									{
+										if (!ConfigInfo.NewsFolderEntryID.Equals(ConfigInfo.DefaultFolderEntryID) && ConfigInfo.DefaultFolderEntryID != "")
+										{
+											folder = postManager.GetFolderFromEID(ConfigInfo.DefaultFolderEntryID, false);
+										}
+									}
+									catch
+									{
+									}
+									if (folder == null)
+									{
+										// this will make it dynamically adjust, it seems.
+										sub.AutoFolderName = false;
+										sub.FolderName = "";
+									}
+									else
+									{
+										sub.AutoFolderName = false;
+										sub.FolderName = folder.Name;
+										sub.LocalFolderEID = folder.EntryID;
+										if (ConfigInfo.NORLAZASyncSubscriptions)
+										{
+											news.MoveSusbcription(sub, folder.EntryID);
+										}
+									}
+									if (folder != null)
+									{
+										NGUtils.ReleaseComObject (folder);
+									}
+								}
+								
+								// The false argument adds without an immediate save.
+								// All adds and removals are written by the single
+								// WriteToOPML below.
+								news.Add (sub, false);
+								saveRequired = true;
+								newAdds.Add (sub);
+							}
+						}
+					}
+				}
+				finally
+				{
+					Cursor.Current = Cursors.Default;
+				}
+				news.WriteToOPML (true, true);
+				// The write above also covers the removals, so the flag is cleared to
+				// avoid a second write.
+				saveRequired = false;
+
+				// do a retrieve in a separate thread on the new guys, to force authorization, etc. to download.
+				if (newAdds.Count > 0)
+				{
+					// do a retrieve in a separate thread on the new guys.
+					NewsProcessor np = new NewsProcessor (postManager, news);
+					// Only feeds added in this run are retrieved, on a separate
+					// thread, so their first items and any sign-in prompts show up
+					// right away.
+					np.StartSpecificRetrieve ((Aggregator.Subscription[]) newAdds.ToArray (typeof (Aggregator.Subscription)));
+				}
+			}
+
+			// save changes if changes are made.
+			if (saveRequired)
+			{
+				news.WriteToOPML (true, true);
 			}
 		}
 

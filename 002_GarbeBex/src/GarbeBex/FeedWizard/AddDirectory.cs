@@ -31,10 +31,9 @@ namespace GarbeBex.FeedWizard
 			get { return dirDoc; }
 		}
 
-		public string Address
+		private string Address
 		{
 			get { return txtAddress.Text.Trim(); }
-			set { txtAddress.Text = value; }
 		}
 
 		#region Windows Form Designer generated code
