@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Net;
 using System.Windows.Forms;
 
 using GarbeBex.Util;
@@ -204,7 +205,11 @@ namespace GarbeBex.WelcomeWizard
 			}
 			catch (Exception ex)
 			{
-				InternalData.ErrorMessage = ex.Message;
+				// A refused sign-in is an HTTP error, shown with the service's status text.
+				HttpWebResponse response = ex is WebException ? ((WebException)ex).Response as HttpWebResponse : null;
+				InternalData.ErrorMessage = response != null
+					? _S("ServiceRefused", (int)response.StatusCode, response.StatusDescription)
+					: ex.Message;
 				return "WWManualActivatePage";
 			}
 			finally
