@@ -8,7 +8,20 @@ namespace GarbeBex.Tests
 {
 	public class LicensingTests : IClassFixture<NorlazaServer>, IDisposable
 	{
+		private readonly string userName = ConfigInfo.NORLAZAUsername;
+
+		public LicensingTests()
+		{
+			ClearLicence();
+		}
+
 		public void Dispose()
+		{
+			ConfigInfo.NORLAZAUsername = userName;
+			ClearLicence();
+		}
+
+		private static void ClearLicence()
 		{
 			ConfigInfo.LicenseKey = "";
 			ConfigInfo.ExpirationDate = "";

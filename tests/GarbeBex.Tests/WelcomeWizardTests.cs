@@ -11,15 +11,30 @@ using Xunit;
 
 namespace GarbeBex.Tests
 {
-	public class WelcomeWizardTests : IClassFixture<NorlazaServer>
+	public class WelcomeWizardTests : IClassFixture<NorlazaServer>, IDisposable
 	{
 		private readonly NorlazaServer norlaza;
+		private readonly string[] saved;
 
 		public WelcomeWizardTests(NorlazaServer norlaza)
 		{
 			this.norlaza = norlaza;
+			saved = new string[] { ConfigInfo.NewsFolderStoreID, ConfigInfo.NewsFolderEntryID, ConfigInfo.NORLAZAUsername, ConfigInfo.NORLAZAPassword };
 			ConfigInfo.NewsFolderStoreID = "";
 			ConfigInfo.NewsFolderEntryID = "";
+		}
+
+		// the settings the wizard changed go back as they were; the licence fields are emptied
+		public void Dispose()
+		{
+			ConfigInfo.NewsFolderStoreID = saved[0];
+			ConfigInfo.NewsFolderEntryID = saved[1];
+			ConfigInfo.NORLAZAUsername = saved[2];
+			ConfigInfo.NORLAZAPassword = saved[3];
+			ConfigInfo.LicenseKey = "";
+			ConfigInfo.ExpirationDate = "";
+			ConfigInfo.LastCheckDate = "";
+			Licensing.LicenseUpdated();
 		}
 
 		[Fact]
