@@ -300,11 +300,13 @@ namespace Norlaza
 					if (known.TryGetValue(i.Key, out old))
 					{
 						i.Seq = old.Seq;
+						i.Num = old.Num;
 						s.Items[s.Items.IndexOf(old)] = i;
 					}
 					else
 					{
 						i.Seq = ++s.MaxSeq;
+						i.Num = ++a.NextPostNum;
 						s.Items.Add(i);
 						known[i.Key] = i;
 					}

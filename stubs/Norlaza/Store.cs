@@ -31,7 +31,8 @@ namespace Norlaza
 	class Item
 	{
 		public string Key, Title, Link, Description, Date, Author, Guid;
-		public int Seq;
+		// Seq numbers the items of one subscription; Num numbers all posts of the account
+		public int Seq, Num;
 	}
 
 	class Sub
@@ -67,7 +68,7 @@ namespace Norlaza
 		public Dictionary<int, Folder> Folders = new Dictionary<int, Folder>();
 		public Dictionary<int, Sub> Subs = new Dictionary<int, Sub>();
 		public Dictionary<string, PostRec> Posts = new Dictionary<string, PostRec>();
-		public int NextId, Changes, PostSeq;
+		public int NextId, Changes, PostSeq, NextPostNum;
 
 		public const int READ = 1, DELETED = 2;
 
@@ -395,9 +396,10 @@ namespace Norlaza
 			return false;
 		}
 
+		// the client syncs only post ids that are whole numbers (PostSyncData.FilterMaskStateOn)
 		public static string PostId(Sub s, Item i)
 		{
-			return s.Id + "-" + i.Seq;
+			return i.Num.ToString(CultureInfo.InvariantCulture);
 		}
 
 		public int PostState(Sub s, Item i)
