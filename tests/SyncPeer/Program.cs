@@ -3,7 +3,7 @@
 // line on stdin; each answer is one line on stdout starting with ">> ok" or ">> error".
 // Commands (tab-separated): setup BASEURL USER PASSWORD MACHINE SYNC(true|false) | add URL | retrieve
 // | tree | posts PATH | read PATH SUBJECT | syncreadstates | newfolder PARENTPATH NAME
-// | move PATH PARENTPATH | rename PATH NAME | quit.  PATH: folder names under the news folder, '/'.
+// | move PATH PARENTPATH | rename PATH NAME | delete PATH | remove URL | subs | quit.  PATH: folder names under the news folder, '/'.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -85,6 +85,21 @@ namespace SyncPeer
 						return "";
 					case "move":
 						Find(a[1]).MoveTo(Find(a[2]));
+						return "";
+					case "subs":
+						List<string> subs = new List<string>();
+						foreach (Subscription sub in news.localSubscriptionList)
+							subs.Add(sub.title + (sub.IsPrivate ? " (private)" : ""));
+						subs.Sort(StringComparer.Ordinal);
+						return String.Join("|", subs.ToArray());
+					case "remove":
+						foreach (Subscription sub in news.localSubscriptionList)
+							if (sub.url == a[1])
+								news.Remove(sub);
+						news.WriteToOPML();
+						return "";
+					case "delete":
+						Find(a[1]).Delete();
 						return "";
 					case "rename":
 						Find(a[1]).Name = a[2];

@@ -638,8 +638,14 @@ namespace GarbeBex
 
 #endregion
 		
+		// Mono's registry is not safe for threads (a key opened while another thread closes one
+		// reads as empty), and the retrieve threads read settings: every access takes this lock.
+		private static readonly object registryLock = new object();
+
 		private static void WriteCurrentUser(string valueName, int newVal)
 		{
+			lock (registryLock)
+			{
 			RegistryKey appKey = Registry.CurrentUser.CreateSubKey(KEY_NAME);
 			try
 			{
@@ -649,6 +655,7 @@ namespace GarbeBex
 			{
 				appKey.Close();
 			}
+			}
 		}
 
 		private static void WriteCurrentUser(string valueName, bool defValue)
@@ -657,9 +664,12 @@ namespace GarbeBex
 		}
 		private static void WriteCurrentUser(string valueName, string newVal)
 		{
+			lock (registryLock)
+			{
 			RegistryKey appKey = Registry.CurrentUser.CreateSubKey(KEY_NAME);
 			appKey.SetValue(valueName, newVal);
 			appKey.Close();
+			}
 		}
 
 		private static bool ReadCurrentUserBool(string valueName, bool defValue)
@@ -671,6 +681,8 @@ namespace GarbeBex
 		{
 			int retVal = defValue;
 
+			lock (registryLock)
+			{
 			RegistryKey appKey = Registry.CurrentUser.OpenSubKey(KEY_NAME);
 			if (appKey != null)
 			{
@@ -683,6 +695,7 @@ namespace GarbeBex
 					appKey.Close();
 				}
 			}
+			}
 
 			return retVal;
 		}
@@ -691,6 +704,8 @@ namespace GarbeBex
 		{
 			string retVal = defaultValue;
 
+			lock (registryLock)
+			{
 			RegistryKey appKey = Registry.CurrentUser.OpenSubKey(KEY_NAME);
 			if (appKey != null)
 			{
@@ -702,6 +717,7 @@ namespace GarbeBex
 				{
 					appKey.Close();
 				}
+			}
 			}
 
 			return retVal;

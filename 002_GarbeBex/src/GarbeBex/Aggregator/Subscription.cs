@@ -620,7 +620,8 @@ namespace GarbeBex.Aggregator
           }
           else if (reader.LocalName == "folderName")
             folderName_ = reader.Value;
-          else if (reader.LocalName == "folderId")
+          // WriteToOPML writes folderID
+          else if (reader.LocalName == "folderId" || reader.LocalName == "folderID")
           {
             // An empty folderId keeps the current value instead of throwing.
             if (reader.Value != "")
