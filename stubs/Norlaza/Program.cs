@@ -229,19 +229,24 @@ namespace Norlaza
 			Send(ctx, 200, "text/xml", text);
 		}
 
-		// ---- synchronized subscription feed: syncfeed/<id>.xml?tok=T&unread=True|False ----
+		// ---- synchronized subscription feed: syncfeed/<machine>/<id>.xml?tok=T&unread=True|False ----
 		static void SyncFeed(HttpListenerContext ctx, string rest)
 		{
 			Account a = Authenticate(ctx);
 			if (a.Expired)
 				throw new HttpError(403, "Account Expired");
 			int id;
-			if (!rest.EndsWith(".xml") || !Int32.TryParse(rest.Substring(0, rest.Length - 4), out id))
+			int slash = rest.LastIndexOf('/');
+			if (slash < 1 || !rest.EndsWith(".xml") || !Int32.TryParse(rest.Substring(slash + 1, rest.Length - slash - 5), out id))
 				throw new HttpError(404, "Not found");
 			Sub s;
+			Machine m;
 			lock (gate)
+			{
 				if (!a.Subs.TryGetValue(id, out s))
 					throw new HttpError(404, "Unknown subscription " + id);
+				m = a.GetMachine(Uri.UnescapeDataString(rest.Substring(0, slash)), true);
+			}
 			string error = Refresh(a, s);
 			int tok;
 			Int32.TryParse(ctx.Request.QueryString["tok"], out tok);
@@ -267,6 +272,7 @@ namespace Norlaza
 					w.WriteEndElement();
 					w.WriteEndElement();
 				});
+				m.Seen[s.Id] = s.MaxSeq;
 			}
 			Send(ctx, 200, "text/xml", text);
 		}

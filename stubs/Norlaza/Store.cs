@@ -17,7 +17,7 @@ namespace Norlaza
 	{
 		public string Name;
 		public int LastPostSeq;
-		// subscription id -> the newest item number this machine was told about
+		// subscription id -> the newest item number this machine read from the subscription's feed
 		public Dictionary<int, int> Seen = new Dictionary<int, int>();
 	}
 
@@ -285,9 +285,8 @@ namespace Norlaza
 			return e.HasAttribute(a) ? e.GetAttribute(a) : e.GetAttribute(b);
 		}
 
-		// Writes the outline for one machine. Subscriptions this machine has not been told about,
-		// or with items newer than it was told about, are written unseen, and are then counted
-		// as told.
+		// Writes the outline for one machine. Subscriptions whose feed this machine has not read
+		// since their newest item came are written unseen.
 		public void WriteOutline(XmlWriter w, Machine m, bool withBody, string baseUrl)
 		{
 			w.WriteStartElement("opml");
@@ -316,7 +315,8 @@ namespace Norlaza
 				w.WriteAttributeString("description", s.Description);
 				w.WriteAttributeString("xmlurl", s.XmlUrl);
 				w.WriteAttributeString("htmlurl", s.HtmlUrl);
-				w.WriteAttributeString("syncXmlUrl", NG_OPML, baseUrl + "ngws/svc/syncfeed/" + s.Id + ".xml");
+				// the machine's own address of the feed, so that its reads count for it
+				w.WriteAttributeString("syncXmlUrl", NG_OPML, baseUrl + "ngws/svc/syncfeed/" + Uri.EscapeDataString(m.Name) + "/" + s.Id + ".xml");
 				w.WriteAttributeString("id", NG_OPML, s.Id.ToString());
 				w.WriteAttributeString("folderID", NG_OPML, s.FolderId.ToString());
 				w.WriteAttributeString("folderType", NG_OPML, s.FolderName.Length > 0 ? "manual" : "auto");
@@ -329,8 +329,6 @@ namespace Norlaza
 				w.WriteAttributeString("unread", NG_OPML, HasUnread(s) ? "true" : "false");
 				w.WriteAttributeString("private", NG_OPML, "False");
 				w.WriteEndElement();
-				if (m != null)
-					m.Seen[s.Id] = s.MaxSeq;
 			}
 			foreach (Folder f in SortedFolders())
 			{
