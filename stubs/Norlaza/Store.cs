@@ -19,6 +19,9 @@ namespace Norlaza
 		public int LastPostSeq;
 		// subscription id -> the newest item number this machine read from the subscription's feed
 		public Dictionary<int, int> Seen = new Dictionary<int, int>();
+		// post id -> the state change this machine reported last (clients report again all that
+		// changed since their last retrieve)
+		public Dictionary<string, int> Sent = new Dictionary<string, int>();
 	}
 
 	class Folder
@@ -409,7 +412,8 @@ namespace Norlaza
 		// ---- post states ----
 		// Applies this machine's states (unread, then read, then deleted: the later list wins for
 		// a post named twice) and returns the states other machines set since this machine's
-		// previous call.
+		// previous call. A change the machine reports again is no new change, until it has been
+		// told of another machine's change to that post.
 		public List<KeyValuePair<string, int>> SetItemsState(Machine m, string[] read, string[] deleted, string[] unread)
 		{
 			SetStates(m, unread, 0, READ);
@@ -418,7 +422,10 @@ namespace Norlaza
 			List<KeyValuePair<string, int>> result = new List<KeyValuePair<string, int>>();
 			foreach (KeyValuePair<string, PostRec> p in Posts)
 				if (p.Value.Seq > m.LastPostSeq && p.Value.By != m)
+				{
 					result.Add(new KeyValuePair<string, int>(p.Key, p.Value.State));
+					m.Sent.Remove(p.Key);
+				}
 			m.LastPostSeq = PostSeq;
 			return result;
 		}
@@ -429,8 +436,10 @@ namespace Norlaza
 				return;
 			foreach (string id in ids)
 			{
-				if (id == null || id.Length == 0)
+				int sent;
+				if (id == null || id.Length == 0 || (m.Sent.TryGetValue(id, out sent) && sent == (set | clear << 2)))
 					continue;
+				m.Sent[id] = set | clear << 2;
 				PostRec r;
 				if (!Posts.TryGetValue(id, out r))
 				{

@@ -2,7 +2,7 @@
 // data folder and Outlook store), joined as Connect.StartGarbeBex joins it, and driven one command per
 // line on stdin; each answer is one line on stdout starting with ">> ok" or ">> error".
 // Commands (tab-separated): setup BASEURL USER PASSWORD MACHINE SYNC(true|false) | add URL | retrieve
-// | tree | posts PATH | read PATH SUBJECT | syncreadstates | newfolder PARENTPATH NAME
+// | tree | posts PATH | read PATH SUBJECT | deletepost PATH SUBJECT | syncreadstates | newfolder PARENTPATH NAME
 // | move PATH PARENTPATH | rename PATH NAME | delete PATH | remove URL | subs | quit.  PATH: folder names under the news folder, '/'.
 using System;
 using System.Collections.Generic;
@@ -79,6 +79,9 @@ namespace SyncPeer
 						return Posts(Find(a[1]));
 					case "read":
 						connect.MarkPostRead(newsFolder.StoreID, Post(Find(a[1]), a[2]).EntryID);
+						return "";
+					case "deletepost":
+						connect.DeletePost(newsFolder.StoreID, Post(Find(a[1]), a[2]).EntryID);
 						return "";
 					case "newfolder":
 						Find(a[1]).Folders.Add(a[2], OlItemType.olPostItem);
