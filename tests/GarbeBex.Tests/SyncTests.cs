@@ -4,10 +4,14 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using System.Xml;
 using GarbeBex.Aggregator;
 using GarbeBex.PostService;
+using GarbeBex.SyncWizard;
+using GarbeBex.WelcomeWizard;
 using Microsoft.Win32;
 using Xunit;
 
@@ -20,7 +24,7 @@ namespace GarbeBex.Tests
 	/// </summary>
 	public class SyncTests : IClassFixture<NorlazaServer>, IDisposable
 	{
-		static readonly string[] Settings = { "NORLAZAUsername", "NORLAZAPasswordEnc", "NORLAZASyncMachineID", "NORLAZASyncSubscriptions" };
+		static readonly string[] Settings = { "NORLAZAUsername", "NORLAZAPasswordEnc", "NORLAZASyncMachineID", "NORLAZASyncSubscriptions", "NewsFolderStoreIDv10", "NewsFolderEntryIDv10" };
 
 		readonly NorlazaServer server;
 		readonly object[] saved = new object[Settings.Length];
@@ -266,6 +270,46 @@ namespace GarbeBex.Tests
 			news.SynchronizePostStates();
 			ConfigInfo.NORLAZASyncSubscriptions = true;
 			Assert.Empty(laptop.SetItemsState(new string[0], new string[0], new string[0]));
+		}
+	
+		static T Field<T>(object o, string name)
+		{
+			return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+		}
+
+		[Fact]
+		public void WelcomeWizardJoinsThisMachineToTheAccount()
+		{
+			// the account has a feed from another machine; this profile has none and no sync yet
+			SignIn("Laptop");
+			SyncManager laptop = new SyncManager();
+			laptop.MachineName = "Laptop";
+			Subscription linux = Subscription.CreateSubscription(server.BaseUrl + "feeds/linux-notes.xml", Subscription.CredentialMode.NORLAZA, "", "", "");
+			linux.title = "Linux Notes";
+			laptop.SubscriptionAdded(linux, true);
+			SignIn("Laptop");
+			ConfigInfo.NORLAZASyncSubscriptions = false;
+
+			using (WelcomeWizardForm wizard = new WelcomeWizardForm(new Microsoft.Office.Interop.Outlook.ApplicationClass(), null))
+			{
+				WWMachinePage machinePage = Field<WWMachinePage>(wizard, "wwMachinePage");
+				Assert.True(machinePage.OnSetActive());
+				List<string> listed = new List<string>();
+				foreach (object m in Field<ListBox>(machinePage, "lstMachines").Items)
+					listed.Add((string)m);
+				Assert.Contains("Laptop", listed);
+				Assert.DoesNotContain("Den", listed);
+
+				// a new machine name: the machine is made, and with feeds online only they replace the local ones
+				Field<TextBox>(machinePage, "txtMachineName").Text = "Den";
+				Assert.Equal("WWWorkingPage", machinePage.OnWizardNext());
+				Assert.Equal(SyncWizardMode.ReplaceLocal, wizard.InternalData.Mode);
+				Assert.Contains("Den", laptop.GetSyncMachines());
+				Assert.True(Field<WWWorkingPage>(wizard, "wwWorkingPage").OnWizardFinish());
+			}
+			Assert.True(ConfigInfo.NORLAZASyncSubscriptions);
+			Assert.Equal("Den", ConfigInfo.NORLAZASyncMachineID);
+			Assert.Contains("Linux Notes", Titles(SubscriptionManager.CreateFromInitFile().GetCompleteSubscriptionList()));
 		}
 	}
 }
