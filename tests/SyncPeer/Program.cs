@@ -4,6 +4,7 @@
 // Commands (tab-separated): setup BASEURL USER PASSWORD MACHINE SYNC(true|false) | add URL | retrieve
 // | tree | posts PATH | read PATH SUBJECT | deletepost PATH SUBJECT | syncreadstates | newfolder PARENTPATH NAME
 // | move PATH PARENTPATH | rename PATH NAME | delete PATH | remove URL | subs | quit.  PATH: folder names under the news folder, '/'.
+// With SYNCPEER_DEBUG set the log (GarbeBex.log in the data folder) has the SOAP messages.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -60,8 +61,6 @@ namespace SyncPeer
 				case "retrieve":
 					Retrieve();
 					return "";
-				case "debug":
-					return connect.syncData.LastUpdate.ToString("HH:mm:ss.fffffff") + " read=" + String.Join(",", connect.syncData.postSyncData.GetReadItems(DateTime.MinValue)) + " since=" + String.Join(",", connect.syncData.postSyncData.GetReadItems(connect.syncData.LastUpdate)) + " now=" + DateTime.Now.ToString("HH:mm:ss.fffffff");
 				case "syncreadstates":
 					// from a thread other than the UI thread, as the news page calls it
 					connect.SyncReadStates();
