@@ -41,7 +41,7 @@ namespace GarbeBex
 
 				// OnConnection runs on Outlook's UI thread, so the form that carries the retrieve
 				// threads' calls over to it is made here.
-				SyncForm = new Form1 ();
+				SyncForm = new Form1 (postManager);
 
 				exps = applicationObject.Explorers;
 				exps.NewExplorer += new Microsoft.Office.Interop.Outlook.ExplorersEvents_NewExplorerEventHandler (OnNewExplorer);
