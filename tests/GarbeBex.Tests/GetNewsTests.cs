@@ -42,7 +42,8 @@ namespace GarbeBex.Tests
 			{
 				Connect.SyncForm = null;
 				Form.Invoke(new MethodInvoker(() => { Form.Dispose(); System.Windows.Forms.Application.ExitThread(); }));
-				thread.Join();
+				// Mono may keep a second message loop polling after ExitThread; the thread is a background one.
+				thread.Join(5000);
 			}
 		}
 
