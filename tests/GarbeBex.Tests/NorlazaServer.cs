@@ -23,12 +23,23 @@ namespace GarbeBex.Tests
 		private readonly object[] saved = new object[Settings.Length];
 		private readonly StringBuilder output = new StringBuilder();
 
-		public NorlazaServer()
+		public NorlazaServer() : this(0)
 		{
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint) probe.LocalEndpoint).Port;
-			probe.Stop();
+		}
+
+		/// <summary>
+		/// On the given port, or on a free one for 0. The string table's BaseURL (the OPML directory
+		/// list) names port 8931.
+		/// </summary>
+		protected NorlazaServer(int port)
+		{
+			if (port == 0)
+			{
+				TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+				probe.Start();
+				port = ((IPEndPoint) probe.LocalEndpoint).Port;
+				probe.Stop();
+			}
 			BaseUrl = "http://127.0.0.1:" + port + "/";
 
 			string exe = FindStandIn();
