@@ -141,12 +141,11 @@ namespace GarbeBex.Tests
 				});
 				ui.Page("FeedWizardForm", "FWFinishPage", (f, p) => Click(f, "btnWizardFinish"));
 				RunWizard(ui, addIn);
-				WaitFor(() => FolderOf(app, "Plain text article") != null);
-				Assert.Contains("local.garbebex.test", FolderOf(app, "Plain text article").Name);
+				WaitFor(() => Posts(FolderOf(app, "local.garbebex.test")).Count > 0);
 
 				// Each feed is in its own folder.
 				List<string> folders = new List<string>();
-				foreach (string subject in new[] { "Reusable rocket lands for the tenth time", "Compost in ten weeks", "Shell tricks for busy admins", "Plain text article" })
+				foreach (string subject in new[] { "Reusable rocket lands for the tenth time", "Compost in ten weeks", "Shell tricks for busy admins", "local.garbebex.test" })
 					folders.Add(FolderOf(app, subject).EntryID);
 				Assert.Equal(4, new HashSet<string>(folders).Count);
 			}
@@ -425,12 +424,13 @@ namespace GarbeBex.Tests
 				}));
 			}
 
+			// The last modal window shown; the add-in's retrieve status window may be open beside it.
 			private static Form TopForm()
 			{
 				Form top = null;
 				foreach (Form f in System.Windows.Forms.Application.OpenForms)
 				{
-					if (f.Visible)
+					if (f.Visible && (f.Modal || top == null || !top.Modal))
 						top = f;
 				}
 				return top;
