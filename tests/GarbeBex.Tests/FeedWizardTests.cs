@@ -143,11 +143,42 @@ namespace GarbeBex.Tests
 				RunWizard(ui, addIn);
 				WaitFor(() => Posts(FolderOf(app, "local.garbebex.test")).Count > 0);
 
+				// Related content.
+				ui.Page("FeedWizardForm", "FWWelcomePage", (f, p) => Click(f, "btnWizardNext"));
+				ui.Page("FeedWizardForm", "FWSelectModePage", (f, p) => { Get<RadioButton>(p, "radRelatedContent").Checked = true; Click(f, "btnWizardNext"); });
+				ui.Page("FeedWizardForm", "FWRelatedContentPage", (f, p) => { Get<TextBox>(p, "txtRelatedFeed").Text = "http://space-journal.example.net/"; Click(p, "btnRelatedAdd"); });
+				ui.Page("FeedWizardForm", "FWRelatedContentPage", (f, p) =>
+				{
+					Assert.Equal(1, Get<ListBox>(p, "lstRelatedFeeds").Items.Count);
+					Click(f, "btnWizardNext");
+				});
+				ui.Page("FeedWizardForm", "FWFinishPage", (f, p) => Click(f, "btnWizardFinish"));
+				RunWizard(ui, addIn);
+				WaitFor(() => FolderOf(app, "Telescope finds water on a distant planet") != null);
+
 				// Each feed is in its own folder.
 				List<string> folders = new List<string>();
-				foreach (string subject in new[] { "Reusable rocket lands for the tenth time", "Compost in ten weeks", "Shell tricks for busy admins", "local.garbebex.test" })
+				foreach (string subject in new[] { "Reusable rocket lands for the tenth time", "Compost in ten weeks", "Shell tricks for busy admins", "local.garbebex.test", "Telescope finds water on a distant planet" })
 					folders.Add(FolderOf(app, subject).EntryID);
-				Assert.Equal(4, new HashSet<string>(folders).Count);
+				Assert.Equal(5, new HashSet<string>(folders).Count);
+
+				// A keyword feed deleted in the wizard is unsubscribed.
+				string subsFile = System.IO.Path.Combine(NGUtils.GetUserAppDataPath(), "GarbeBexSubs.opml");
+				Assert.Contains("KeywordRSS.aspx", System.IO.File.ReadAllText(subsFile));
+				ui.Page("FeedWizardForm", "FWWelcomePage", (f, p) => Click(f, "btnWizardNext"));
+				ui.Page("FeedWizardForm", "FWSelectModePage", (f, p) => { Get<RadioButton>(p, "radKeywordSearch").Checked = true; Click(f, "btnWizardNext"); });
+				ui.Page("FeedWizardForm", "FWKeywordPage", (f, p) => { Get<ListBox>(p, "lstKeywordFeeds").SelectedIndex = 0; Click(p, "btnKeywordDelete"); });
+				ui.Page("FeedWizardForm", "FWKeywordPage", (f, p) =>
+				{
+					Assert.Empty(Get<ListBox>(p, "lstKeywordFeeds").Items);
+					Click(f, "btnWizardNext");
+				});
+				ui.Page("FeedWizardForm", "FWFinishPage", (f, p) => Click(f, "btnWizardFinish"));
+				RunWizard(ui, addIn);
+				string subs = System.IO.File.ReadAllText(subsFile);
+				Assert.DoesNotContain("KeywordRSS.aspx", subs);
+				Assert.Contains("RelatedRSS.aspx", subs);
+				Assert.Contains("news://127.0.0.1/local.garbebex.test", subs);
 			}
 			finally
 			{
