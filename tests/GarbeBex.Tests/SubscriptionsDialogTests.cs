@@ -9,6 +9,7 @@ using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;
 using Xunit;
 using Exception = System.Exception;
+using Application = System.Windows.Forms.Application;
 
 namespace GarbeBex.Tests
 {
@@ -49,19 +50,36 @@ namespace GarbeBex.Tests
 				Ui ui = new Ui();
 				try
 				{
-					// The column mapping: namespace prefix m, column Mood from m:mood.
+					// The column mapping: namespace prefix m, column Mood from the item's m:mood.
 					ui.Top("ColMappingDlg", f => Click(f, "btnAddNamespace"));
 					ui.Top("EditNamespace", f => { Set(f, "txtPrefix", "m"); Set(f, "txtURI", MoodNs); Click(f, "btnOk"); });
 					ui.Top("ColMappingDlg", f => Click(f, "btnAddColumn"));
-					ui.Top("EditColumnDlg", f => { Set(f, "txtName", "Mood"); Set(f, "txtXPath", "m:mood"); Click(f, "btnOk"); });
+					ui.Top("EditColumnDlg", f => { Set(f, "txtName", "Mood"); Set(f, "txtXPath", "originalItem/*/m:mood"); Click(f, "btnOk"); });
 					ui.Top("ColMappingDlg", f => Click(f, "btnOk"));
 					ui.Run(delegate { using (ColMappingDlg dlg = new ColMappingDlg()) dlg.ShowDialog(); });
 
-					Array custom = new object[0];
-					addIn.OnConnection(app, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-					addIn.OnAddInsUpdate(ref custom);
-					addIn.OnStartupComplete(ref custom);
+					// Start-up: the welcome wizard (shown while there is no licence) gets a new news
+					// folder and no account.
+					ui.Top("WelcomeWizardForm", f => Click(Get<Control>(f, "wwFolderPage"), "btnFolder"));
+					ui.Top("FolderPickerForm", f => PickNewFolder(f, null, "News"));
+					ui.Top("WelcomeWizardForm", f => Click(f, "btnWizardNext"));
+					ui.Top("WelcomeWizardForm", f => Get<Control>(f, "wwNorlazaPage").Visible, f => { Get<RadioButton>(Get<Control>(f, "wwNorlazaPage"), "radNoAccount").Checked = true; Click(f, "btnWizardNext"); });
+					ui.Top("WelcomeWizardForm", f => Get<Control>(f, "wwWorkingPage").Visible, f => Click(f, "btnWizardFinish"));
+					ui.Run(delegate
+					{
+						Array custom = new object[0];
+						addIn.OnConnection(app, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+						addIn.OnAddInsUpdate(ref custom);
+						addIn.OnStartupComplete(ref custom);
+					});
 					CommandBarButton subscriptionsButton = FindButton(app, "Subscriptions");
+					// The wizard's first retrieve ends before the user goes on (one retrieve runs at a time).
+					DateTime until = DateTime.Now.AddMinutes(1);
+					while (NewsProcessor.IsRetrieving() && DateTime.Now < until)
+					{
+						Application.DoEvents();
+						System.Threading.Thread.Sleep(50);
+					}
 
 					ListView list = null;
 					// Add by the web page's address: the feed is found, subscribed and retrieved.
@@ -70,7 +88,7 @@ namespace GarbeBex.Tests
 					ui.Until(() => Posts(app, "Moods").Count == 2);
 					ui.Top("Subscriptions", f =>
 					{
-						Assert.Equal(1, list.Items.Count);
+						Assert.Single(list.Items);
 						Assert.Equal("Moods", list.Items[0].Text);
 						Assert.Equal(server.BaseUrl + "moods.xml", list.Items[0].SubItems[1].Text);
 						PostItem post = Posts(app, "Moods").Find(p => p.Subject == "Two");
@@ -103,10 +121,10 @@ namespace GarbeBex.Tests
 						Click(f, "btnDelete");
 					});
 					ui.Message(text => Assert.Contains("Delete the selected subscription", text), DialogResult.Yes);
-					ui.Message(text => Assert.Contains("Moved", text), DialogResult.No);
+					ui.Message(text => Assert.Contains("No subscription uses the folder", text), DialogResult.No);
 					ui.Top("Subscriptions", f =>
 					{
-						Assert.Equal(0, list.Items.Count);
+						Assert.Empty(list.Items);
 						Click(f, "btnImport");
 					});
 					// Import an OPML file with two feeds.
@@ -193,11 +211,12 @@ namespace GarbeBex.Tests
 			return null;
 		}
 
-		// The Outlook stand-in's Select Folder dialog: a new folder under the given one, picked.
+		// The Outlook stand-in's Select Folder dialog: a new folder under the given one (null: the
+		// top of the store), picked.
 		private static void PickNewFolder(Form picker, string parentName, string name)
 		{
 			TreeView tree = Get<TreeView>(picker, "tree");
-			tree.SelectedNode = FindNode(tree.Nodes, parentName);
+			tree.SelectedNode = parentName == null ? tree.Nodes[0] : FindNode(tree.Nodes, parentName);
 			Get<TextBox>(picker, "newName").Text = name;
 			Button create = FindButtonText(picker, "New Folder");
 			create.PerformClick();
@@ -231,7 +250,7 @@ namespace GarbeBex.Tests
 			return null;
 		}
 
-		private static T Get<T>(Form form, string field) where T : class
+		private static T Get<T>(Control form, string field) where T : class
 		{
 			for (Type t = form.GetType(); t != null; t = t.BaseType)
 			{
@@ -248,7 +267,7 @@ namespace GarbeBex.Tests
 		}
 
 		// Clicks after the current step returns, as a dialog the click opens runs its own loop.
-		private static void Click(Form form, string button)
+		private static void Click(Control form, string button)
 		{
 			Button b = Get<Button>(form, button);
 			form.BeginInvoke((Action) delegate { b.PerformClick(); });
@@ -273,10 +292,15 @@ namespace GarbeBex.Tests
 
 			public void Top(string formType, Action<Form> act)
 			{
+				Top(formType, f => true, act);
+			}
+
+			public void Top(string formType, Func<Form, bool> ready, Action<Form> act)
+			{
 				steps.Enqueue(new KeyValuePair<string, Func<bool>>(formType, () =>
 				{
 					Form top = TopForm();
-					if (top == null || top.GetType().Name != formType)
+					if (top == null || top.GetType().Name != formType || !ready(top))
 						return false;
 					act(top);
 					return true;
@@ -290,13 +314,25 @@ namespace GarbeBex.Tests
 					Form top = TopForm();
 					if (top == null || top.GetType().Name != "MessageBoxForm")
 						return false;
-					FieldInfo fi = top.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-					string text = (string) fi.GetValue(top);
-					check(text);
+					check(MessageText(top));
 					top.DialogResult = answer;
 					top.Close();
 					return true;
 				}));
+			}
+
+			private static string MessageText(Form box)
+			{
+				return (string) box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+			}
+
+			private static string Describe(Form top)
+			{
+				if (top == null)
+					return "nothing";
+				if (top.GetType().Name == "MessageBoxForm")
+					return "message \"" + MessageText(top) + "\"";
+				return top.GetType().Name;
 			}
 
 			public void Until(Func<bool> condition)
@@ -304,12 +340,14 @@ namespace GarbeBex.Tests
 				steps.Enqueue(new KeyValuePair<string, Func<bool>>("condition", condition));
 			}
 
+			// The dialog on top (windows such as the status window that are open beside the
+			// dialogs do not count).
 			private static Form TopForm()
 			{
 				Form top = null;
 				foreach (Form f in Application.OpenForms)
 				{
-					if (f.Visible)
+					if (f.Visible && f.Modal)
 						top = f;
 				}
 				return top;
@@ -337,18 +375,18 @@ namespace GarbeBex.Tests
 						}
 						else if ((DateTime.Now - stepStart).TotalSeconds > 60)
 						{
-							throw new TimeoutException("waited a minute for " + steps.Peek().Key + "; on top: " + (TopForm() == null ? "nothing" : TopForm().GetType().Name));
+							throw new TimeoutException("waited a minute for " + steps.Peek().Key + "; on top: " + Describe(TopForm()));
 						}
 					}
 					catch (Exception ex)
 					{
 						error = ex;
 						steps.Clear();
-						List<Form> open = new List<Form>();
+						List<Form> forms = new List<Form>();
 						foreach (Form f in Application.OpenForms)
-							open.Add(f);
-						open.Reverse();
-						foreach (Form f in open)
+							forms.Add(f);
+						forms.Reverse();
+						foreach (Form f in forms)
 						{
 							if (f.Modal)
 								f.Close();
@@ -370,7 +408,7 @@ namespace GarbeBex.Tests
 					timer.Dispose();
 				}
 				if (error != null)
-					throw new Exception("UI step failed: " + error.Message, error);
+					throw new Exception("UI step failed: " + error, error);
 				Assert.Empty(steps);
 			}
 		}
