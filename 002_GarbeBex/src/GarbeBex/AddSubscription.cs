@@ -7,7 +7,6 @@ using System.Globalization;
 using System.IO;
 
 using GarbeBex.Util;
-using GarbeBex.OutlookExtension;
 
 using OutlookApp = Microsoft.Office.Interop.Outlook.Application;
 using OutlookInspector = Microsoft.Office.Interop.Outlook.Inspector;
@@ -102,10 +101,11 @@ namespace GarbeBex
 		/// </summary>
 		/// <param name="aggie"></param>
 		/// <param name="initUrl"></param>
-		public AddSubscription(GarbeBex.Aggregator.SubscriptionManager aggie, string initUrl)
+		public AddSubscription(GarbeBex.Aggregator.SubscriptionManager aggie, PostManager _postManager, string initUrl)
 		{
 			InitializeComponent();
 			news = aggie;
+			postManager = _postManager;
 			txtUrl.Text = initUrl;
 			chkSynchronize.Checked = ConfigInfo.NORLAZASyncSubscriptions;
 		}
