@@ -69,45 +69,52 @@ namespace GarbeBex.Tests
 			using (LocalHttpServer server = new LocalHttpServer())
 			{
 				server.On("/Beta.xml", "application/rss+xml", Feed("Beta", "beta {0}", 1, 2));
-				server.On("/Alpha.xml", "application/rss+xml", Feed("Alpha", "alpha {0}", 3));
+				server.On("/Compost.xml", "application/rss+xml", Feed("Compost", "compost {0}", 3));
 				server.On("/Hidden.xml", "application/rss+xml", Feed("Hidden", "hidden {0}", 4));
 				ApplicationClass app = new ApplicationClass();
 				MAPIFolder newsFolder;
-				Connect connect = StartAndRetrieve(app, server, out newsFolder, new string[] { "Beta", "Alpha", "Hidden" }, new int[] { 2, 1, 1 });
+				Connect connect = StartAndRetrieve(app, server, out newsFolder, new string[] { "Compost", "Beta", "Hidden" }, new int[] { 1, 2, 1 });
 				string savedUser = ConfigInfo.NORLAZAUsername;
+				string savedPassword = ConfigInfo.NORLAZAPassword;
 				try
 				{
 					foreach (GarbeBex.Aggregator.Subscription s in connect.news.GetCompleteSubscriptionList())
 						if (s.title == "Hidden")
 							s.IncludeInNewsPage = false;
 					MAPIFolder beta = ConnectTests.FindFolder(newsFolder, "Beta");
-					MAPIFolder alpha = ConnectTests.FindFolder(newsFolder, "Alpha");
+					MAPIFolder compost = ConnectTests.FindFolder(newsFolder, "Compost");
 
 					string summary = "";
 					string stylesheet = "";
 					string page = connect.RenderSummary(newsFolder.EntryID, newsFolder.StoreID, ref summary, ref stylesheet);
 
 					// each shown feed's folder, in name order, links to its own page
-					int alphaAt = page.IndexOf("ShowFolder('" + alpha.EntryID + "', '" + alpha.StoreID + "'); return false;\">Alpha</a>");
 					int betaAt = page.IndexOf("ShowFolder('" + beta.EntryID + "', '" + beta.StoreID + "'); return false;\">Beta</a>");
-					Assert.True(alphaAt >= 0 && betaAt > alphaAt, page);
+					int compostAt = page.IndexOf("ShowFolder('" + compost.EntryID + "', '" + compost.StoreID + "'); return false;\">Compost</a>");
+					Assert.True(betaAt >= 0 && compostAt > betaAt, page);
 					// posts with title, link and date, newest first
-					Assert.Contains("<a href=\"http://example.org/Alpha/3\">Alpha day 3</a>", page);
-					Assert.Contains(ShownDate(alpha, "Alpha day 3") + " - Alpha", page);
+					Assert.Contains("<a href=\"http://example.org/Compost/3\">Compost day 3</a>", page);
+					Assert.Contains(ShownDate(compost, "Compost day 3") + " - Compost", page);
 					int newest = page.IndexOf("<a href=\"http://example.org/Beta/2\">Beta day 2</a>");
 					int older = page.IndexOf("<a href=\"http://example.org/Beta/1\">Beta day 1</a>");
-					Assert.True(newest > betaAt && older > newest, page);
+					Assert.True(newest > betaAt && older > newest && compostAt > older, page);
 					Assert.Contains(ShownDate(beta, "Beta day 1") + " - Beta", page);
 					// a feed that is not on the news page is left out
 					Assert.DoesNotContain("Hidden", page);
-					Assert.Contains("2 feeds", summary);
+					// the summary: unread posts, and the feeds' folders beside the page
+					Assert.Contains("3 unread posts in 2 feeds", summary);
+					Assert.Contains(">Beta</a> (2)</li>", summary);
+					ConfigInfo.NewsPageShowSidebar = false;
+					connect.RenderSummary(newsFolder.EntryID, newsFolder.StoreID, ref summary, ref stylesheet);
+					ConfigInfo.NewsPageShowSidebar = true;
+					Assert.DoesNotContain("Beta", summary);
 					Assert.Equal(NGUtils.GetAssemblyDir() + "ngstyles.css", stylesheet);
 
 					// one folder's page
 					string folderPage = connect.RenderSummaryForFolder(beta.EntryID, beta.StoreID, "");
 					Assert.Contains("Beta day 2", folderPage);
 					Assert.Contains("Beta day 1", folderPage);
-					Assert.DoesNotContain("Alpha", folderPage);
+					Assert.DoesNotContain("Compost", folderPage);
 
 					// related links need a NORLAZA account
 					ConfigInfo.NORLAZAUsername = "";
@@ -115,10 +122,23 @@ namespace GarbeBex.Tests
 					Assert.Contains("ShowRelated('" + post.EntryID + "', '" + beta.StoreID + "')", page);
 					Assert.Equal(GlobalizedObject._S(typeof(Connect), "Connect_NotAuthorizedNORLAZA", GlobalizedObject._S(typeof(Connect), "BaseURL")),
 						connect.RenderRelatedLinks(post.EntryID, beta.StoreID));
+					// with one, the account's service finds them by the post's link
+					using (NorlazaServer norlaza = new NorlazaServer())
+					{
+						ConfigInfo.NORLAZAUsername = "tester";
+						ConfigInfo.NORLAZAPassword = "test-pass";
+						PostItem compostPost = (PostItem)compost.Items["Compost day 3"];
+						string related = connect.RenderRelatedLinks(compostPost.EntryID, compost.StoreID);
+						Assert.Contains("<a href=\"http://garden-diary.example.com/compost\">Compost in ten weeks</a>", related);
+						Assert.Contains("Garden Diary", related);
+						Assert.DoesNotContain("tomatoes", related);
+						Assert.Contains("No related links were found.", connect.RenderRelatedLinks(post.EntryID, beta.StoreID));
+					}
 				}
 				finally
 				{
 					ConfigInfo.NORLAZAUsername = savedUser;
+					ConfigInfo.NORLAZAPassword = savedPassword;
 					StopAndUnsubscribe(connect);
 				}
 			}
@@ -159,7 +179,9 @@ namespace GarbeBex.Tests
 					// and scripts, not the title or links, cut at a word to at most 300 characters
 					string[] bodies = page.Split(new string[] { "<div class=\"ngbody\">" }, StringSplitOptions.None);
 					Assert.Equal(3, bodies.Length);
-					Assert.True(bodies[1].IndexOf("Excerpts day 4") > 0 && bodies[2].IndexOf("Excerpts day 3") < 0);
+					Assert.Contains(">Excerpts day 5</a>", bodies[0]);
+					Assert.DoesNotContain("Excerpts day 4", bodies[0]);
+					Assert.Contains(">Excerpts day 4</a>", bodies[1]);
 					string excerpt = HttpUtility.HtmlDecode(bodies[1].Substring(0, bodies[1].IndexOf("</div>")));
 					Assert.StartsWith("Day 5 & more lorem lorem", excerpt);
 					Assert.EndsWith(" lorem...", excerpt);
