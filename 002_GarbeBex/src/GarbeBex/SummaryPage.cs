@@ -34,8 +34,6 @@ namespace GarbeBex
 
 		private bool isOutlookXP;
 		private SubscriptionManager news;
-		private PostManager postManager;
-		private Connect connect;
 
 		public SummaryPage(bool isOutlookXP, SubscriptionManager news, PostManager pm, Connect c)
 		{
@@ -44,8 +42,6 @@ namespace GarbeBex
 
 			this.isOutlookXP = isOutlookXP;
 			this.news = news;
-			this.postManager = pm;
-			this.connect = c;
 		}
 
 		/// <summary>
