@@ -22,7 +22,7 @@ namespace GarbeBex.Tests
 	public class GetNewsTests
 	{
 		// Connect.SyncForm on a thread of its own with a message loop, as on Outlook's UI thread.
-		class UiThread : IDisposable
+		internal class UiThread : IDisposable
 		{
 			public Form1 Form;
 			readonly Thread thread;
@@ -47,7 +47,7 @@ namespace GarbeBex.Tests
 		}
 
 		// A fresh add-in data folder and a fresh news folder in the stand-in's store.
-		static MAPIFolder NewNewsFolder(ApplicationClass app)
+		internal static MAPIFolder NewNewsFolder(ApplicationClass app)
 		{
 			foreach (string f in new[] { "GarbeBexSubs.opml", "GarbeBexSubs.opml.backup", "sync.db", "posts.db" })
 				File.Delete(Path.Combine(AggregatorConfig.InstallPath, f));
@@ -58,18 +58,18 @@ namespace GarbeBex.Tests
 			return news;
 		}
 
-		static void WriteSubscriptions(params string[] outlines)
+		internal static void WriteSubscriptions(params string[] outlines)
 		{
 			File.WriteAllText(Path.Combine(AggregatorConfig.InstallPath, "GarbeBexSubs.opml"),
 				"<?xml version='1.0'?><opml xmlns:ng='http://garbebex.com/schema/opml'><body>" + string.Join("", outlines) + "</body></opml>");
 		}
 
-		static string Outline(string title, string url, string extra)
+		internal static string Outline(string title, string url, string extra)
 		{
 			return "<outline title='" + title + "' xmlurl='" + url + "' ng:folderType='auto' " + extra + "/>";
 		}
 
-		static Connect NewConnect()
+		internal static Connect NewConnect()
 		{
 			Connect connect = new Connect();
 			MapiHelper mapi = new MapiHelper();
@@ -78,7 +78,7 @@ namespace GarbeBex.Tests
 			return connect;
 		}
 
-		static void Retrieve(NewsProcessor np)
+		internal static void Retrieve(NewsProcessor np)
 		{
 			ManualResetEvent ended = new ManualResetEvent(false);
 			EndRetrieveEventHandler onEnd = (s, e) => ended.Set();
@@ -90,7 +90,7 @@ namespace GarbeBex.Tests
 				Thread.Sleep(20);
 		}
 
-		static Dictionary<string, MAPIFolder> SubFolders(MAPIFolder folder)
+		internal static Dictionary<string, MAPIFolder> SubFolders(MAPIFolder folder)
 		{
 			Dictionary<string, MAPIFolder> result = new Dictionary<string, MAPIFolder>();
 			Folders folders = folder.Folders;
@@ -99,7 +99,7 @@ namespace GarbeBex.Tests
 			return result;
 		}
 
-		static Dictionary<string, PostItem> Posts(MAPIFolder folder)
+		internal static Dictionary<string, PostItem> Posts(MAPIFolder folder)
 		{
 			Dictionary<string, PostItem> result = new Dictionary<string, PostItem>();
 			Items items = folder.Items;

@@ -68,7 +68,7 @@ namespace GarbeBex.Tests
 				"begin 644 hello.txt", "G2&5L;&\\@9G)O;2!T:&4@1V%R8F5\"97@@=75E;F-O9&4@=&5S=\"X*", "`", "end", "Bye.");
 
 			Assert.Empty(m.Attachments);
-			Match block = new Regex("begin [0-9]+ .*end", RegexOptions.Singleline).Match(m.MemoText.Value);
+			Match block = new Regex("begin [0-9]+ .*?\nend", RegexOptions.Singleline).Match(m.MemoText.Value);
 			Assert.True(block.Success);
 			Assert.StartsWith("Here comes a file.\r\n", m.MemoText.Value);
 

@@ -76,11 +76,11 @@ namespace GarbeBex
 					
 					// verify that it's within the valid range
 					if (first < firstMsg)
-						first = firstMsg;
+						first = firstMsg - 1;
 				}
 				// otherwise grab them all
 				else
-					first = firstMsg;
+					first = firstMsg - 1;
 
 
 				// final check to see if we've already downloaded these
@@ -135,7 +135,7 @@ namespace GarbeBex
 					}
 
 					// process uuencoded attachments					
-					Regex regex = new Regex("begin [0-9]+ .*end", RegexOptions.Singleline);
+					Regex regex = new Regex("begin [0-9]+ .*?\nend", RegexOptions.Singleline);
 					MatchCollection attachments = regex.Matches(bodyString, 0);
 					foreach (Match attachment in attachments)
 					{
@@ -186,7 +186,7 @@ namespace GarbeBex
 					// get the author
 					string author = "";
 					
-					regex = new Regex("From: (?<from>.*)", RegexOptions.IgnoreCase);
+					regex = new Regex("From: (?<from>[^\r]*)", RegexOptions.IgnoreCase);
 					Match m = regex.Match(header);
 					if (m.Success)
 					{
@@ -195,7 +195,7 @@ namespace GarbeBex
 
 					// get the subject
 					string subject = "";
-					regex = new Regex("Subject: (?<subject>.*)", RegexOptions.IgnoreCase);
+					regex = new Regex("Subject: (?<subject>[^\r]*)", RegexOptions.IgnoreCase);
 					m = regex.Match(header);
 					if (m.Success)
 					{
@@ -204,7 +204,7 @@ namespace GarbeBex
 
 					// get the id
 					string id = "";
-					regex = new Regex("Message-ID: (?<id>.*)", RegexOptions.IgnoreCase);
+					regex = new Regex("Message-ID: (?<id>[^\r]*)", RegexOptions.IgnoreCase);
 					m = regex.Match(header);
 					if (m.Success)
 					{
