@@ -345,7 +345,7 @@ namespace GarbeBex.Tests
 			private static Form TopForm()
 			{
 				Form top = null;
-				foreach (Form f in System.Windows.Forms.Application.OpenForms)
+				foreach (Form f in Application.OpenForms)
 				{
 					if (f.Visible && f.Modal)
 						top = f;
@@ -382,11 +382,6 @@ namespace GarbeBex.Tests
 					{
 						error = ex;
 						steps.Clear();
-						List<Form> openForms = new List<Form>();
-						foreach (Form f in System.Windows.Forms.Application.OpenForms)
-							openForms.Add(f);
-						openForms.Reverse();
-						foreach (Form f in openForms)
 						List<Form> forms = new List<Form>();
 						foreach (Form f in Application.OpenForms)
 							forms.Add(f);
