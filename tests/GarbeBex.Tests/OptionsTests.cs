@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Net;
 using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
@@ -51,10 +50,6 @@ namespace GarbeBex.Tests
 		[Fact]
 		public void OkSavesTheChangedSettingsAndPutsTheProxyInEffectCancelChangesNothing()
 		{
-			string plugInDir = NGUtils.GetAssemblyDir() + "plugins";
-			Directory.CreateDirectory(plugInDir);
-			string plugIn = Path.Combine(plugInDir, "OptionsTestPlugIn.dll");
-			File.WriteAllBytes(plugIn, new byte[0]);
 			IWebProxy oldProxy = WebRequest.DefaultWebProxy;
 			try
 			{
@@ -74,7 +69,7 @@ namespace GarbeBex.Tests
 					Find<TextBox>(d, "txtProxyUser").Text = "alice";
 					Find<TextBox>(d, "txtProxyPassword").Text = "pw 1";
 					Find<TextBox>(d, "txtProxyDomain").Text = "CORP";
-					Find<ComboBox>(d, "cboPlugIn").SelectedItem = "OptionsTestPlugIn.dll";
+					Find<ComboBox>(d, "cboPlugIn").SelectedItem = "FolderWeblog.dll";
 					Find<TextBox>(d, "txtUsername").Text = "bob";
 					Find<TextBox>(d, "txtPassword").Text = "secret";
 					Find<CheckBox>(d, "chkSyncSubscriptions").Checked = true;
@@ -110,7 +105,7 @@ namespace GarbeBex.Tests
 				Assert.Equal("proxy.example:3128", ConfigInfo.ProxyAddress);
 				Assert.False(ConfigInfo.ProxyUseDefaultCredentials);
 				Assert.Equal("pw 1", ConfigInfo.ProxyPassword);
-				Assert.Equal("OptionsTestPlugIn.dll", ConfigInfo.PostingPlugInPath);
+				Assert.Equal("FolderWeblog.dll", ConfigInfo.PostingPlugInPath);
 				Assert.Equal("bob", ConfigInfo.NORLAZAUsername);
 				Assert.Equal("secret", ConfigInfo.NORLAZAPassword);
 				using (RegistryKey key = Settings())
@@ -130,17 +125,25 @@ namespace GarbeBex.Tests
 					Run(dlg, d =>
 					{
 						Assert.Equal(15m, Find<NumericUpDown>(d, "numInterval").Value);
-						Assert.Equal("OptionsTestPlugIn.dll", Find<ComboBox>(d, "cboPlugIn").SelectedItem);
+						Assert.Equal("FolderWeblog.dll", Find<ComboBox>(d, "cboPlugIn").SelectedItem);
 						Assert.True(Find<RadioButton>(d, "radProxySpecificLogin").Checked);
 						Find<Button>(d, "btnCancel").PerformClick();
 					});
 			}
 			finally
 			{
+				// the next tests start from the defaults again
 				WebRequest.DefaultWebProxy = oldProxy;
-				File.Delete(plugIn);
+				ConfigInfo.Interval = ConfigInfo.DEFAULT_POLL_INTERVAL;
 				ConfigInfo.ProxyServerType = ConfigInfo.ProxyType.DefaultProxy;
+				ConfigInfo.ProxyUseDefaultCredentials = true;
+				ConfigInfo.ProxyUser = "";
+				ConfigInfo.ProxyPassword = "";
+				ConfigInfo.ProxyDomain = "";
 				ConfigInfo.PostingPlugInPath = "";
+				ConfigInfo.NORLAZAUsername = "";
+				ConfigInfo.NORLAZAPassword = "";
+				ConfigInfo.NORLAZASyncSubscriptions = false;
 			}
 		}
 
@@ -199,6 +202,8 @@ namespace GarbeBex.Tests
 			{
 				WebRequest.DefaultWebProxy = oldProxy;
 				ConfigInfo.ProxyServerType = ConfigInfo.ProxyType.DefaultProxy;
+				ConfigInfo.ProxyUseDefaultCredentials = true;
+				ConfigInfo.ProxyAddress = "";
 			}
 		}
 	}
