@@ -17,8 +17,11 @@ namespace Norlaza
 	{
 		public string Name;
 		public int LastPostSeq;
-		// subscription id -> the newest item number this machine was told about
+		// subscription id -> the newest item number this machine read from the subscription's feed
 		public Dictionary<int, int> Seen = new Dictionary<int, int>();
+		// post id -> the state change this machine reported last (clients report again all that
+		// changed since their last retrieve)
+		public Dictionary<string, int> Sent = new Dictionary<string, int>();
 	}
 
 	class Folder
@@ -31,7 +34,8 @@ namespace Norlaza
 	class Item
 	{
 		public string Key, Title, Link, Description, Date, Author, Guid;
-		public int Seq;
+		// Seq numbers the items of one subscription; Num numbers all posts of the account
+		public int Seq, Num;
 	}
 
 	class Sub
@@ -67,7 +71,7 @@ namespace Norlaza
 		public Dictionary<int, Folder> Folders = new Dictionary<int, Folder>();
 		public Dictionary<int, Sub> Subs = new Dictionary<int, Sub>();
 		public Dictionary<string, PostRec> Posts = new Dictionary<string, PostRec>();
-		public int NextId, Changes, PostSeq;
+		public int NextId, Changes, PostSeq, NextPostNum;
 
 		public const int READ = 1, DELETED = 2;
 
@@ -284,9 +288,8 @@ namespace Norlaza
 			return e.HasAttribute(a) ? e.GetAttribute(a) : e.GetAttribute(b);
 		}
 
-		// Writes the outline for one machine. Subscriptions this machine has not been told about,
-		// or with items newer than it was told about, are written unseen, and are then counted
-		// as told.
+		// Writes the outline for one machine. Subscriptions whose feed this machine has not read
+		// since their newest item came are written unseen.
 		public void WriteOutline(XmlWriter w, Machine m, bool withBody, string baseUrl)
 		{
 			w.WriteStartElement("opml");
@@ -315,7 +318,8 @@ namespace Norlaza
 				w.WriteAttributeString("description", s.Description);
 				w.WriteAttributeString("xmlurl", s.XmlUrl);
 				w.WriteAttributeString("htmlurl", s.HtmlUrl);
-				w.WriteAttributeString("syncXmlUrl", NG_OPML, baseUrl + "ngws/svc/syncfeed/" + s.Id + ".xml");
+				// the machine's own address of the feed, so that its reads count for it
+				w.WriteAttributeString("syncXmlUrl", NG_OPML, baseUrl + "ngws/svc/syncfeed/" + Uri.EscapeDataString(m.Name) + "/" + s.Id + ".xml");
 				w.WriteAttributeString("id", NG_OPML, s.Id.ToString());
 				w.WriteAttributeString("folderID", NG_OPML, s.FolderId.ToString());
 				w.WriteAttributeString("folderType", NG_OPML, s.FolderName.Length > 0 ? "manual" : "auto");
@@ -328,8 +332,6 @@ namespace Norlaza
 				w.WriteAttributeString("unread", NG_OPML, HasUnread(s) ? "true" : "false");
 				w.WriteAttributeString("private", NG_OPML, "False");
 				w.WriteEndElement();
-				if (m != null)
-					m.Seen[s.Id] = s.MaxSeq;
 			}
 			foreach (Folder f in SortedFolders())
 			{
@@ -395,9 +397,10 @@ namespace Norlaza
 			return false;
 		}
 
+		// the client syncs only post ids that are whole numbers (PostSyncData.FilterMaskStateOn)
 		public static string PostId(Sub s, Item i)
 		{
-			return s.Id + "-" + i.Seq;
+			return i.Num.ToString(CultureInfo.InvariantCulture);
 		}
 
 		public int PostState(Sub s, Item i)
@@ -409,7 +412,8 @@ namespace Norlaza
 		// ---- post states ----
 		// Applies this machine's states (unread, then read, then deleted: the later list wins for
 		// a post named twice) and returns the states other machines set since this machine's
-		// previous call.
+		// previous call. A change the machine reports again is no new change, until it has been
+		// told of another machine's change to that post.
 		public List<KeyValuePair<string, int>> SetItemsState(Machine m, string[] read, string[] deleted, string[] unread)
 		{
 			SetStates(m, unread, 0, READ);
@@ -418,7 +422,10 @@ namespace Norlaza
 			List<KeyValuePair<string, int>> result = new List<KeyValuePair<string, int>>();
 			foreach (KeyValuePair<string, PostRec> p in Posts)
 				if (p.Value.Seq > m.LastPostSeq && p.Value.By != m)
+				{
 					result.Add(new KeyValuePair<string, int>(p.Key, p.Value.State));
+					m.Sent.Remove(p.Key);
+				}
 			m.LastPostSeq = PostSeq;
 			return result;
 		}
@@ -429,8 +436,10 @@ namespace Norlaza
 				return;
 			foreach (string id in ids)
 			{
-				if (id == null || id.Length == 0)
+				int sent;
+				if (id == null || id.Length == 0 || (m.Sent.TryGetValue(id, out sent) && sent == (set | clear << 2)))
 					continue;
+				m.Sent[id] = set | clear << 2;
 				PostRec r;
 				if (!Posts.TryGetValue(id, out r))
 				{
