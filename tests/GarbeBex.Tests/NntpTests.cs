@@ -285,6 +285,7 @@ namespace GarbeBex.Tests
 		public void LoginGroupNeedsItsCredentials()
 		{
 			int low, high;
+			Range(Group, out low, out high);
 			Assert.Throws<ApplicationException>(() => Range(AuthGroup, out low, out high));
 			int id = -1;
 			Assert.Throws<ApplicationException>(() => Download(AuthGroup, "", "", true, 35, ref id));
