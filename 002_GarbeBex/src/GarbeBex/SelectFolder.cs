@@ -23,6 +23,7 @@ namespace GarbeBex
 
 		private bool isOutlookXP = false;
 		private ArrayList folders = new ArrayList();
+		private MAPIFolder picked = null;
 
 		public SelectFolder(bool isOutlookXP)
 		{
@@ -111,7 +112,7 @@ namespace GarbeBex
 		/// </summary>
 		public MAPIFolder PromptForFolder(NameSpace ns)
 		{
-			MAPIFolder picked = null;
+			picked = null;
 			try
 			{
 				MAPIFolder newsFolder = ns.GetFolderFromID(ConfigInfo.NewsFolderEntryID, ConfigInfo.NewsFolderStoreID);
@@ -120,10 +121,8 @@ namespace GarbeBex
 				root.Expand();
 				treeFolders.SelectedNode = root;
 
-				if (ShowDialog() == DialogResult.OK)
-				{
-					picked = (MAPIFolder) treeFolders.SelectedNode.Tag;
-				}
+				// btnOk_Click keeps the choice; Cancel leaves none.
+				ShowDialog();
 			}
 			catch (System.Exception ex)
 			{
@@ -169,12 +168,14 @@ namespace GarbeBex
 			if (treeFolders.SelectedNode == null)
 				return;
 
-			OlItemType itemType = ((MAPIFolder) treeFolders.SelectedNode.Tag).DefaultItemType;
+			MAPIFolder folder = (MAPIFolder) treeFolders.SelectedNode.Tag;
+			OlItemType itemType = folder.DefaultItemType;
 			if (itemType != OlItemType.olMailItem && itemType != OlItemType.olPostItem)
 			{
 				MsgBox(MessageBoxIcon.Warning, "MailOrPost");
 				return;
 			}
+			picked = folder;
 			DialogResult = DialogResult.OK;
 			Close();
 		}
