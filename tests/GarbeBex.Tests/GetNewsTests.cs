@@ -233,6 +233,35 @@ namespace GarbeBex.Tests
 			}
 		}
 
+		[Fact]
+		public void StatusWindowShowsTheFeedsOfTheLatestRetrieve()
+		{
+			using (UiThread ui = new UiThread(null))
+			{
+				// two retrieves of one feed each, as NewsProcessor reports them to SyncForm; the
+				// user closes the status window in between
+				string[] row = (string[])ui.Form.Invoke(new Func<string[]>(() =>
+				{
+					ListViewItem item = null;
+					foreach (string feed in new[] { "First Feed", "Second Feed" })
+					{
+						ui.Form.ResetStats();
+						ui.Form.AddFeeds(new[] { feed });
+						ui.Form.SetFeedDisposition(0, feed + " done", true);
+						foreach (Form f in System.Windows.Forms.Application.OpenForms)
+							if (f is Status)
+							{
+								item = ((ListView)f.Controls["lvFeeds"]).Items[0];
+								if (feed == "First Feed")
+									f.Close();
+							}
+					}
+					return new[] { item.Text, item.SubItems[1].Text };
+				}));
+				Assert.Equal(new[] { "Second Feed", "Second Feed done" }, row);
+			}
+		}
+
 		static Subscription Feed(string url)
 		{
 			return Subscription.CreateSubscription(url);

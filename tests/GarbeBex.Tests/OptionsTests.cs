@@ -9,13 +9,13 @@ namespace GarbeBex.Tests
 {
 	public class OptionsTests
 	{
-		static T Find<T>(Form form, string name) where T : Control
+		internal static T Find<T>(Form form, string name) where T : Control
 		{
 			return (T)form.Controls.Find(name, true)[0];
 		}
 
 		// Shows the dialog modally, as the toolbar does, and works its controls once it is up.
-		static DialogResult Run(Options dlg, Action<Options> user)
+		internal static DialogResult Run(Options dlg, Action<Options> user)
 		{
 			Exception failed = null;
 			// the controls are worked from the dialog's own message loop, once it runs
@@ -40,6 +40,25 @@ namespace GarbeBex.Tests
 				ExceptionDispatchInfo.Capture(failed).Throw();
 			timer.Dispose();
 			return result;
+		}
+
+		// Answers the next message box with OK and returns its text through the action.
+		static void AnswerMessage(Action<string> shown)
+		{
+			Timer timer = new Timer();
+			timer.Interval = 50;
+			timer.Tick += (s, e) =>
+			{
+				foreach (Form f in Application.OpenForms)
+					if (f.GetType().Name == "MessageBoxForm")
+					{
+						timer.Stop();
+						shown((string)f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(f));
+						f.DialogResult = DialogResult.OK;
+						return;
+					}
+			};
+			timer.Start();
 		}
 
 		static RegistryKey Settings()
@@ -96,7 +115,17 @@ namespace GarbeBex.Tests
 					{
 						Assert.Equal("tabPageConnection", Find<TabControl>(d, "tabControl1").SelectedTab.Name);
 						change(d);
+						// a custom proxy without an address: the message, and the dialog stays open with the input
+						Find<TextBox>(d, "txtProxyAddress").Text = "";
+						string message = null;
+						AnswerMessage(text => message = text);
 						Find<Button>(d, "btnOk").PerformClick();
+						Assert.Contains("address of the proxy server", message);
+						d.BeginInvoke((Action)delegate
+						{
+							Find<TextBox>(d, "txtProxyAddress").Text = "proxy.example:3128";
+							Find<Button>(d, "btnOk").PerformClick();
+						});
 					}));
 					Assert.False(dlg.runWelcomeWizard);
 				}

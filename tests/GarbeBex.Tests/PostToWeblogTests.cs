@@ -199,7 +199,7 @@ namespace GarbeBex.Tests
 			// a retrieved item, as PostManager writes it
 			PostItem item = (PostItem)feed.Items.Add(OlItemType.olPostItem);
 			item.Subject = "Retrieved entry";
-			item.HTMLBody = "<link rel=\"stylesheet\" href=\"ngstyles.css\"><div class=\"ngbody\">Entry <b>body</b></div>\r\n<p class=\"ngpostlinks\">Link</p>";
+			item.HTMLBody = "<html><head><link rel=\"stylesheet\" href=\"ngstyles.css\"></head><body><div class=\"ngbody\">Entry <b>body</b></div>\r\n<p class=\"ngpostlinks\">Link</p></body></html>";
 			item.UserProperties.Add("Feed Name", OlUserPropertyType.olText, false, Type.Missing).Value = "Some Feed";
 			item.UserProperties.Add("Post Link", OlUserPropertyType.olText, false, Type.Missing).Value = "http://example.org/entry/1";
 			item.Post();
@@ -266,6 +266,7 @@ namespace GarbeBex.Tests
 			Assert.Equal("Edited in Outlook", Text(post, "title"));
 			Assert.Equal("http://example.org/entry/1", Text(post, "source/@url"));
 			Assert.Contains("Entry <b>body</b>", Text(post, "description"));
+			Assert.Contains("ngquotelink", Text(post, "description"));
 			Assert.False(ConfigInfo.MsgShowSavePostInfo);
 			Items posted = news.Folders["Posted Items"].Items;
 			Assert.Equal(1, posted.Count);

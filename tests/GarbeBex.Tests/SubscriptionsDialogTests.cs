@@ -99,9 +99,13 @@ namespace GarbeBex.Tests
 					});
 					ui.Top("EditSubscription", f => Click(f, "btnChooseFolder"));
 					ui.Top("FolderPickerForm", f => { PickNewFolder(f, NewsFolder(app).Name, "Moved"); });
+					// an interval that is no number: the message, and the dialog stays open with the edits
+					ui.Top("EditSubscription", f => { Get<CheckBox>(f, "chkInterval").Checked = true; Set(f, "txtInterval", "abc"); Click(f, "btnOk"); });
+					ui.Message(text => Assert.Contains("whole number of minutes", text), DialogResult.OK);
 					ui.Top("EditSubscription", f =>
 					{
 						Assert.Equal("Moved", Get<TextBox>(f, "txtFolderName").Text);
+						Set(f, "txtInterval", "30");
 						Click(f, "btnOk");
 					});
 					ui.Top("Subscriptions", f =>
@@ -143,8 +147,12 @@ namespace GarbeBex.Tests
 					ui.Top("Subscriptions", f =>
 					{
 						Assert.Equal(2, list.Items.Count);
+						f.Size = new System.Drawing.Size(600, 400);
 						Click(f, "btnClose");
 					});
+					ui.Run(delegate { subscriptionsButton.Execute(); });
+					// reopened, it has the size it was closed with
+					ui.Top("Subscriptions", f => { Assert.Equal(new System.Drawing.Size(600, 400), f.Size); Click(f, "btnClose"); });
 					ui.Run(delegate { subscriptionsButton.Execute(); });
 
 					string saved = File.ReadAllText(Path.Combine(NGUtils.GetUserAppDataPath(), "GarbeBexSubs.opml"));

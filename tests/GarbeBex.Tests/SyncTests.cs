@@ -221,6 +221,27 @@ namespace GarbeBex.Tests
 			Assert.Equal(Titles(news.GetCompleteSubscriptionList()), Titles(SubscriptionManager.CreateFromInitFile().GetCompleteSubscriptionList()));
 		}
 
+		[Fact]
+		public void SwitchingSyncOnInOptionsSendsTheAccountFeedsThatWerePrivate()
+		{
+			// added with the NORLAZA account while sync was off, so private
+			SubscriptionManager news = SignIn("Desk",
+				"<outline title='Space Journal' xmlurl='" + server.BaseUrl + "feeds/space-journal.xml' ng:useDefaultCredentials='norlaza' ng:private='true' ng:folderType='auto'/>");
+			ConfigInfo.NORLAZASyncSubscriptions = false;
+			using (Options dlg = new Options(null, news, 0))
+				Assert.Equal(DialogResult.OK, OptionsTests.Run(dlg, d =>
+				{
+					OptionsTests.Find<CheckBox>(d, "chkSyncSubscriptions").Checked = true;
+					OptionsTests.Find<Button>(d, "btnOk").PerformClick();
+				}));
+			Assert.True(ConfigInfo.NORLAZASyncSubscriptions);
+
+			news.DoManualSync(SyncManager.ManualSyncMode.Merge, false, false);
+			SyncManager laptop = new SyncManager();
+			laptop.MachineName = "Laptop";
+			Assert.Contains(server.BaseUrl + "feeds/space-journal.xml", laptop.TestOnlineSubscription(null).OuterXml);
+		}
+
 		static Dictionary<string, int> States(ArrayList records)
 		{
 			Dictionary<string, int> states = new Dictionary<string, int>();

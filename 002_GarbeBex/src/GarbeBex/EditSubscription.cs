@@ -217,7 +217,6 @@ namespace GarbeBex
             // btnOk
             // 
             this.btnOk.Anchor = System.Windows.Forms.AnchorStyles.Bottom;
-            this.btnOk.DialogResult = System.Windows.Forms.DialogResult.OK;
             this.btnOk.Location = new System.Drawing.Point(116, 367);
             this.btnOk.Name = "btnOk";
             this.btnOk.TabIndex = 9;
@@ -1104,6 +1103,7 @@ namespace GarbeBex
             {
                 Cursor.Current = Cursors.Default;
             }
+            DialogResult = DialogResult.OK;
         }
 
         /// <summary>

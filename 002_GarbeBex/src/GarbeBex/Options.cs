@@ -945,7 +945,6 @@ namespace GarbeBex
 			// 
 			// btnOk
 			// 
-			this.btnOk.DialogResult = System.Windows.Forms.DialogResult.OK;
 			this.btnOk.Location = new System.Drawing.Point(256, 398);
 			this.btnOk.Name = "btnOk";
 			this.btnOk.TabIndex = 1;
@@ -1291,6 +1290,8 @@ namespace GarbeBex
 			// Account
 			ConfigInfo.NORLAZAUsername = txtUsername.Text.Trim();
 			ConfigInfo.NORLAZAPassword = txtPassword.Text;
+			if (news != null && !ConfigInfo.NORLAZASyncSubscriptions && chkSyncSubscriptions.Enabled && chkSyncSubscriptions.Checked)
+				news.ToggleSyncOn();
 			ConfigInfo.NORLAZASyncSubscriptions = chkSyncSubscriptions.Enabled && chkSyncSubscriptions.Checked;
 
 			// Advanced
@@ -1302,6 +1303,7 @@ namespace GarbeBex
 
 			// every later request goes through the proxy just saved
 			SubscriptionManager.InitProxy();
+			DialogResult = DialogResult.OK;
 		}
 	}
 }

@@ -261,9 +261,13 @@ namespace GarbeBex
             Regex regex = new Regex( "<p class=\"ngpostlinks\">.*?</p>" );
             string newBody = regex.Replace( body, "" );
             if ( link.Length > 0 )
-                newBody += String.Format(
+            {
+                // inside the body, where there is one: only that part reaches the plug-in
+                int end = newBody.LastIndexOf( "</body>", StringComparison.OrdinalIgnoreCase );
+                newBody = newBody.Insert( end < 0 ? newBody.Length : end, String.Format(
                     "<br>[<a class=\"ngquotelink\" href=\"{0}\">{1}</a>]",
-                    link, feedname );
+                    link, feedname ) );
+            }
             return newBody;
         }
 

@@ -121,6 +121,7 @@ namespace GarbeBex
 			}
 			for (int i = 0; i < names.Length && i < states.Length; i++)
 			{
+				lvFeeds.Items[i].Text = names[i];
 				lvFeeds.Items[i].SubItems[1].Text = states[i];
 			}
 			lvFeeds.EndUpdate();

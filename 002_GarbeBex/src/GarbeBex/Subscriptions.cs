@@ -41,6 +41,8 @@ namespace GarbeBex
 
 		private SubscriptionManager news = null;
 		private PostManager postManager = null;
+		// the saved outer size, set in Load after the form's scaling so it is not scaled again
+		private Size restoredSize = Size.Empty;
 
 		/// <summary>
 		/// Required designer variable.
@@ -78,7 +80,7 @@ namespace GarbeBex
 				if(r.Width < height)
 					height = r.Width - 75;
 
-				this.ClientSize = new Size(height, width); 
+				restoredSize = new Size(height, width); 
 			}
 			
 			this.news = news; 
@@ -256,6 +258,8 @@ namespace GarbeBex
 
 		private void Subscriptions_Load(object sender, System.EventArgs e)
 		{
+			if (!restoredSize.IsEmpty)
+				this.Size = restoredSize;
 			GlobalizeControl(this.columnHeader1, "columnHeader1");
 			GlobalizeControl(this.columnHeader2, "columnHeader2");
 			GlobalizeControl(this.columnHeader3, "columnHeader3");
