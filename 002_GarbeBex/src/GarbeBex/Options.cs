@@ -1290,9 +1290,10 @@ namespace GarbeBex
 			// Account
 			ConfigInfo.NORLAZAUsername = txtUsername.Text.Trim();
 			ConfigInfo.NORLAZAPassword = txtPassword.Text;
-			if (news != null && !ConfigInfo.NORLAZASyncSubscriptions && chkSyncSubscriptions.Enabled && chkSyncSubscriptions.Checked)
+			bool syncOn = chkSyncSubscriptions.Enabled && chkSyncSubscriptions.Checked;
+			if (news != null && syncOn && !ConfigInfo.NORLAZASyncSubscriptions)
 				news.ToggleSyncOn();
-			ConfigInfo.NORLAZASyncSubscriptions = chkSyncSubscriptions.Enabled && chkSyncSubscriptions.Checked;
+			ConfigInfo.NORLAZASyncSubscriptions = syncOn;
 
 			// Advanced
 			ConfigInfo.ThreadCount = (int)numThreadCount.Value;
