@@ -8,6 +8,7 @@ using GarbeBex.FeedWizard;
 using GarbeBex.WizardBase;
 using Microsoft.Office.Interop.Outlook;
 using Xunit;
+using static GarbeBex.Tests.Ui;
 using Exception = System.Exception;
 
 namespace GarbeBex.Tests
@@ -216,7 +217,7 @@ namespace GarbeBex.Tests
 			// A news server is needed before the groups.
 			ui.Page("FeedWizardForm", "FWSelectModePage", (f, p) => { Get<RadioButton>(p, "radNNTP").Checked = true; Click(f, "btnWizardNext"); });
 			ui.Page("FeedWizardForm", "FWNntpServerPage", (f, p) => Click(f, "btnWizardNext"));
-			ui.Message(text => Assert.Contains("Enter the name of a news server", text));
+			ui.Message(text => Assert.Contains("Enter the name of a news server", text), DialogResult.OK);
 			ui.Page("FeedWizardForm", "FWNntpServerPage", (f, p) => Click(f, "btnWizardBack"));
 			// Feeds: a search needs a term.
 			ui.Page("FeedWizardForm", "FWSelectModePage", (f, p) => { Get<RadioButton>(p, "radRSS").Checked = true; Click(f, "btnWizardNext"); });
@@ -227,7 +228,7 @@ namespace GarbeBex.Tests
 				Get<RadioButton>(p, "radSearch").Checked = true;
 				Click(f, "btnWizardNext");
 			});
-			ui.Message(text => Assert.Contains("Choose a directory or enter a search term", text));
+			ui.Message(text => Assert.Contains("Choose a directory or enter a search term", text), DialogResult.OK);
 			// The search finds one feed; nothing ticked is refused.
 			ui.Page("FeedWizardForm", "FWRssModePage", (f, p) => { Get<TextBox>(p, "txtSearchTerm").Text = "telescope"; Click(f, "btnWizardNext"); });
 			ui.Page("FeedWizardForm", "FWRssSelectFeedPage", (f, p) =>
@@ -237,7 +238,7 @@ namespace GarbeBex.Tests
 				Assert.Equal(new[] { "Space Journal" }, Texts(tree.Nodes[0].Nodes));
 				Click(f, "btnWizardNext");
 			});
-			ui.Message(text => Assert.Contains("Tick at least one feed", text));
+			ui.Message(text => Assert.Contains("Tick at least one feed", text), DialogResult.OK);
 			ui.Page("FeedWizardForm", "FWRssSelectFeedPage", (f, p) => Click(f, "btnWizardBack"));
 			// The last directory entry asks for another directory and goes straight to its feeds.
 			ui.Page("FeedWizardForm", "FWRssModePage", (f, p) =>
@@ -246,9 +247,9 @@ namespace GarbeBex.Tests
 				f.BeginInvoke((Action) delegate { dirs.SelectedIndex = dirs.Items.Count - 1; });
 			});
 			ui.Top("AddDirectory", f => Click(f, "btnOk"));
-			ui.Message(text => Assert.Contains("Enter the address of a directory", text));
+			ui.Message(text => Assert.Contains("Enter the address of a directory", text), DialogResult.OK);
 			ui.Top("AddDirectory", f => { Get<TextBox>(f, "txtAddress").Text = norlaza.BaseUrl + "feeds/garden-diary.xml"; Click(f, "btnOk"); });
-			ui.Message(text => Assert.Contains("does not hold an OPML directory", text));
+			ui.Message(text => Assert.Contains("does not hold an OPML directory", text), DialogResult.OK);
 			ui.Top("AddDirectory", f => { Get<TextBox>(f, "txtAddress").Text = norlaza.BaseUrl + "services/dirs/technology.opml"; Click(f, "btnOk"); });
 			ui.Page("FeedWizardForm", "FWRssSelectFeedPage", (f, p) =>
 			{
@@ -344,193 +345,6 @@ namespace GarbeBex.Tests
 					subjects.Add(((PostItem) o).Subject);
 			}
 			return subjects;
-		}
-
-		// The Outlook stand-in's Select Folder dialog: a new folder under the given one, picked.
-		private static void PickNewFolder(Form picker, string parentName, string name)
-		{
-			TreeView tree = Get<TreeView>(picker, "tree");
-			tree.SelectedNode = FindNode(tree.Nodes, parentName);
-			Get<TextBox>(picker, "newName").Text = name;
-			ButtonText(picker, "New Folder").PerformClick();
-			Assert.Equal(name, tree.SelectedNode.Text);
-			picker.BeginInvoke((Action) delegate { ButtonText(picker, "OK").PerformClick(); });
-		}
-
-		private static TreeNode FindNode(TreeNodeCollection nodes, string text)
-		{
-			foreach (TreeNode n in nodes)
-			{
-				if (n.Text == text)
-					return n;
-				TreeNode below = FindNode(n.Nodes, text);
-				if (below != null)
-					return below;
-			}
-			return null;
-		}
-
-		private static Button ButtonText(Control parent, string text)
-		{
-			foreach (Control c in parent.Controls)
-			{
-				if (c is Button && c.Text == text)
-					return (Button) c;
-				Button below = ButtonText(c, text);
-				if (below != null)
-					return below;
-			}
-			return null;
-		}
-
-		private static T Get<T>(Control control, string field) where T : class
-		{
-			for (Type t = control.GetType(); t != null; t = t.BaseType)
-			{
-				FieldInfo fi = t.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
-				if (fi != null)
-					return (T) fi.GetValue(control);
-			}
-			throw new InvalidOperationException(control.GetType().Name + " has no " + field);
-		}
-
-		// Clicks after the current step returns, as a dialog the click opens runs its own loop.
-		private static void Click(Control control, string button)
-		{
-			Button b = Get<Button>(control, button);
-			control.BeginInvoke((Action) delegate { b.PerformClick(); });
-		}
-
-		/// <summary>
-		/// Plays a user at the dialogs: each step waits until its window (and wizard page) is the
-		/// one on top and then acts. A step that waits too long, or fails, closes every modal
-		/// window so the loops end, and the test fails with the reason.
-		/// </summary>
-		private class Ui
-		{
-			private readonly Queue<KeyValuePair<string, Func<bool>>> steps = new Queue<KeyValuePair<string, Func<bool>>>();
-			private Exception error;
-			private DateTime stepStart;
-
-			public void Top(string formType, Action<Form> act)
-			{
-				Page(formType, null, (f, p) => act(f));
-			}
-
-			public void Page(string formType, string page, Action<Form, Control> act)
-			{
-				steps.Enqueue(new KeyValuePair<string, Func<bool>>(formType + " " + page, () =>
-				{
-					Form top = TopForm();
-					if (top == null || top.GetType().Name != formType)
-						return false;
-					Control current = null;
-					if (page != null)
-					{
-						foreach (Control c in top.Controls)
-						{
-							if (c is WizardPage && c.Visible)
-								current = c;
-						}
-						if (current == null || current.Name != page)
-							return false;
-					}
-					act(top, current);
-					return true;
-				}));
-			}
-
-			// A message box: its text is checked and it is closed with OK.
-			public void Message(Action<string> check)
-			{
-				steps.Enqueue(new KeyValuePair<string, Func<bool>>("message box", () =>
-				{
-					Form top = TopForm();
-					if (top == null || top.GetType().Name != "MessageBoxForm")
-						return false;
-					check((string) top.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(top));
-					top.DialogResult = DialogResult.OK;
-					top.Close();
-					return true;
-				}));
-			}
-
-			// The last modal window shown; the add-in's retrieve status window may be open beside it.
-			private static Form TopForm()
-			{
-				Form top = null;
-				foreach (Form f in System.Windows.Forms.Application.OpenForms)
-				{
-					if (f.Visible && (f.Modal || top == null || !top.Modal))
-						top = f;
-				}
-				return top;
-			}
-
-			// Runs the action (which opens the first dialog) with the steps played beside it.
-			public void Run(Action open)
-			{
-				error = null;
-				stepStart = DateTime.Now;
-				System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
-				timer.Interval = 100;
-				bool busy = false;
-				timer.Tick += delegate
-				{
-					if (busy || steps.Count == 0)
-						return;
-					busy = true;
-					try
-					{
-						if (steps.Peek().Value())
-						{
-							steps.Dequeue();
-							stepStart = DateTime.Now;
-						}
-						else if ((DateTime.Now - stepStart).TotalSeconds > 60)
-						{
-							throw new TimeoutException("waited a minute for " + steps.Peek().Key + "; on top: " + (TopForm() == null ? "nothing" : TopForm().GetType().Name));
-						}
-					}
-					catch (Exception ex)
-					{
-						error = ex;
-						steps.Clear();
-						List<Form> modal = new List<Form>();
-						foreach (Form f in System.Windows.Forms.Application.OpenForms)
-						{
-							if (f.Modal)
-								modal.Add(f);
-						}
-						modal.Reverse();
-						foreach (Form f in modal)
-							f.Close();
-					}
-					finally
-					{
-						busy = false;
-					}
-				};
-				timer.Start();
-				try
-				{
-					open();
-				}
-				catch (Exception ex)
-				{
-					if (error == null)
-						throw;
-					throw new Exception("UI step failed: " + error.Message + " (then: " + ex.Message + ")", error);
-				}
-				finally
-				{
-					timer.Stop();
-					timer.Dispose();
-				}
-				if (error != null)
-					throw new Exception("UI step failed: " + error.Message, error);
-				Assert.Empty(steps);
-			}
 		}
 	}
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -17,48 +16,11 @@ namespace GarbeBex.Tests
 		// Shows the dialog modally, as the toolbar does, and works its controls once it is up.
 		internal static DialogResult Run(Options dlg, Action<Options> user)
 		{
-			Exception failed = null;
-			// the controls are worked from the dialog's own message loop, once it runs
-			Timer timer = new Timer();
-			timer.Interval = 50;
-			timer.Tick += (s, e) =>
-			{
-				timer.Stop();
-				try
-				{
-					user(dlg);
-				}
-				catch (Exception ex)
-				{
-					failed = ex;
-					dlg.DialogResult = DialogResult.Abort;
-				}
-			};
-			timer.Start();
-			DialogResult result = dlg.ShowDialog();
-			if (failed != null)
-				ExceptionDispatchInfo.Capture(failed).Throw();
-			timer.Dispose();
+			DialogResult result = DialogResult.None;
+			Ui ui = new Ui();
+			ui.Top("Options", f => user((Options)f));
+			ui.Run(() => result = dlg.ShowDialog());
 			return result;
-		}
-
-		// Answers the next message box with OK and returns its text through the action.
-		static void AnswerMessage(Action<string> shown)
-		{
-			Timer timer = new Timer();
-			timer.Interval = 50;
-			timer.Tick += (s, e) =>
-			{
-				foreach (Form f in Application.OpenForms)
-					if (f.GetType().Name == "MessageBoxForm")
-					{
-						timer.Stop();
-						shown((string)f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(f));
-						f.DialogResult = DialogResult.OK;
-						return;
-					}
-			};
-			timer.Start();
 		}
 
 		static RegistryKey Settings()
@@ -111,22 +73,25 @@ namespace GarbeBex.Tests
 
 				using (Options dlg = new Options(null, null, 3))
 				{
-					Assert.Equal(DialogResult.OK, Run(dlg, d =>
+					Ui ui = new Ui();
+					ui.Top("Options", d =>
 					{
 						Assert.Equal("tabPageConnection", Find<TabControl>(d, "tabControl1").SelectedTab.Name);
-						change(d);
+						change((Options)d);
 						// a custom proxy without an address: the message, and the dialog stays open with the input
 						Find<TextBox>(d, "txtProxyAddress").Text = "";
-						string message = null;
-						AnswerMessage(text => message = text);
-						Find<Button>(d, "btnOk").PerformClick();
-						Assert.Contains("address of the proxy server", message);
-						d.BeginInvoke((Action)delegate
-						{
-							Find<TextBox>(d, "txtProxyAddress").Text = "proxy.example:3128";
-							Find<Button>(d, "btnOk").PerformClick();
-						});
-					}));
+						Ui.Click(d, "btnOk");
+					});
+					ui.Message(text => Assert.Contains("address of the proxy server", text), DialogResult.OK);
+					ui.Top("Options", d =>
+					{
+						Assert.Equal("alice", Find<TextBox>(d, "txtProxyUser").Text);
+						Find<TextBox>(d, "txtProxyAddress").Text = "proxy.example:3128";
+						Ui.Click(d, "btnOk");
+					});
+					DialogResult result = DialogResult.None;
+					ui.Run(() => result = dlg.ShowDialog());
+					Assert.Equal(DialogResult.OK, result);
 					Assert.False(dlg.runWelcomeWizard);
 				}
 				Assert.Equal(15, ConfigInfo.Interval);

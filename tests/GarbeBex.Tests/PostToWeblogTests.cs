@@ -82,103 +82,6 @@ namespace GarbeBex.Tests
 			return n == null ? null : n.Value ?? n.InnerText;
 		}
 
-		/// <summary>
-		/// Plays the user: each step waits for its window on top and acts; message boxes are
-		/// answered. A step that waits more than a minute closes the dialogs and fails.
-		/// </summary>
-		class Ui
-		{
-			readonly Queue<KeyValuePair<string, Func<Form, bool>>> steps = new Queue<KeyValuePair<string, Func<Form, bool>>>();
-			public readonly List<string> Messages = new List<string>();
-
-			public void Top(string formType, Action<Form> act)
-			{
-				steps.Enqueue(new KeyValuePair<string, Func<Form, bool>>(formType, f => { act(f); return true; }));
-			}
-
-			public void Message(string contains, DialogResult answer)
-			{
-				steps.Enqueue(new KeyValuePair<string, Func<Form, bool>>("MessageBoxForm", f =>
-				{
-					string text = (string)f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
-					Messages.Add(text);
-					Assert.Contains(contains, text);
-					f.DialogResult = answer;
-					f.Close();
-					return true;
-				}));
-			}
-
-			static Form TopForm()
-			{
-				Form top = null;
-				foreach (Form f in System.Windows.Forms.Application.OpenForms)
-					if (f.Visible)
-						top = f;
-				return top;
-			}
-
-			// Runs open with the steps played beside it, then waits until every step is done.
-			public void Run(Action open)
-			{
-				System.Exception error = null;
-				DateTime start = DateTime.Now;
-				bool busy = false;
-				Timer timer = new Timer();
-				timer.Interval = 100;
-				timer.Tick += delegate
-				{
-					if (busy || steps.Count == 0)
-						return;
-					busy = true;
-					try
-					{
-						Form top = TopForm();
-						if (top != null && top.GetType().Name == steps.Peek().Key && steps.Peek().Value(top))
-						{
-							steps.Dequeue();
-							start = DateTime.Now;
-						}
-						else if ((DateTime.Now - start).TotalSeconds > 60)
-							throw new TimeoutException("waited a minute for " + steps.Peek().Key + "; on top: " + (top == null ? "nothing" : top.GetType().Name));
-					}
-					catch (System.Exception ex)
-					{
-						error = ex;
-						steps.Clear();
-						List<Form> forms = new List<Form>();
-						foreach (Form f in System.Windows.Forms.Application.OpenForms)
-							forms.Add(f);
-						forms.Reverse();
-						foreach (Form f in forms)
-							if (f.Modal)
-								f.Close();
-					}
-					finally
-					{
-						busy = false;
-					}
-				};
-				timer.Start();
-				try
-				{
-					open();
-					while (steps.Count > 0 && error == null)
-					{
-						System.Windows.Forms.Application.DoEvents();
-						System.Threading.Thread.Sleep(20);
-					}
-				}
-				finally
-				{
-					timer.Stop();
-					timer.Dispose();
-				}
-				if (error != null)
-					throw new System.Exception("UI step failed: " + error.Message, error);
-			}
-		}
-
 		[Fact]
 		public void NewPostQuoteAndPostEntryReachThePlugInsFolder()
 		{
@@ -260,7 +163,7 @@ namespace GarbeBex.Tests
 				ToolStrip bar = (ToolStrip)f.Controls[2];
 				Later(f, () => bar.Items[0].PerformClick());
 			});
-			ui.Message("Posted Items", DialogResult.No);
+			ui.Message(text => Assert.Contains("Posted Items", text), DialogResult.No);
 			ui.Run(() => connect.PostEntryToWeblog(item.EntryID, feed.StoreID));
 			post = TakePost(postFolder);
 			Assert.Equal("Edited in Outlook", Text(post, "title"));
@@ -292,8 +195,8 @@ namespace GarbeBex.Tests
 			Connect connect = new Connect();
 			bool cancel = false;
 			Ui ui = new Ui();
-			ui.Message("was not found", DialogResult.OK);
-			ui.Message("could not be started", DialogResult.OK);
+			ui.Message(text => Assert.Contains("was not found", text), DialogResult.OK);
+			ui.Message(text => Assert.Contains("could not be started", text), DialogResult.OK);
 			ui.Run(() => connect.OnPostToWeblogFromExplorer(null, ref cancel));
 			Assert.Equal("", ConfigInfo.PostingPlugInPath);
 		}

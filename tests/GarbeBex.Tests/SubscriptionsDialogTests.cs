@@ -8,6 +8,7 @@ using Extensibility;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;
 using Xunit;
+using static GarbeBex.Tests.Ui;
 using Exception = System.Exception;
 using Application = System.Windows.Forms.Application;
 
@@ -192,7 +193,7 @@ namespace GarbeBex.Tests
 		private static List<PostItem> Posts(ApplicationClass app, string folderName)
 		{
 			List<PostItem> posts = new List<PostItem>();
-			MAPIFolder folder = Find(NewsFolder(app), folderName);
+			MAPIFolder folder = ConnectTests.FindFolder(NewsFolder(app), folderName);
 			if (folder != null)
 			{
 				Items items = folder.Items;
@@ -205,220 +206,15 @@ namespace GarbeBex.Tests
 			return posts;
 		}
 
-		private static MAPIFolder Find(MAPIFolder folder, string name)
-		{
-			Folders children = folder.Folders;
-			for (MAPIFolder c = children.GetFirst(); c != null; c = children.GetNext())
-			{
-				if (c.Name == name)
-					return c;
-				MAPIFolder below = Find(c, name);
-				if (below != null)
-					return below;
-			}
-			return null;
-		}
-
-		// The Outlook stand-in's Select Folder dialog: a new folder under the given one (null: the
-		// top of the store), picked.
-		private static void PickNewFolder(Form picker, string parentName, string name)
-		{
-			TreeView tree = Get<TreeView>(picker, "tree");
-			tree.SelectedNode = parentName == null ? tree.Nodes[0] : FindNode(tree.Nodes, parentName);
-			Get<TextBox>(picker, "newName").Text = name;
-			Button create = FindButtonText(picker, "New Folder");
-			create.PerformClick();
-			Assert.Equal(name, tree.SelectedNode.Text);
-			picker.BeginInvoke((Action) delegate { FindButtonText(picker, "OK").PerformClick(); });
-		}
-
-		private static TreeNode FindNode(TreeNodeCollection nodes, string text)
-		{
-			foreach (TreeNode n in nodes)
-			{
-				if (n.Text == text)
-					return n;
-				TreeNode below = FindNode(n.Nodes, text);
-				if (below != null)
-					return below;
-			}
-			return null;
-		}
-
-		private static Button FindButtonText(Control parent, string text)
-		{
-			foreach (Control c in parent.Controls)
-			{
-				if (c is Button && c.Text == text)
-					return (Button) c;
-				Button below = FindButtonText(c, text);
-				if (below != null)
-					return below;
-			}
-			return null;
-		}
-
-		private static T Get<T>(Control form, string field) where T : class
-		{
-			for (Type t = form.GetType(); t != null; t = t.BaseType)
-			{
-				FieldInfo fi = t.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-				if (fi != null)
-					return (T) fi.GetValue(form);
-			}
-			throw new InvalidOperationException(form.GetType().Name + " has no " + field);
-		}
-
 		private static void Set(Form form, string field, string text)
 		{
 			Get<Control>(form, field).Text = text;
-		}
-
-		// Clicks after the current step returns, as a dialog the click opens runs its own loop.
-		private static void Click(Control form, string button)
-		{
-			Button b = Get<Button>(form, button);
-			form.BeginInvoke((Action) delegate { b.PerformClick(); });
 		}
 
 		private static void Menu(Form form, string item)
 		{
 			MenuItem m = Get<MenuItem>(form, item);
 			form.BeginInvoke((Action) delegate { m.PerformClick(); });
-		}
-
-		/// <summary>
-		/// Plays a user at the dialogs: each step waits until its window is the one on top (or its
-		/// condition holds) and then acts. A step that waits too long, or fails, closes every
-		/// window so the modal loops end, and the test fails with the reason.
-		/// </summary>
-		private class Ui
-		{
-			private readonly Queue<KeyValuePair<string, Func<bool>>> steps = new Queue<KeyValuePair<string, Func<bool>>>();
-			private Exception error;
-			private DateTime stepStart;
-
-			public void Top(string formType, Action<Form> act)
-			{
-				Top(formType, f => true, act);
-			}
-
-			public void Top(string formType, Func<Form, bool> ready, Action<Form> act)
-			{
-				steps.Enqueue(new KeyValuePair<string, Func<bool>>(formType, () =>
-				{
-					Form top = TopForm();
-					if (top == null || top.GetType().Name != formType || !ready(top))
-						return false;
-					act(top);
-					return true;
-				}));
-			}
-
-			public void Message(Action<string> check, DialogResult answer)
-			{
-				steps.Enqueue(new KeyValuePair<string, Func<bool>>("message box", () =>
-				{
-					Form top = TopForm();
-					if (top == null || top.GetType().Name != "MessageBoxForm")
-						return false;
-					check(MessageText(top));
-					top.DialogResult = answer;
-					top.Close();
-					return true;
-				}));
-			}
-
-			private static string MessageText(Form box)
-			{
-				return (string) box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
-			}
-
-			private static string Describe(Form top)
-			{
-				if (top == null)
-					return "nothing";
-				if (top.GetType().Name == "MessageBoxForm")
-					return "message \"" + MessageText(top) + "\"";
-				return top.GetType().Name;
-			}
-
-			public void Until(Func<bool> condition)
-			{
-				steps.Enqueue(new KeyValuePair<string, Func<bool>>("condition", condition));
-			}
-
-			// The dialog on top (windows such as the status window that are open beside the
-			// dialogs do not count).
-			private static Form TopForm()
-			{
-				Form top = null;
-				foreach (Form f in Application.OpenForms)
-				{
-					if (f.Visible && f.Modal)
-						top = f;
-				}
-				return top;
-			}
-
-			// Runs the action (which opens the first dialog) with the steps played beside it.
-			public void Run(Action open)
-			{
-				error = null;
-				stepStart = DateTime.Now;
-				Timer timer = new Timer();
-				timer.Interval = 100;
-				bool busy = false;
-				timer.Tick += delegate
-				{
-					if (busy || steps.Count == 0)
-						return;
-					busy = true;
-					try
-					{
-						if (steps.Peek().Value())
-						{
-							steps.Dequeue();
-							stepStart = DateTime.Now;
-						}
-						else if ((DateTime.Now - stepStart).TotalSeconds > 60)
-						{
-							throw new TimeoutException("waited a minute for " + steps.Peek().Key + "; on top: " + Describe(TopForm()));
-						}
-					}
-					catch (Exception ex)
-					{
-						error = ex;
-						steps.Clear();
-						List<Form> forms = new List<Form>();
-						foreach (Form f in Application.OpenForms)
-							forms.Add(f);
-						forms.Reverse();
-						foreach (Form f in forms)
-						{
-							if (f.Modal)
-								f.Close();
-						}
-					}
-					finally
-					{
-						busy = false;
-					}
-				};
-				timer.Start();
-				try
-				{
-					open();
-				}
-				finally
-				{
-					timer.Stop();
-					timer.Dispose();
-				}
-				if (error != null)
-					throw new Exception("UI step failed: " + error, error);
-				Assert.Empty(steps);
-			}
 		}
 	}
 }
