@@ -236,10 +236,12 @@ namespace GarbeBex.Tests
 				}));
 			Assert.True(ConfigInfo.NORLAZASyncSubscriptions);
 
-			news.DoManualSync(SyncManager.ManualSyncMode.Merge, false, false);
+			// the OK alone sent it up, and the next read sync keeps it
 			SyncManager laptop = new SyncManager();
 			laptop.MachineName = "Laptop";
 			Assert.Contains(server.BaseUrl + "feeds/space-journal.xml", laptop.TestOnlineSubscription(null).OuterXml);
+			news.ReadSynchronize();
+			Assert.Contains("Space Journal", Titles(news.GetCompleteSubscriptionList()));
 		}
 
 		static Dictionary<string, int> States(ArrayList records)

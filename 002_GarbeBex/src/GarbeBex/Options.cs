@@ -1291,7 +1291,8 @@ namespace GarbeBex
 			ConfigInfo.NORLAZAUsername = txtUsername.Text.Trim();
 			ConfigInfo.NORLAZAPassword = txtPassword.Text;
 			bool syncOn = chkSyncSubscriptions.Enabled && chkSyncSubscriptions.Checked;
-			if (news != null && syncOn && !ConfigInfo.NORLAZASyncSubscriptions)
+			bool turnSyncOn = news != null && syncOn && !ConfigInfo.NORLAZASyncSubscriptions;
+			if (turnSyncOn)
 				news.ToggleSyncOn();
 			ConfigInfo.NORLAZASyncSubscriptions = syncOn;
 
@@ -1304,6 +1305,18 @@ namespace GarbeBex
 
 			// every later request goes through the proxy just saved
 			SubscriptionManager.InitProxy();
+			if (turnSyncOn)
+			{
+				// send everything up, as the import does after changing the list while sync is on
+				try
+				{
+					news.DoManualSync(SyncManager.ManualSyncMode.Merge, false, false);
+				}
+				catch (System.Exception ex)
+				{
+					MsgBox("Exception", ConfigInfo.DebugMode ? ex.Message + "\r\n\r\n" + ex.StackTrace : ex.Message);
+				}
+			}
 			DialogResult = DialogResult.OK;
 		}
 	}
