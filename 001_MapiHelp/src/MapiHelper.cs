@@ -41,9 +41,9 @@ namespace MapiHelp
             // For example, "0A1F" gives 2 bytes, 0x0A and 0x1F.
             byte* result = (byte*)Module.malloc((uint)(length/2));
 
-            // Each pass reads two characters and writes one byte at index i/2, so an odd length
-            // reads the terminating null as the last low nibble.
-            for (i = 0; i < length; i += 2)
+            // Each pass reads two characters and writes one byte at index i/2; an odd length
+            // leaves the last character out, as the length/2 byte count does.
+            for (i = 0; i + 1 < length; i += 2)
             {                
                 pEntryID = result + (int)(i/2);
                 // Digits map by subtracting 48 and letters by subtracting 55, so only '0'-'9' and

@@ -38,7 +38,7 @@ namespace GarbeBex.Syndication
 				{
 					Regex hrefRegex = new Regex("href=\"([^\"]*)\"", RegexOptions.Singleline|RegexOptions.IgnoreCase);
 					Match m = hrefRegex.Match(linkmatches[i].Value);
-					if (m.Groups.Count == 2) 
+					if (m.Success) 
 					{
                         string foundUrl = m.Groups[1].ToString(); 
 						Uri foundUri = null;

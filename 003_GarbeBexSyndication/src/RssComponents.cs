@@ -63,13 +63,14 @@ namespace GarbeBex.Syndication
         }
 
 		/// <summary>
-		/// The getter and setter map different name sets. The getter has no "id" case, so reading
-		/// "id" goes to the property bag, while writing "id" sets the field.
+		/// The getter and setter map the same names to fields; any other name goes to the property
+		/// bag.
 		/// </summary>
 		public Object this[string name] {
 			get
 			{
 				if(name == "title") return title_;
+				if(name == "id") return id_;
 				if(name == "link") return link_;
 				if(name == "description") return description_;
 				if(name == "commentlink") return commentlink_;

@@ -151,7 +151,8 @@ namespace GarbeBex.Syndication
                 itemDatePath2_ = "atom:published";
 				nsm_.AddNamespace("wfw", WFW_COMMENT_NS);
 				itemCommentLinkPath_ = "wfw:commentRss";
-				alternateItemDescriptionPaths_.Add("atom:content[@type=\"text\"]");
+				// Content without a type attribute is text.
+				alternateItemDescriptionPaths_.Add("atom:content[@type=\"text\" or not(@type)]");
 				alternateItemDescriptionPaths_.Add("atom:content[@type=\"html\"]");
 				alternateItemDescriptionPaths_.Add("atom:content[@type=\"xhtml\"]");
 				// Atom 1.0 content with any type other than text, html or xhtml is treated as an
@@ -264,9 +265,12 @@ namespace GarbeBex.Syndication
 						nsm_.AddNamespace("rss", defaultNs);
 
 						channelTitlePath_ = "rss:channel/rss:title";
+						channelIdPath_ = "rss:channel/ng:feedId";
 						channelLinkPath_ = "rss:channel/rss:link";
 						channelDescriptionPath_ = "rss:channel/rss:description";
                         channelMCEImageUrlPath_ = "rss:channel/ng:mceImage/@url";
+                        channelSyncTokenPath_ = "rss:channel/ng:token";
+                        channelAuthorPath_ = "rss:channel/rss:managingEditor | rss:channel/dc:creator";
 
 						itemCollectionPath_ = "rss:channel/rss:item";
 						itemTitlePath_ = "rss:title";
@@ -279,6 +283,7 @@ namespace GarbeBex.Syndication
 						// forms from the defaults.
 						itemAuthorPath_ = "rss:author | " + itemAuthorPath_;
 						itemCategoryPath_ = "rss:category | " + itemCategoryPath_;
+						itemDatePath_ = "rss:pubDate | " + itemDatePath_;
 					}
 				}
                 else if (root_.Name == "scriptingNews")

@@ -409,15 +409,15 @@ namespace GarbeBex.Syndication
 
                 if (entireDoc[docIndex] == '<')
                 {
-                    // An unterminated CDATA section copies everything to the end. The +1 in the
-                    // copy length also takes the character that follows "]]>".
+                    // An unterminated CDATA section copies everything to the end; otherwise the
+                    // copy ends with "]]>" and the scan goes on after it.
                     int cx3 = entireDoc.IndexOf("]]>", docIndex);
                     if (cx3 < 0)
                         cx3 = docSize;
                     else
                         cx3 += 3;
-                    eBuf.Append(entireDoc, docIndex, cx3 - docIndex + 1);
-                    docIndex = cx3 + 1;
+                    eBuf.Append(entireDoc, docIndex, cx3 - docIndex);
+                    docIndex = cx3;
                 }
                 else if (entireDoc[docIndex] == '&')
                 {

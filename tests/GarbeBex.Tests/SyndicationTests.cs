@@ -31,6 +31,25 @@ namespace GarbeBex.Tests
 		}
 
 		[Fact]
+		public void LoadsRss20WithDefaultNamespace()
+		{
+			RssChannelInfo channel = Load(@"<?xml version='1.0'?><rss version='2.0' xmlns='http://backend.userland.com/rss2'><channel><title>News</title><link>http://example.org/</link><description>d</description>
+<item><title>First</title><link>http://example.org/a/1.html</link><pubDate>Sat, 12 Dec 2026 10:00:00 GMT</pubDate></item></channel></rss>");
+			RssItemInfo item = channel.Items[0];
+			Assert.Equal("First", item.Title);
+			Assert.Equal("Sat, 12 Dec 2026 10:00:00 GMT", item["date"]);
+		}
+
+		[Fact]
+		public void RepairsMalformedFeedWithCdata()
+		{
+			// &nbsp; is no XML entity, so the feed is repaired by the loose load
+			RssChannelInfo channel = Load(@"<?xml version='1.0'?><rss version='2.0'><channel><title>News</title><link>http://example.org/</link><description>d</description>
+<item><title>First</title><description><![CDATA[<b>bold</b>]]>&nbsp;text</description></item></channel></rss>");
+			Assert.Equal("<b>bold</b>\u00a0text", channel.Items[0].Description);
+		}
+
+		[Fact]
 		public void LoadsRdf()
 		{
 			RssChannelInfo channel = Load(@"<?xml version='1.0'?><rdf:RDF xmlns:rdf='http://www.w3.org/1999/02/22-rdf-syntax-ns#' xmlns='http://purl.org/rss/1.0/' xmlns:dc='http://purl.org/dc/elements/1.1/'>
@@ -48,7 +67,8 @@ namespace GarbeBex.Tests
 		public void LoadsAtom10()
 		{
 			RssChannelInfo channel = Load(@"<?xml version='1.0'?><feed xmlns='http://www.w3.org/2005/Atom'><title>Atom feed</title><link href='http://example.org/'/><author><name>Bob</name></author><updated>2026-12-12T10:00:00Z</updated><id>urn:f</id>
-<entry><title>Atom entry</title><link rel='alternate' href='http://example.org/e/1'/><id>urn:e1</id><updated>2026-12-12T10:00:00Z</updated><content type='html'>&lt;b&gt;bold&lt;/b&gt;</content></entry></feed>");
+<entry><title>Atom entry</title><link rel='alternate' href='http://example.org/e/1'/><id>urn:e1</id><updated>2026-12-12T10:00:00Z</updated><content type='html'>&lt;b&gt;bold&lt;/b&gt;</content></entry>
+<entry><title>Plain entry</title><id>urn:e2</id><updated>2026-12-12T10:00:00Z</updated><summary>Short</summary><content>The whole text</content></entry></feed>");
 			Assert.Equal("Atom feed", channel.Title);
 			RssItemInfo entry = channel.Items[0];
 			Assert.Equal("Atom entry", entry.Title);
@@ -56,6 +76,8 @@ namespace GarbeBex.Tests
 			// entries inherit the feed's author
 			Assert.Equal("Bob", entry.Author);
 			Assert.Contains("<b>bold</b>", entry.Description);
+			// content without a type is text, and it wins over the summary
+			Assert.Equal("The whole text", channel.Items[1].Description);
 		}
 
 		[Fact]

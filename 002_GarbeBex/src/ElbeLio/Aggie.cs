@@ -163,10 +163,10 @@ namespace ElbeLio
 		private bool shutdown_ = false;
 		public void Shutdown() {
 			shutdown_ = true;
-			// This loop runs without the siteList_ lock, unlike the other enumerations in this
-			// class.
-			foreach (Site s in siteList_) {
-				s.shutdown = true;
+			lock(siteList_) {
+				foreach (Site s in siteList_) {
+					s.shutdown = true;
+				}
 			}
 			// The outline file is written before the sync cache is saved; shutdown_ is already
 			// true, so WriteToOPML saves the cache and skips the online write sync.
@@ -526,26 +526,32 @@ namespace ElbeLio
 				}
 				WebRequest req = AggieRequest.CreateRequest(url, creds, false);
 				WebResponse res = req.GetResponse();
-				Stream istream = res.GetResponseStream();
-				FileStream ostream = new FileStream(filepath, FileMode.Create);
-				int bytesRead = 0;
-				byte[] buf = new byte[8192];
-				do {
-					bool completed = false;
-					IAsyncResult res2 = istream.BeginRead(buf, 0, 8192, null, null);
-					// read with a timeout
-					completed = res2.AsyncWaitHandle.WaitOne(60000, true);
-					if (completed) {
-						bytesRead = istream.EndRead(res2);
-					} else {
-						istream.Close();
-						return false;
-					}
-					if (bytesRead > 0) ostream.Write(buf, 0, bytesRead);
-				} while (bytesRead > 0 && !cancelDownloads);
-				ostream.Flush(); ostream.Close();
-				istream.Close();
-				res.Close();
+				FileStream ostream = null;
+				try {
+					Stream istream = res.GetResponseStream();
+					ostream = new FileStream(filepath, FileMode.Create);
+					int bytesRead = 0;
+					byte[] buf = new byte[8192];
+					do {
+						bool completed = false;
+						IAsyncResult res2 = istream.BeginRead(buf, 0, 8192, null, null);
+						// read with a timeout
+						completed = res2.AsyncWaitHandle.WaitOne(60000, true);
+						if (completed) {
+							bytesRead = istream.EndRead(res2);
+						} else {
+							istream.Close();
+							return false;
+						}
+						if (bytesRead > 0) ostream.Write(buf, 0, bytesRead);
+					} while (bytesRead > 0 && !cancelDownloads);
+					ostream.Flush();
+					istream.Close();
+				} finally {
+					// The file and the response are closed on a timeout or an error as well.
+					if (ostream != null) ostream.Close();
+					res.Close();
+				}
 				// A cancelled download returns false and leaves a partial file.
 				if (!cancelDownloads) return true;
 				return false;

@@ -421,11 +421,11 @@ namespace ElbeLio
                     else
                         end += 3;
 
-                    // '<![CDATA['
+                    // '<![CDATA[' up to and including ']]>', or to the end if unterminated
 
-                    buffer.Append (content, i, end - i + 1);
+                    buffer.Append (content, i, end - i);
 
-                    i = end + 1;
+                    i = end;
                 }
                 else
                 {
@@ -483,14 +483,15 @@ namespace ElbeLio
                                         {
                                             // &#...; vs entity...
 
+                                            // HTML named entities are reported and decoded to
+                                            // literal characters; numeric references are valid
+                                            // XML and are kept as they are.
                                             if ('#' != token [1])
+                                            {
                                                 LHCMessages.Append ("<loose>The HTTP character entity '" + HttpUtility.HtmlEncode (token) + "' (which is not a valid XML character entity) was found at character number " + i + ".</loose>\r\n");
 
-                                            // HTML named entities and numeric references are both
-                                            // decoded to literal characters. Only the named ones
-                                            // are reported, because numeric references are also
-                                            // valid XML.
-                                            token = HttpUtility.HtmlDecode (token);
+                                                token = HttpUtility.HtmlDecode (token);
+                                            }
 
                                             break;
                                         }

@@ -114,7 +114,7 @@ namespace ElbeLio
 			while(url.Length > 0 && attempts < 5);
 
 			// not sure if .Net allows this... but just in case
-			if (attempts == 5) {
+			if (url.Length > 0) {
 				throw new Exception("max redirects reached");
 			}
 

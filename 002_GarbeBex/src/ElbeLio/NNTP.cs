@@ -49,7 +49,10 @@ namespace ElbeLio
 
 			// Any 2xx greeting is accepted, so a server that refuses posting still connects.
 			if( ! response.StartsWith( "2" ) )
+			{
+				connection.Close();
 				throw new ApplicationException( "Unexpected NNTP server response: " + response );
+			}
 
 			connected = true;
 		}

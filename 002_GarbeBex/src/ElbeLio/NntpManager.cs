@@ -71,11 +71,11 @@ namespace ElbeLio
 				{
 					startId = lastMsgId - maxMessages;
 					if( startId < firstMsgId )
-						startId = firstMsgId;
+						startId = firstMsgId - 1;
 				}
 				else
 				{
-					startId = firstMsgId;
+					startId = firstMsgId - 1;
 				}
 
 				//don't download messages we've already got
@@ -86,7 +86,7 @@ namespace ElbeLio
 				}
 
 				// The loop runs newest first and excludes startId itself, since that article is
-				// either already held or one past the limit.
+				// already held, one past the limit or before the group's first article.
 				for( int i = lastMsgId; i > startId; i-- )
 				{
 					bool htmlBody = false;
@@ -131,7 +131,7 @@ namespace ElbeLio
 					}
 
 					//preprocess the attachments - strip 'em from the body
-					Regex uuencodedRegex = new Regex( @"begin [0-9]+ .*end", RegexOptions.Singleline );
+					Regex uuencodedRegex = new Regex( @"begin [0-9]+ .*?\nend", RegexOptions.Singleline );
 					MatchCollection matches = uuencodedRegex.Matches( body );
 					foreach( Match m in matches )
 					{

@@ -279,10 +279,8 @@ namespace ElbeLio
                     channelTitlePath_       =   "rss:channel/rss:title";
                     channelLinkPath_        =   "rss:channel/rss:link";
                     channelDescriptionPath_ =   "rss:channel/rss:description";
-                    //  NOTE    No additional path is required for the channel author,
-                    //          as the prefix addition through the XPath union will handle
-                    //          both cases appropriately.  This is accomplished by specifying
-                    //          the RSS-provided prefix on the unprefixed path.
+                    channelAuthorPath_      =   "rss:channel/rss:managingEditor " +
+                                          "| rss:channel/dc:creator";
 
                     itemCollectionPath_     =   "rss:channel/rss:item";
                     itemTitlePath_          =   "rss:title";
@@ -291,11 +289,13 @@ namespace ElbeLio
                     itemCommentLinkPath_    =   "rss:comments";
                     itemGuidPath_           =   "rss:guid";
                     itemGuidIsPermalinkPath_=   "rss:guid/@isPermaLink";
-                    //  NOTE    See above comment about channel author.
+                    //  NOTE    The namespaced forms are tried together with the dc: and
+                    //          unprefixed forms of the defaults.
 
                     //  Almost certainly inefficient, but it works...
                     itemAuthorPath_         =   "rss:author | " + itemAuthorPath_;
                     itemCategoryPath_       =   "rss:category | " + itemCategoryPath_;
+                    itemDatePath_           =   "rss:pubDate | " + itemDatePath_;
                 }
             }
             else if ( root_.Name == "scriptingNews" )
@@ -385,6 +385,9 @@ namespace ElbeLio
                     Uri uri = new Uri(base_uri);
                     Uri newUri = new Uri(uri, link);
                     link = newUri.AbsoluteUri;
+                    // The channel already exists, so the resolved link is written through the
+                    // indexer.
+                    channelInfo_["link"] = link;
                 }
                 catch(Exception)
                 {

@@ -60,6 +60,8 @@ namespace ElbeLio
                     if (syncDoc.DocumentElement.LocalName.Equals("ngopml"))
                     {
                         bLoaded = true;
+                        // Outlines left in the cache are changes not yet uploaded.
+                        writeSyncItemsCached = syncDoc.DocumentElement.HasChildNodes;
                     }
                 }
             }
@@ -322,10 +324,10 @@ namespace ElbeLio
                     sync.ReplaceSubscriptions(this.machineId, this.syncDoc.DocumentElement);
                     break;
                 case ManualSyncMode.ReplaceLocalWithOnline:
-                    // Cleared first so the downloaded list becomes the whole local list rather
-                    // than being merged into it.
-                    siteList.Clear();
                     subsElement = sync.GetAllSubscriptions(this.machineId);                    
+                    // Cleared once the download has succeeded, so the downloaded list becomes the
+                    // whole local list rather than being merged into it.
+                    siteList.Clear();
                     ProcessReadSites(subsElement, siteList, true);
                     break;
                 case ManualSyncMode.Merge:
