@@ -183,7 +183,8 @@ namespace GarbeBex.Tests
 					// Outlook is only touched on the thread SyncForm was created on
 					List<int> outlookThreads = new List<int>();
 					newsFolder.Folders.FolderAdd += f => { lock (outlookThreads) outlookThreads.Add(Thread.CurrentThread.ManagedThreadId); };
-					Retrieve(new NewsProcessor(postManager, news));
+					NewsProcessor np = new NewsProcessor(postManager, news);
+					Retrieve(np);
 					int uiThread = (int)ui.Form.Invoke(new Func<int>(() => Thread.CurrentThread.ManagedThreadId));
 					Assert.Equal(new[] { uiThread, uiThread, uiThread }, outlookThreads);
 
@@ -220,8 +221,9 @@ namespace GarbeBex.Tests
 					Assert.StartsWith("Error", states[Array.IndexOf(names, "Not a feed")]);
 					Assert.Equal("2 new posts", states[Array.IndexOf(names, "Gzip Feed")]);
 
-					// the second run: the Atom feed answers 304, the others send the same items again
-					Retrieve(new NewsProcessor(postManager, news));
+					// the second run, on the same NewsProcessor: the Atom feed answers 304, the others
+					// send the same items again
+					Retrieve(np);
 					Assert.Equal(2, gzipServed);
 					Assert.Equal(1, notModified);
 					folders = SubFolders(newsFolder);
@@ -338,6 +340,26 @@ namespace GarbeBex.Tests
 				Subscription broken = Feed(server.BaseUrl + "broken.xml");
 				Assert.Throws<WebException>(() => Fetch(broken));
 				Assert.Equal(Subscription.State.Failed, broken.status);
+			}
+		}
+
+		[Fact]
+		public void AutodiscoveryFindsTheFeedOfAPageReachedThroughARedirect()
+		{
+			using (LocalHttpServer server = new LocalHttpServer())
+			{
+				// the page has moved, for good or for now, to another folder; its feed link is relative
+				server.On("/old", (req, res) => { res.StatusCode = 301; res.AddHeader("Location", "/blog/index.html"); });
+				server.On("/now", (req, res) => { res.StatusCode = 302; res.AddHeader("Location", "blog/index.html"); });
+				server.On("/blog/index.html", "text/html", Bytes("<html><head><link rel=\"alternate\" type=\"application/rss+xml\" href=\"feed.xml\"></head><body>blog</body></html>"));
+				server.On("/blog/feed.xml", "text/xml", Bytes(Rss("Blog", "<item><title>One</title><link>http://example.org/1</link></item>")));
+
+				foreach (string page in new[] { "old", "now" })
+				{
+					Subscription s = Subscription.Discover(server.BaseUrl + page);
+					Assert.Equal(server.BaseUrl + "blog/feed.xml", s.url);
+					Assert.Equal("Blog", s.title);
+				}
 			}
 		}
 

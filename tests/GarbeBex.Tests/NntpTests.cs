@@ -282,6 +282,20 @@ namespace GarbeBex.Tests
 		}
 
 		[Fact]
+		public void ALineLongerThanTheReadBufferIsRead()
+		{
+			string subject = "Long line " + Guid.NewGuid().ToString("N");
+			int before = Post(subject + " before", "A short article.\n");
+			string longLine = new string('x', 10000);
+			Post(subject, "Start.\n" + longLine + "\nEnd.\n");
+			int id = before - 1;
+			XmlNodeList items = Download(Group, "", "", true, 35, ref id);
+			Assert.Equal("Start.<br>\n" + longLine + "<br>\nEnd.<br>\n", BySubject(items, subject)["description"].InnerText.Replace("\r", ""));
+			// the article read after it on the same connection
+			Assert.Equal("A short article.<br>\n", BySubject(items, subject + " before")["description"].InnerText.Replace("\r", ""));
+		}
+
+		[Fact]
 		public void LoginGroupNeedsItsCredentials()
 		{
 			int low, high;

@@ -518,6 +518,7 @@ namespace GarbeBex
 				if (extTopCU != null)
 				{
 					string[] subKeys = extTopCU.GetSubKeyNames();
+					extTopCU.Close();
 					if (subKeys.Length == 0)
 						return null;
 

@@ -412,7 +412,7 @@ namespace GarbeBex
 			return null;
 		}
 
-		protected String ReadLineFromStream(Stream s, byte[] buf, ref int bufPos, int len, ref int parsePos, out int lineStart, out int lineEnd)
+		protected String ReadLineFromStream(Stream s, ref byte[] buf, ref int bufPos, int len, ref int parsePos, out int lineStart, out int lineEnd)
 		{
 			lineStart = lineEnd = -1;
 
@@ -427,6 +427,13 @@ namespace GarbeBex
 
 				String str = GetTextLineFromBuf(buf, ref parsePos, bufPos, out lineStart, out lineEnd);
 				if (str != null) return str;
+
+				// a line longer than the buffer: the buffer grows to hold it
+				if (bufPos == len)
+				{
+					len *= 2;
+					Array.Resize(ref buf, len);
+				}
 
 				int read = s.Read(buf, bufPos, len - bufPos);
 				if (read <= 0) return null;
@@ -462,7 +469,7 @@ namespace GarbeBex
 			int lineStart;
             int lineEnd;
 
-			String response = ReadLineFromStream(networkStream, buf, ref bufPos, BUFSIZE, ref parsePos, out lineStart, out lineEnd);
+			String response = ReadLineFromStream(networkStream, ref buf, ref bufPos, buf.Length, ref parsePos, out lineStart, out lineEnd);
 
 			if (response.StartsWith(expectedResponse))
 			{
@@ -475,7 +482,7 @@ namespace GarbeBex
 					// Read a line...
 				    int lineStart2;
 				    int lineEnd2;
-				    string line = ReadLineFromStream(networkStream, buf, ref bufPos, BUFSIZE, ref parsePos, out lineStart2, out lineEnd2);
+				    string line = ReadLineFromStream(networkStream, ref buf, ref bufPos, buf.Length, ref parsePos, out lineStart2, out lineEnd2);
 
 					if (line == ".")
 					{

@@ -140,9 +140,11 @@ namespace GarbeBex
 			}
 			
 
-			// Reset before the thread starts, so a cancel from an earlier run does not stop this
-			// one.
+			// Reset before the thread starts, so a cancel, the subscriptions handed out and the
+			// posts counted in an earlier run do not carry over into this one.
 			cancel = false;
+			nextSubscriptionIndex = 0;
+			numNewPosts = 0;
 
             Thread processThread =
                 new Thread(new ThreadStart(this.RetrieveAndSendToOutlook));

@@ -538,9 +538,9 @@ namespace GarbeBex
             }
 
             // Collapses the text onto one line. Each pre block is kept whole with its line breaks,
-            // and every other non-empty line is joined with a single space. For example,
-            // "a\r\n\r\nb" becomes "a b".
-            body = new Regex(@"(<pre\s*>(?> <pre (?<DEPTH>) | </pre (?<-DEPTH>) | .? )* (?(DEPTH)(?!))</pre\s*>) | [^\r\n]+", RegexOptions.Singleline | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
+            // and every other non-empty line, up to a pre block that begins on it, is joined with
+            // a single space. For example, "a\r\n\r\nb" becomes "a b".
+            body = new Regex(@"(<pre\s*>(?> <pre (?<DEPTH>) | </pre (?<-DEPTH>) | .? )* (?(DEPTH)(?!))</pre\s*>) | ((?!<pre\s*>)[^\r\n])+", RegexOptions.Singleline | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
             MatchCollection amatch = body.Matches(desc);
             string desc2 = "";
             for (int i = 0; i < amatch.Count; i++)

@@ -98,11 +98,13 @@ namespace GarbeBex {
 
 		private StringSerialXmlVar stringImpl_;
 		private int value_;
+		private int default_;
 
 		public IntSerialXmlVar( string path, int defaultValue ) :
 				base( path ) {
 			stringImpl_ = new StringSerialXmlVar( path, defaultValue.ToString() );
 			value_      = defaultValue;
+			default_    = defaultValue;
 		}
 
 		public override void Write( XmlNode root ) {
@@ -113,7 +115,8 @@ namespace GarbeBex {
 
 		public override void Read( XmlNode root ) {
 			stringImpl_.Read( root );
-			value_ = int.Parse( stringImpl_.Value );
+			if ( !int.TryParse( stringImpl_.Value, out value_ ) )
+				value_ = default_;
 		}
 
 		public int Value {

@@ -39,8 +39,16 @@ namespace GarbeBex
 						StringBuilder tempStringBuilder = new StringBuilder(256);
 						uint tempStringBuilderCapacity = (uint) tempStringBuilder.Capacity;
 						// Location may be a short 8.3 path, so it is expanded before the resources
-						// file name is built from it. The buffer holds 256 characters.
-						GetLongPathNameW(Assembly.GetExecutingAssembly().Location, tempStringBuilder, tempStringBuilderCapacity);
+						// file name is built from it. The buffer holds 256 characters, and grows to
+						// the size the call asks for; if the call fails, Location is used as it is.
+						uint longPathLength = GetLongPathNameW(Assembly.GetExecutingAssembly().Location, tempStringBuilder, tempStringBuilderCapacity);
+						if (longPathLength > tempStringBuilderCapacity)
+						{
+							tempStringBuilder.Capacity = (int) longPathLength;
+							longPathLength = GetLongPathNameW(Assembly.GetExecutingAssembly().Location, tempStringBuilder, longPathLength);
+						}
+						if (longPathLength == 0)
+							tempStringBuilder.Append(Assembly.GetExecutingAssembly().Location);
 						GarbeBex.Util.Logger.Log(GarbeBex.Util.Logger.Level.DEBUG, "Loading resources for {0}", tempStringBuilder);
 						string dllDirectory = Path.GetDirectoryName(tempStringBuilder.ToString());
 						string dllFileNameWithoutExtension = Path.GetFileNameWithoutExtension(tempStringBuilder.ToString());

@@ -151,7 +151,7 @@ namespace GarbeBex.Aggregator
 					HttpWebResponse hw = (HttpWebResponse) response;
 
 					// follow redirects ourselves, up to a limit
-					if (hw.StatusCode == HttpStatusCode.Redirect || hw.StatusCode == HttpStatusCode.MultipleChoices || hw.StatusCode == HttpStatusCode.TemporaryRedirect)
+					if (hw.StatusCode == HttpStatusCode.Moved || hw.StatusCode == HttpStatusCode.Redirect || hw.StatusCode == HttpStatusCode.MultipleChoices || hw.StatusCode == HttpStatusCode.TemporaryRedirect)
 					{
 						// The Location header may be relative, so it is resolved against the URL
 						// that produced it.
@@ -177,10 +177,10 @@ namespace GarbeBex.Aggregator
 					response.Close();
 					((IDisposable)response).Dispose();
 
-					// Candidate links are resolved against the original subscription URL, not the
-					// final redirect location.
-					StringCollection candidates = AutoDiscovery.FindPotentialRSSFeeds(page, url);
-					Uri baseUri = new Uri(url);
+					// Candidate links are resolved against the final redirect location, where the
+					// page was read.
+					StringCollection candidates = AutoDiscovery.FindPotentialRSSFeeds(page, location);
+					Uri baseUri = new Uri(location);
 					foreach (string candidate in candidates)
 					{
 						Uri candidateUri = new Uri(baseUri, candidate);
