@@ -148,6 +148,16 @@ namespace GarbeBex.Tests
 					ConnectTests.PumpUntil(() => globalHits == g + 2 && !NewsProcessor.IsRetrieving(), 60);
 					Assert.Equal(o + 2, ownHits);
 
+					// the welcome wizard asked for from Options, then cancelled: the add-in's
+					// scheduler runs again
+					Ui ui = new Ui();
+					ui.Top("Options", d => Ui.Click(d, "btnWelcomeWizard"));
+					ui.Top("WelcomeWizardForm", w => Ui.Click(w, "btnWizardCancel"));
+					ui.Run(() => connect.ShowOptions(5));
+					connect.CurrentScheduler.UpdateLastChecked(61);
+					connect.CurrentScheduler.Tick(DateTime.Now);
+					ConnectTests.PumpUntil(() => globalHits == g + 3 && !NewsProcessor.IsRetrieving(), 60);
+
 					foreach (Subscription s in connect.news.GetCompleteSubscriptionList())
 						connect.news.Remove(s, false);
 					connect.news.WriteToOPML();

@@ -250,6 +250,8 @@ namespace GarbeBex
 				else if (explorersList.Count == 0) 
 				{
 					WrapExplorer(explorer);
+					// The wrapper keeps using the explorer, so it is not released below.
+					explorer = null;
 				}
 				// else it's already wrapped.
 			}
@@ -261,8 +263,7 @@ namespace GarbeBex
 			{
 				if (explorer != null)
 				{
-					// The ActiveExplorer reference is released here. The wrapper keeps its own use
-					// of it.
+					// An ActiveExplorer reference that was not wrapped here is released.
 					NGUtils.ReleaseComObject (explorer);
 				}
 				explorer = null;
@@ -690,7 +691,6 @@ namespace GarbeBex
 				// Update runs before Resume, so the resumed scheduler works with the changed
 				// subscription list.
 				scheduler.Update ();
-				scheduler.Resume ();
 			}
 			catch (System.Exception e)
 			{
@@ -698,6 +698,10 @@ namespace GarbeBex
 			}
 			finally
 			{
+				if (scheduler != null)
+				{
+					scheduler.Resume ();
+				}
 			}
 		}
 
@@ -1405,12 +1409,15 @@ namespace GarbeBex
                     // check the new disable-ness
                     CheckPostingEnableState ();
                     scheduler.Update ();
-                    scheduler.Resume ();
                 }
 			}
 			catch (System.Exception e)
 			{
 				MsgBox (MessageBoxIcon.Error, "ExceptionMethodName", "ShowOptions", e.Message);
+			}
+			finally
+			{
+				scheduler.Resume ();
 			}
 		}
 

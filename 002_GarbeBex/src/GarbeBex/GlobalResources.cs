@@ -104,9 +104,7 @@ namespace GarbeBex
 
 		public DialogResult MsgBox(string stringName)
 		{
-			// The caption comes from ParentForm's own ParentForm. The other overloads use
-			// ParentForm's text.
-			return helper.MsgBox(this, stringName, ((Form)ParentForm).ParentForm.Text);
+			return helper.MsgBox(this, stringName, ParentForm.Text);
 		}
 		public DialogResult MsgBox(string stringName, params object[] args)
 		{

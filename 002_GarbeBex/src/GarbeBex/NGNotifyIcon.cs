@@ -99,6 +99,10 @@ namespace GarbeBex {
 		protected virtual void Dispose(bool disposing) {
 			// The finalizer path leaves notifyWnd alone, because it is a managed object.
 			if (disposing) {
+				// A shown icon is taken out of the tray before its window goes.
+				if (visible) {
+					Visible = false;
+				}
 				if (notifyWnd != null) {
 					notifyWnd.Dispose();
 					notifyWnd = null;
@@ -275,7 +279,10 @@ namespace GarbeBex {
 				return;
 			}
 			// This Windows Forms timer ticks on the UI thread and hides the icon 5000 ms after the
-			// balloon, whatever timeout was passed.
+			// balloon, whatever timeout was passed. A timer from an earlier call is dropped first.
+			if (hideTimer != null) {
+				hideTimer.Dispose();
+			}
 			hideTimer = new System.Windows.Forms.Timer();
 			hideTimer.Interval = 5000;
 			hideTimer.Tick += new EventHandler(OnTimerTick);

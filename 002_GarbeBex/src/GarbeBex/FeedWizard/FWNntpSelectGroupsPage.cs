@@ -173,13 +173,14 @@ namespace GarbeBex.FeedWizard
 			string filter = txtGroupFilter.Text.Trim();
 
 			lstNntpGroups.Items.Clear();
+			// As in OnSetActive, no saved group list leaves the list empty.
+			if (FeedWizardInternalData.saveNntpGroupList == null)
+				return;
 
 			lstNntpGroups.BeginUpdate();
 			bool found;
 			if (filter.Length == 0)
 			{
-				// Reads the shared list with no null check, unlike OnSetActive, so typing in the
-				// filter with no saved group list throws.
 				foreach (string s in FeedWizardInternalData.saveNntpGroupList)
 				{
 					found = selectedGroups.IndexOf(s) >= 0;

@@ -214,11 +214,11 @@ namespace GarbeBex.FeedWizard
 					FeedWizardInternalData.saveNntpGroupList.Clear();
 					NNTP nntp = new NNTP();
 					nntp.Connect(nntpServerName);
-					// log into the server
-					if (InternalData.userName.Length > 0)
-						nntp.AuthenticateUser(InternalData.userName, InternalData.password);
 					try 
 					{
+						// log into the server
+						if (InternalData.userName.Length > 0)
+							nntp.AuthenticateUser(InternalData.userName, InternalData.password);
 						Cursor.Current = Cursors.WaitCursor;
 						// get the whole list of groups, and their info
 						FeedWizardInternalData.saveNntpGroupList = GroupDownloadStatus.GetGroups(this, nntp);
@@ -226,7 +226,7 @@ namespace GarbeBex.FeedWizard
 					finally 
 					{
 						// Disconnect and the cursor reset sit in finally so both happen even when
-						// the group download throws.
+						// the login or the group download throws.
 						nntp.Disconnect();
 						Cursor.Current = Cursors.Default;
 					}

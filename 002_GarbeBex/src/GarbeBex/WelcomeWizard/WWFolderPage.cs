@@ -146,13 +146,13 @@ namespace GarbeBex.WelcomeWizard
         /// </summary>
         private void btnFolder_Click(object sender, System.EventArgs e)
         {
+            MAPIFolder mapiFolder = null;
+            NameSpace ns = null;
             try
             {
                 bool PickAgain = true;
 
-                MAPIFolder mapiFolder;
-
-                NameSpace ns = (NameSpace)((Microsoft.Office.Interop.Outlook._Application)
+                ns = (NameSpace)((Microsoft.Office.Interop.Outlook._Application)
                     (Wizard as WelcomeWizardForm).InternalData.idApp).GetNamespace("MAPI");
 
                 while (PickAgain)
@@ -234,6 +234,7 @@ namespace GarbeBex.WelcomeWizard
 								lblFolder.Text = mapiFolder.Name;
 								// Release the ComObject
 								NGUtils.ReleaseComObject(mapiFolder);
+								mapiFolder = null;
 							}
 						}
 						else
@@ -254,6 +255,8 @@ namespace GarbeBex.WelcomeWizard
 			{
 				GarbeBex.Util.Logger.Log(GarbeBex.Util.Logger.Level.ERROR, "Exception picking folder", ex);
 				if (ConfigInfo.DebugMode) MessageBox.Show("Exception - " + ex.Message + "\r\n" + ex.StackTrace);
+				NGUtils.ReleaseComObject(mapiFolder);
+				NGUtils.ReleaseComObject(ns);
 			}
 		}
 

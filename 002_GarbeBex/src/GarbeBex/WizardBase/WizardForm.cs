@@ -251,11 +251,8 @@ namespace GarbeBex.WizardBase {
 				page.Location = new Point(0, 0);
 				page.Size = new Size(Width, separator.Location.Y);
 				pages.Add(page);
-				// The first page is not shown yet. Because selectedIndex is already 0, the
-				// activation in OnLoad calls OnKillActive on page 0 itself and records its name as
-				// the previous page.
-				if (selectedIndex==-1)
-					selectedIndex = 0;
+				// The first page is not shown yet: selectedIndex stays -1 until OnLoad activates
+				// page 0, so no page is left then.
 			}
 		}
 
