@@ -373,7 +373,7 @@ namespace ElbeLio
 		/// bytes are moved to the front before each read, so returned line offsets are valid only
 		/// until the next call.
 		/// </summary>
-		protected string ReadLineFromStream( Stream s, byte[] buf, ref int bufPos, int len, ref int parsePos, out int lineStart, out int lineEnd )
+		protected string ReadLineFromStream( Stream s, ref byte[] buf, ref int bufPos, int len, ref int parsePos, out int lineStart, out int lineEnd )
 		{
 			lineStart = -1;
 			lineEnd = -1;
@@ -397,8 +397,13 @@ namespace ElbeLio
 					return line;
 				}
 
-				// A line longer than the buffer leaves len - bufPos at zero, so Read returns 0 and
-				// the method returns null.
+				// a line longer than the buffer: the buffer grows to hold it
+				if( bufPos == len )
+				{
+					len *= 2;
+					Array.Resize( ref buf, len );
+				}
+
 				int bytesRead = s.Read( buf, bufPos, len - bufPos );
 				if( bytesRead <= 0 ) //eof?
 				{
@@ -437,7 +442,7 @@ namespace ElbeLio
 
 			// The same buffer and positions carry over into the loop, because bytes after the
 			// status line may already be buffered.
-			string response = this.ReadLineFromStream( ns, buf, ref bufPos, 4192, ref parsePos, out bufStart, out bufEnd );
+			string response = this.ReadLineFromStream( ns, ref buf, ref bufPos, buf.Length, ref parsePos, out bufStart, out bufEnd );
 
 			if( response.StartsWith( expectedResponse ) )
 			{
@@ -450,7 +455,7 @@ namespace ElbeLio
 				{
 					int lineStart, lineEnd;
 					//read a line
-					string line = this.ReadLineFromStream( ns, buf, ref bufPos, 4192, ref parsePos, out lineStart, out lineEnd );
+					string line = this.ReadLineFromStream( ns, ref buf, ref bufPos, buf.Length, ref parsePos, out lineStart, out lineEnd );
 
 					if( line == "." )
 						finished = true;
