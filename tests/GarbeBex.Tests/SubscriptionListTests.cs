@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using GarbeBex.Aggregator;
@@ -82,6 +83,34 @@ namespace GarbeBex.Tests
 			{
 				File.Delete(file);
 			}
+		}
+
+		[Fact]
+		public void FoldersWithoutAnIdKeepTheFolderPathsOfWhatFollows()
+		{
+			SubscriptionManager news = EmptyList();
+			SyncData data = new SyncData();
+			news.SetSyncData(data);
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml("<opml xmlns:ng='http://garbebex.com/schema/opml'><body>" +
+				"<outline title='Tech' ng:id='801'>" +
+				"<outline title='Empty'/>" +
+				"<outline title='Misc'><outline title='A' xmlurl='http://feeds.example/a.xml' ng:folderType='manual'/></outline>" +
+				"<outline title='Linux' ng:id='802'/>" +
+				"<outline title='B' xmlurl='http://feeds.example/b.xml' ng:folderType='manual'/>" +
+				"</outline>" +
+				"<outline title='C' xmlurl='http://feeds.example/c.xml' ng:folderType='manual'/>" +
+				"</body></opml>");
+			Assert.True(news.AddFromOPML(doc));
+
+			Dictionary<string, string> folders = new Dictionary<string, string>();
+			foreach (Subscription s in news.localSubscriptionList)
+				folders[s.title] = s.FolderName;
+			Assert.Equal("Tech\nMisc", folders["A"]);
+			Assert.Equal("Tech", folders["B"]);
+			Assert.Equal("", folders["C"]);
+			// a folder after one without an id still sits in the folder around both
+			Assert.Equal("801", data.folderSyncData.GetParentIDFromChildID("802"));
 		}
 	}
 }

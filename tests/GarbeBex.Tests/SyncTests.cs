@@ -261,6 +261,9 @@ namespace GarbeBex.Tests
 			foreach (string id in new[] { "7001", "7002", "7003" })
 				data.postSyncData.SetModifiedTime(id, DateTime.Now.AddMinutes(-5));
 			news.MarkItemRead("7003", true);
+			// an item this machine has no record of, read or deleted on the news page, is passed over
+			news.MarkEntryIDRead("no-such-entry", true);
+			news.MarkEntryIDDeleted("no-such-entry", true);
 			// the last retrieve synchronized all of it
 			Thread.Sleep(20);
 			data.LastUpdate = DateTime.Now;
@@ -293,6 +296,16 @@ namespace GarbeBex.Tests
 			news.SynchronizePostStates();
 			ConfigInfo.NORLAZASyncSubscriptions = true;
 			Assert.Empty(laptop.SetItemsState(new string[0], new string[0], new string[0]));
+
+			// states and publish dates are the same after a restart
+			DateTime published = new DateTime(2005, 3, 1, 10, 0, 0);
+			data.postSyncData.SetPublishDate("7002", published);
+			data.Save(SyncData.SYNC_STORE);
+			ArrayList reloaded = new SyncData().postSyncData.GetSyncStates(DateTime.MinValue);
+			Assert.Equal(States(data.postSyncData.GetSyncStates(DateTime.MinValue)), States(reloaded));
+			foreach (PostSyncRecord r in reloaded)
+				if (r.postId == "7002")
+					Assert.Equal(published, r.publishDate);
 		}
 	
 		static T Field<T>(object o, string name)

@@ -233,6 +233,7 @@ namespace GarbeBex
 				    // now on.
 				    ConfigInfo.NewsFolderStoreID = newsFolder.StoreID;
 				    ConfigInfo.NewsFolderEntryID = newsFolder.EntryID;
+				    folderSyncData.NewsFolderIsValid = true;
 
 				    folderMonitor.InitNewsFolder(newsFolder);
 				    // The folder sync data described the old root's tree, so it is cleared after
@@ -1134,7 +1135,8 @@ namespace GarbeBex
                 {
                     MAPIFolder curParent = (MAPIFolder)childFolder.Parent;
                     wasMoved = !curParent.EntryID.Equals(parentFolder.EntryID);
-                    folderSyncData.MarkFolderAsMoved(childFolder.EntryID);
+                    if (wasMoved)
+                        folderSyncData.MarkFolderAsMoved(childFolder.EntryID);
                 }
                 catch{}
             }
@@ -1643,8 +1645,8 @@ namespace GarbeBex
 		/// Makes sure every ancestor named in the folder's full path exists under the news folder.
 		/// It walks all components but the last, creating missing ones as post folders, and never
 		/// creates the last component itself. Each prefix path is mapped to its EID. The EID
-		/// returned is that of the folder found at the deepest level. It is the news folder's EID
-		/// when that level had to be created or the path has one component only.
+		/// returned is that of the folder found or created at the deepest level. It is the news
+		/// folder's EID when the path has one component only.
 		/// </summary>
 		private string BuildFolderTree(string folderID)
 		{
@@ -1689,7 +1691,10 @@ namespace GarbeBex
                             Logger.Info("BuildFolderTree - Folder Part '{0}' not found!!", folderParts[i]);
 						    folder = subFolders.Add(folderParts[i], OlItemType.olPostItem);
 						    subFolderEID = folder.EntryID;
-						    ApplyView(subFolder);
+						    ApplyView(folder);
+						    NGUtils.ReleaseComObject(subFolders);
+						    subFolders = folder.Folders;
+						    subFolder = folder;
                         }
 
                         // always update the path to eid mapping

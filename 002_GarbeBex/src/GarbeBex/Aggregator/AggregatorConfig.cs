@@ -30,7 +30,7 @@ namespace GarbeBex.Aggregator
 				// "GarbeBexSubs" plus month, day, year, hour, minute and second digits, then
 				// ".opml".
 				String[] split = subscriptionListFileName_.Split(new Char[] {'.'});
-				return Path.Combine(InstallPath, split[0] + DateTime.Now.ToString("MMddyyyyhhmmss") + ".opml");
+				return Path.Combine(InstallPath, split[0] + DateTime.Now.ToString("MMddyyyyHHmmss") + ".opml");
 			} 
 		}
 

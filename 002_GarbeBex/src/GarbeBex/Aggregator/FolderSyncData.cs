@@ -71,20 +71,20 @@ namespace GarbeBex.Aggregator
             }
         }
 		/// <summary>
-		/// Drops every row whose folder id is "3" or "4". Deleted rows leave the view, so the loop
-		/// ends once Count reaches 0.
+		/// Drops the merge rows, those of type 3 (local) and 4 (online). Deleted rows leave the
+		/// view, so the loop ends once Count reaches 0.
 		/// </summary>
 		public void ClearFolderMergeData()
 		{
 			lock(this)
 			{
-                _dvFldr.RowFilter = FOLDER_ID_COL + " = '3'";
+                _dvFldr.RowFilter = FOLDER_IS_SUBSCRIPTION_FOLDER_COL + " = 3";
                 while (_dvFldr.Count > 0)
                 {
                     _dvFldr[0].Delete();
                 }
 
-                _dvFldr.RowFilter = FOLDER_ID_COL + " = '4'";
+                _dvFldr.RowFilter = FOLDER_IS_SUBSCRIPTION_FOLDER_COL + " = 4";
                 while (_dvFldr.Count > 0)
                 {
                     _dvFldr[0].Delete();
@@ -104,17 +104,20 @@ namespace GarbeBex.Aggregator
 				folderParentId = "0";
 			}
 
-            _dvFldr.RowFilter = FOLDER_NAME_COL + " = '" + folderName.Replace("'", "''") + "'";
 			bool retVal = false;
-			for(int row = 0; row < _dvFldr.Count; row++)
+			lock(this)
 			{
-				if(!Convert.IsDBNull(_dvFldr[row][FOLDER_PARENT_ID_COL]) &&
-					!Convert.IsDBNull(_dvFldr[row][FOLDER_IS_SUBSCRIPTION_FOLDER_COL]) && 
-					((string)_dvFldr[row][FOLDER_PARENT_ID_COL]).Equals(folderParentId) && 
-					(((int)_dvFldr[row][FOLDER_IS_SUBSCRIPTION_FOLDER_COL]) == 1))
+				_dvFldr.RowFilter = FOLDER_NAME_COL + " = '" + folderName.Replace("'", "''") + "'";
+				for(int row = 0; row < _dvFldr.Count; row++)
 				{
-					retVal = true;
-					break;
+					if(!Convert.IsDBNull(_dvFldr[row][FOLDER_PARENT_ID_COL]) &&
+						!Convert.IsDBNull(_dvFldr[row][FOLDER_IS_SUBSCRIPTION_FOLDER_COL]) && 
+						((string)_dvFldr[row][FOLDER_PARENT_ID_COL]).Equals(folderParentId) && 
+						(((int)_dvFldr[row][FOLDER_IS_SUBSCRIPTION_FOLDER_COL]) == 1))
+					{
+						retVal = true;
+						break;
+					}
 				}
 			}
 			return retVal;
@@ -126,17 +129,20 @@ namespace GarbeBex.Aggregator
 		/// </summary>
 		public bool NonSubFolderExists(string folderName, string folderParentId) 
 		{
-            _dvFldr.RowFilter = FOLDER_NAME_COL + " = '" + folderName.Replace("'", "''") + "'";
 			bool retVal = false;
-			for(int row = 0; row < _dvFldr.Count; row++)
+			lock(this)
 			{
-				if(!Convert.IsDBNull(_dvFldr[row][FOLDER_PARENT_ID_COL]) &&
-					!Convert.IsDBNull(_dvFldr[row][FOLDER_IS_SUBSCRIPTION_FOLDER_COL]) && 
-					((string)_dvFldr[row][FOLDER_PARENT_ID_COL]).Equals(folderParentId) && 
-					(((int)_dvFldr[row][FOLDER_IS_SUBSCRIPTION_FOLDER_COL]) == 0))
+				_dvFldr.RowFilter = FOLDER_NAME_COL + " = '" + folderName.Replace("'", "''") + "'";
+				for(int row = 0; row < _dvFldr.Count; row++)
 				{
-					retVal = true;
-					break;
+					if(!Convert.IsDBNull(_dvFldr[row][FOLDER_PARENT_ID_COL]) &&
+						!Convert.IsDBNull(_dvFldr[row][FOLDER_IS_SUBSCRIPTION_FOLDER_COL]) && 
+						((string)_dvFldr[row][FOLDER_PARENT_ID_COL]).Equals(folderParentId) && 
+						(((int)_dvFldr[row][FOLDER_IS_SUBSCRIPTION_FOLDER_COL]) == 0))
+					{
+						retVal = true;
+						break;
+					}
 				}
 			}
 			return retVal;
@@ -148,22 +154,25 @@ namespace GarbeBex.Aggregator
 		/// </summary>
 		public void DeleteNonSubFolder(string folderName, string folderParentId) 
 		{
-            _dvFldr.RowFilter = FOLDER_NAME_COL + " = '" + folderName.Replace("'", "''") + "'";
-			for(int row = 0; row < _dvFldr.Count; row++)
+			lock(this)
 			{
-				if(!Convert.IsDBNull(_dvFldr[row][FOLDER_PARENT_ID_COL]) &&
-					!Convert.IsDBNull(_dvFldr[row][FOLDER_IS_SUBSCRIPTION_FOLDER_COL]) && 
-					((string)_dvFldr[row][FOLDER_PARENT_ID_COL]).Equals(folderParentId) && 
-					(((int)_dvFldr[row][FOLDER_IS_SUBSCRIPTION_FOLDER_COL]) == 0))
+				_dvFldr.RowFilter = FOLDER_NAME_COL + " = '" + folderName.Replace("'", "''") + "'";
+				for(int row = 0; row < _dvFldr.Count; row++)
 				{
-					_dvFldr[row][FOLDER_ID_COL] = -1;
+					if(!Convert.IsDBNull(_dvFldr[row][FOLDER_PARENT_ID_COL]) &&
+						!Convert.IsDBNull(_dvFldr[row][FOLDER_IS_SUBSCRIPTION_FOLDER_COL]) && 
+						((string)_dvFldr[row][FOLDER_PARENT_ID_COL]).Equals(folderParentId) && 
+						(((int)_dvFldr[row][FOLDER_IS_SUBSCRIPTION_FOLDER_COL]) == 0))
+					{
+						_dvFldr[row][FOLDER_ID_COL] = -1;
+					}
 				}
-			}
 
-			_dvFldr.RowFilter = FOLDER_ID_COL + " = '-1'";
-			while(_dvFldr.Count > 0)
-			{
-				_dvFldr[0].Delete();
+				_dvFldr.RowFilter = FOLDER_ID_COL + " = '-1'";
+				while(_dvFldr.Count > 0)
+				{
+					_dvFldr[0].Delete();
+				}
 			}
 		}
 
@@ -195,10 +204,8 @@ namespace GarbeBex.Aggregator
 							folderParentId = "0";
 						}
 					
-						// The single & evaluates both sides even when the parent is null, and the
-						// string cast then throws. Once set, the moved flag stays 1 until it is
-						// cleared elsewhere.
-						if(!Convert.IsDBNull(_dvFldr[0][FOLDER_PARENT_ID_COL]) & 
+						// Once set, the moved flag stays 1 until it is cleared elsewhere.
+						if(!Convert.IsDBNull(_dvFldr[0][FOLDER_PARENT_ID_COL]) && 
 							(!((string)_dvFldr[0][FOLDER_PARENT_ID_COL]).Equals(folderParentId)))
 						{
 							_dvFldr[0][FOLDER_HAS_MOVED_COL] = 1;
@@ -595,8 +602,7 @@ namespace GarbeBex.Aggregator
 		}
 
 		/// <summary>
-		/// parentID is read but not used. The result is the folder's own full path, the same as
-		/// BuildFullPath.
+		/// The full path of the folder's parent, "" for a top-level folder.
 		/// </summary>
 		public string BuildParentFullPath(string folderID)
 		{
@@ -608,7 +614,7 @@ namespace GarbeBex.Aggregator
 				if(_dvFldr.Count > 0 && !Convert.IsDBNull(_dvFldr[0][FOLDER_PARENT_ID_COL]))
 				{
 					string parentID  = (string)_dvFldr[0][FOLDER_PARENT_ID_COL];
-					fullPath = this.BuildFullPath(folderID);
+					fullPath = this.BuildFullPath(parentID);
 				}
 			}
 			return fullPath;
@@ -695,17 +701,17 @@ namespace GarbeBex.Aggregator
 		}
 
 		/// <summary>
-		/// Deletes the subtree depth-first, children before the folder itself. Deleting rows while
-		/// iterating Table.Rows can disturb the enumeration. Rows that are only marked Deleted
-		/// still appear in Table.Rows.
+		/// Deletes the subtree depth-first, children before the folder itself. The rows are walked
+		/// from a copy, passing over those a deeper call has deleted already.
 		/// </summary>
 		public void RemoveFolder(string folderID)
 		{
 			lock(this)
 			{
-				foreach(DataRow dr in _dvFldr.Table.Rows)
+				foreach(DataRow dr in _dvFldr.Table.Select())
 				{
-					if(!Convert.IsDBNull(dr[FOLDER_PARENT_ID_COL]) && ((string)dr[FOLDER_PARENT_ID_COL]).Equals(folderID))
+					if(dr.RowState != DataRowState.Deleted && dr.RowState != DataRowState.Detached &&
+						!Convert.IsDBNull(dr[FOLDER_PARENT_ID_COL]) && ((string)dr[FOLDER_PARENT_ID_COL]).Equals(folderID))
 					{
 						RemoveFolder((string)dr[FOLDER_ID_COL]);
 					}
@@ -1242,17 +1248,20 @@ namespace GarbeBex.Aggregator
 		}
 
 		/// <summary>
-		/// This method does not take the instance lock. Each assignment changes the parent id, so
-		/// the row leaves the filter and the loop ends once no row has folderEID as its parent. If
-		/// norlazaID equals folderEID, a matching row never leaves the filter.
+		/// Each assignment changes the parent id, so the row leaves the filter and the loop ends
+		/// once no row has folderEID as its parent. If norlazaID equals folderEID, a matching row
+		/// never leaves the filter.
 		/// </summary>
 		public void SetParentIDs(string norlazaID, string folderEID)
 		{
-			_dvFldr.RowFilter = FOLDER_PARENT_ID_COL + " = '" + folderEID + "'";
-            
-			while(_dvFldr.Count > 0)
+			lock(this)
 			{
-				_dvFldr[0][FOLDER_PARENT_ID_COL] = norlazaID;
+				_dvFldr.RowFilter = FOLDER_PARENT_ID_COL + " = '" + folderEID + "'";
+            
+				while(_dvFldr.Count > 0)
+				{
+					_dvFldr[0][FOLDER_PARENT_ID_COL] = norlazaID;
+				}
 			}
 		}
 

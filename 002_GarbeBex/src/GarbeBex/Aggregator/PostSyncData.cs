@@ -286,6 +286,7 @@ namespace GarbeBex.Aggregator
 		public void MarkEntryIDDeleted(string entryID, bool deleted)
 		{
 			string postID = GetPostId(entryID);
+			if(postID == "")	return;
 			MarkDeleted(postID, deleted);
 			if(deleted)	{	SetFolderId(postID, null);	}
 		}
@@ -481,7 +482,8 @@ namespace GarbeBex.Aggregator
 						using(FileStream s = new FileStream(fileName,FileMode.Open,FileAccess.Read)) 
 						{
 							XmlTextReader rd = new XmlTextReader(s);
-							rd.ReadStartElement("postData");
+							// The reader stays on postData, so the first Read below reaches the first post.
+							rd.MoveToContent();
 
 							while(rd.Read())
 							{
@@ -505,8 +507,6 @@ namespace GarbeBex.Aggregator
 										else if (rd.Name == POST_STATE_COL) state = int.Parse(rd.Value);  
 										else if (rd.Name == POST_PUBLISH_DATE_COL)
 										{
-											// The parsed publish date is never stored; the record
-											// constructor sets publishDate to the current time.
 											populatedate = DateTime.ParseExact(rd.Value, DATE_TIME_FORMAT_FULL, DateTimeFormatInfo.InvariantInfo);
 										}
 										else if (rd.Name == POST_FOLDER_EID_COL)
@@ -518,6 +518,7 @@ namespace GarbeBex.Aggregator
 									if(postId != null)
 									{
 										_pidMap.Add(postId,NewPostDataRow(postId , state , entryId , lastUpdated , folderEID));
+										GetPostDataRow(postId).publishDate = populatedate;
 										if(entryId != null && entryId.Length > 0)
 										{
 											// Empty entry ids are not mapped here, but the loop

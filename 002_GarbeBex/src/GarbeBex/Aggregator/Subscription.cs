@@ -751,9 +751,9 @@ namespace GarbeBex.Aggregator
       subscriptionNode.Attributes.Append(NewAttribute(parentDoc, "xmlurl", this.url_));
       subscriptionNode.Attributes.Append(NewAttribute(parentDoc, "htmlurl", this.link_));
 
-      // Unlike WriteToOPML, this always emits syncXmlUrl, even when it is empty. CreateFromOPML
-      // would then build the subscription from an empty URL.
-      subscriptionNode.Attributes.Append(NewAttribute(parentDoc, "syncXmlUrl", NG_OPML_URL, this.syncXmlUrl_));
+      // As in WriteToOPML, syncXmlUrl only when it is set: CreateFromOPML takes it first.
+      if(syncXmlUrl_ != null && syncXmlUrl_ != "")
+        subscriptionNode.Attributes.Append(NewAttribute(parentDoc, "syncXmlUrl", NG_OPML_URL, this.syncXmlUrl_));
       subscriptionNode.Attributes.Append(NewAttribute(parentDoc, "folderName", NG_OPML_URL, this.folderName_));
       subscriptionNode.Attributes.Append(NewAttribute(parentDoc, "folderType", NG_OPML_URL, autoFolderName_ ? "auto" : "manual"));
       subscriptionNode.Attributes.Append(NewAttribute(parentDoc, "useDefaultCredentials", NG_OPML_URL, GetCredentialModeString(this.credentialMode_)));
@@ -1133,10 +1133,9 @@ namespace GarbeBex.Aggregator
 
     static bool IsPrivateNetwork(byte b1, byte b2)
     {
-      // Only the first two octets are examined. 10.x.x.x and 192.168.x.x match. For 172.x.x.x, the
-      // mask keeps the top three bits of the second octet, so this branch is true only when the
-      // second octet is 0 to 31. For example, 172.5 and 172.31 match here, and 172.32 does not.
-      return (b1 == 10 || (b1 == 172 && ((b2 & 0xE0) == 0)) || (b1 == 192 && b2 == 168));
+      // Only the first two octets are examined. 10.x.x.x, 172.16.x.x to 172.31.x.x and
+      // 192.168.x.x match.
+      return (b1 == 10 || (b1 == 172 && ((b2 & 0xF0) == 16)) || (b1 == 192 && b2 == 168));
     }
     #endregion
   }

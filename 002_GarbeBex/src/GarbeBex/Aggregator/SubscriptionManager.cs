@@ -866,13 +866,18 @@ namespace GarbeBex.Aggregator
                     // We create a new arrayList here because if we run into an exception
                     // halfway through reading the file we don't want to end up in an
                     // indeterminate state where the user has half his list then the
-                    // initial list
-                    siteList_ = new ArrayList();
-                    reader = new XmlNodeReader(doc);
-                    ret = ReadFromOPML(reader);
-                    // Must run after the outline is read, because it needs both the new siteList_
-                    // and the earlier localSubs.
-                    MergeSubscriptions();
+                    // initial list. The new list is locked before it is set, so no other thread
+                    // walks or changes it while it is filled.
+                    ArrayList newList = new ArrayList();
+                    lock (newList)
+                    {
+                        siteList_ = newList;
+                        reader = new XmlNodeReader(doc);
+                        ret = ReadFromOPML(reader);
+                        // Must run after the outline is read, because it needs both the new siteList_
+                        // and the earlier localSubs.
+                        MergeSubscriptions();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -1195,16 +1200,22 @@ namespace GarbeBex.Aggregator
                 {
                     folderIDs.Add(folderID);
                 }
-                else if (empty)
+            }
+            else if (!empty)
+            {
+                // A folder without an id: its end tag pops the id of the folder around it, which
+                // stays the parent of the folders inside.
+                folderIDs.Add(folderIDs.Count > 0 ? folderIDs[folderIDs.Count - 1] : "");
+            }
+            if (empty && title != "")
+            {
+                // Same pop as in the reader loop: "News\nEmpty" goes back to "News", since
+                // this element will produce no end tag of its own.
+                string[] folderTokens = folderName.Split('\n');
+                // If this is true there are multiple folders open
+                if (folderTokens.Length > 0)
                 {
-                    // Same pop as in the reader loop: "News\nEmpty" goes back to "News", since
-                    // this element will produce no end tag of its own.
-                    string[] folderTokens = folderName.Split('\n');
-                    // If this is true there are multiple folders open
-                    if (folderTokens.Length > 0)
-                    {
-                        folderName = String.Join("\n", folderTokens, 0, folderTokens.Length - 1);
-                    }
+                    folderName = String.Join("\n", folderTokens, 0, folderTokens.Length - 1);
                 }
             }
         }
@@ -2303,7 +2314,7 @@ namespace GarbeBex.Aggregator
                     folderID = syncData.folderSyncData.GetFolderIDFromFolderName(sub.title);
                     if (folderID != "")
                     {
-                        sub.LocalFolderEID = folderID;
+                        sub.LocalFolderEID = syncData.folderSyncData.GetFolderEID(folderID);
                     }
                 }
             }

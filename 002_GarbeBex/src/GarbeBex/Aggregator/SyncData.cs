@@ -181,8 +181,7 @@ namespace GarbeBex.Aggregator
 					_dvVersionInfo.Table.Rows.Add(new object[]{currentVersion});
 				}
 
-				// Always writes to SYNC_STORE whatever fileName was passed.
-				_ds.WriteXml(SYNC_STORE, XmlWriteMode.WriteSchema);
+				_ds.WriteXml(fileName, XmlWriteMode.WriteSchema);
 			}
 
 			// The post file is saved outside the lock.
