@@ -701,7 +701,7 @@ namespace GarbeBex
 							{
 								subscrip.AutoFolderName = false;
 								subscrip.FolderName = txtFolderName.Text.Trim();
-								subscrip.LocalFolderEID = mFolder.EntryID;
+								subscrip.LocalFolderEID = mFolder != null ? mFolder.EntryID : "";
 							}
 
 							if (radUseDefaultStylesheet.Checked)
@@ -728,7 +728,7 @@ namespace GarbeBex
 							// the server before it can be moved there.
 							news.Add(subscrip);
 							
-							if (chkSpecific.Checked && ConfigInfo.NORLAZASyncSubscriptions)
+							if (chkSpecific.Checked && ConfigInfo.NORLAZASyncSubscriptions && mFolder != null)
 							{
 								//need to wait until we add the feed to server
 								//so that we don't try moving the subscription
@@ -839,7 +839,7 @@ namespace GarbeBex
 				chkModifiedPosts.Enabled = !chkSynchronize.Checked;
 
 				IDataObject iData = Clipboard.GetDataObject();
-				if (iData != null && iData.GetDataPresent(DataFormats.Text))
+				if (txtUrl.Text.Length == 0 && iData != null && iData.GetDataPresent(DataFormats.Text))
 				{
 					string url = (string) iData.GetData(DataFormats.Text);
 					try
@@ -1019,7 +1019,7 @@ namespace GarbeBex
 			OlNameSpace nameSpace = postManager.Application.GetNamespace("MAPI");
 			
 			// The previous folder is held here so it is released only after a new pick passes the
-			// news-folder check.
+			// news-folder check; a cancelled or rejected pick keeps it.
 			OlFolder tempFolder = mFolder;
 			mFolder = null;
 
@@ -1035,7 +1035,7 @@ namespace GarbeBex
 						// A folder outside the news folder is released and rejected at once, so it
 						// is never kept as the target.
 						NGUtils.ReleaseComObject(mFolder);
-						mFolder = null;
+						mFolder = tempFolder;
 						return;
 					}
 
@@ -1046,6 +1046,10 @@ namespace GarbeBex
 
 					txtFolderName.Text = mFolder.Name;
 					chkSpecific.Checked = true;
+				}
+				else
+				{
+					mFolder = tempFolder;
 				}
 			}
 			catch (Exception e4)

@@ -404,6 +404,7 @@ namespace GarbeBex
 				this.Left = Convert.ToInt32(rk.GetValue("Left")); // pos from left
 				this.Height = Convert.ToInt32(rk.GetValue("Height"));
 				this.Width = Convert.ToInt32(rk.GetValue("Width"));
+				rk.Close();
 			}
 			catch(Exception ex)
 			{
@@ -691,6 +692,7 @@ namespace GarbeBex
 				rk.SetValue("Left", this.Left); // pos from left
 				rk.SetValue("Height", this.Height);
 				rk.SetValue("Width", this.Width);
+				rk.Close();
 			}
 			catch(Exception ex)
 			{

@@ -525,8 +525,8 @@ namespace GarbeBex
         }
 
         /// <summary>
-        /// Any exception is swallowed, and it is only shown when DebugMode is on. A failure
-        /// part-way through leaves the remaining controls at their designer defaults.
+        /// A failure part-way through would leave the remaining controls at their designer
+        /// defaults, so it is shown and the dialog closes without saving.
         /// </summary>
         private void EditSubscription_Load(object sender, System.EventArgs e)
         {
@@ -641,22 +641,18 @@ namespace GarbeBex
                     bool hasPrivate = false;
                     bool hasNonPrivate = false;
 
-                    // This one pass tracks folder sameness and the private/public mix together.
-                    // Because it breaks early on a folder mismatch, hasPrivate and hasNonPrivate
-                    // can miss later subscriptions. Element 0 is never counted toward the mix, so
-                    // with two sites only element 1 decides the sync box.
-                    for(int i=1; i<EditSites.Length; i++)
+                    // This one pass over every subscription tracks folder sameness and the
+                    // private/public mix together.
+                    for(int i=0; i<EditSites.Length; i++)
                     {
                         if(AutoPlacement != EditSites[i].AutoFolderName)
                         {
                             SameFolder = false;
-                            break;
                         }
                         if(!AutoPlacement)
                             if(EditSites[i].FolderName != FolderEid)
                             {
                                 SameFolder = false;
-                                break;
                             }
                         if(!(EditSites[i].IsPrivate))
                         {
@@ -873,8 +869,7 @@ namespace GarbeBex
 
                 // The stylesheet is compared across every subscription, which also covers the
                 // single-site case. A mismatch leaves both radio buttons unchecked and the combo
-                // box disabled. On save, an unchecked default radio falls through to reading the
-                // combo box.
+                // box disabled. On save, with neither radio checked, each keeps its stylesheet.
                 string renderPath = EditSites[0].RenderTransformPath;
                 bool sameTransform = true;
                 for(int i=1; i<EditSites.Length; i++)
@@ -921,10 +916,8 @@ namespace GarbeBex
              }
              catch(System.Exception ex)
              {
-                 if(ConfigInfo.DebugMode)
-                 {
-                     MessageBox.Show("Exception - " + ex.Message + "\r\n" + ex.StackTrace);
-                 }
+                 MsgBox(MessageBoxIcon.Error, "ExceptionMethodName", "EditSubscription_Load", ConfigInfo.DebugMode ? ex.Message + "\r\n" + ex.StackTrace : ex.Message);
+                 DialogResult = DialogResult.Cancel;
              }
         }
 
@@ -957,9 +950,8 @@ namespace GarbeBex
 
         /// <summary>
         /// Only settings whose checkbox is not Indeterminate are written back, so mixed values stay
-        /// untouched per subscription. The folder placement, stylesheet and sync flag are always
-        /// written. Exceptions are swallowed after the interval checks, so the dialog still closes
-        /// with OK.
+        /// untouched per subscription. The folder placement and stylesheet are written when one of
+        /// their radio buttons is checked. An exception is shown and the dialog stays open.
         /// </summary>
         private void btnOk_Click(object sender, System.EventArgs e)
         {
@@ -1066,7 +1058,7 @@ namespace GarbeBex
                         EditSites[i].RenderTransformPath = "";
                     }
                 }
-                else
+                else if(radUseSpecificStylesheet.Checked)
                 {
                     // SelectedItem is read without a null check. If no stylesheet is selected, the
                     // exception lands in the catch below and the rest of the write-back is
@@ -1078,15 +1070,15 @@ namespace GarbeBex
                     }
                 }
 
-                // IsPrivate is recomputed for every edited subscription, even when the sync box
-                // was left undecided. NNTP subscriptions, URLs that SubscriptionIsPrivate flags,
-                // and an unchecked sync box all force IsPrivate. A private subscription then has
-                // its SyncUrl cleared.
+                // IsPrivate is recomputed for every edited subscription; a sync box left undecided
+                // keeps each one's own setting. NNTP subscriptions, URLs that SubscriptionIsPrivate
+                // flags, and an unchecked sync box all force IsPrivate. A private subscription then
+                // has its SyncUrl cleared.
                 for (int i=0; i<EditSites.Length;i++)
                 {
                     bool AreWeNNTP = Subscription.SubscriptionIsPrivate(EditSites[i].url);
                     EditSites[i].IsPrivate = (EditSites[i].IsNNTPSubscription())
-                        ||(!chkSynchronize.Checked)
+                        ||(chkSynchronize.CheckState == CheckState.Indeterminate ? EditSites[i].IsPrivate : !chkSynchronize.Checked)
                         || (AreWeNNTP);
                     if(EditSites[i].IsPrivate == true)
                         EditSites[i].SyncUrl = "";
@@ -1094,10 +1086,8 @@ namespace GarbeBex
             }
             catch(System.Exception ex)
             {
-                if(ConfigInfo.DebugMode)
-                {
-                    MessageBox.Show("Exception - " + ex.Message + "\r\n" + ex.StackTrace);
-                }
+                MsgBox(MessageBoxIcon.Error, "ExceptionMethodName", "btnOk_Click", ConfigInfo.DebugMode ? ex.Message + "\r\n" + ex.StackTrace : ex.Message);
+                return;
             }
             finally
             {
@@ -1146,12 +1136,12 @@ namespace GarbeBex
                 }
 
                 // The local folder ID is only rewritten when placement or folder name actually
-                // changed. A picked folder takes priority. A base placement (not auto, empty name)
-                // maps to the configured news folder. Otherwise the ID is cleared, and an empty ID
-                // is never sent to MoveSusbcription.
+                // changed. A folder picked for the specific placement takes priority. A base
+                // placement (not auto, empty name) maps to the configured news folder. Otherwise
+                // the ID is cleared, and an empty ID is never sent to MoveSusbcription.
                 if(changed)
                 {
-                    if(mFolder != null)
+                    if(mFolder != null && chkSpecific.Checked)
                         EditSites[i].LocalFolderEID = mFolder.EntryID;
                     else if((foldername == "") && !auto)
                         EditSites[i].LocalFolderEID = ConfigInfo.NewsFolderEntryID;
@@ -1244,14 +1234,14 @@ namespace GarbeBex
         {
             bool priv = (GarbeBex.Aggregator.Subscription.SubscriptionIsPrivate(txtUrl.Text))
                 && (txtUrl.Text != "<multiple>");
-            chkSynchronize.Checked = !(priv) && (chkSynchronize.Checked);
+            if(priv)
+                chkSynchronize.Checked = false;
         }
 
         /// <summary>
-        /// The current folder is kept in temp so it can be restored if the pick is rejected. A
-        /// rejected pick is one outside the news folder tree. Cancelling the picker leaves mFolder
-        /// null, and temp is then not released here. The MAPI namespace COM object is always
-        /// released.
+        /// The current folder is kept in temp so it can be restored if the pick is rejected or
+        /// cancelled. A rejected pick is one outside the news folder tree. The MAPI namespace COM
+        /// object is always released.
         /// </summary>
         private void btnChooseFolder_Click(object sender, System.EventArgs e)
         {
@@ -1282,6 +1272,10 @@ namespace GarbeBex
                         txtFolderName.Text = mFolder.Name;
                         chkSpecific.Checked = true;
                     }
+                }
+                else
+                {
+                    mFolder = temp;
                 }
 
             }

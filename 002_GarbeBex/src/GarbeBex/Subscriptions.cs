@@ -62,6 +62,7 @@ namespace GarbeBex
 			// other count keeps the designer size and the centred start position.
 			if(parts.Length == 4)
 			{
+				this.StartPosition = FormStartPosition.Manual;
 				this.Location = new Point(Convert.ToInt32(parts[0]), Convert.ToInt32(parts[1]));
 
 				int width = 0;
@@ -477,7 +478,7 @@ namespace GarbeBex
 
                     if (ConfigInfo.NORLAZASyncSubscriptions == true)
                     {
-                        //get the list of new subscriptions, move them to the default folder temporarily
+                        //get the list of new subscriptions, to move them back to their folders after the merge
                         Subscription[] subsArray = news.GetNewImportedSubscriptions();
 
                         //do a merge sync to upload the new subs to NORLAZA
@@ -501,7 +502,6 @@ namespace GarbeBex
                         {
                             if (sub.AutoFolderName == false && sub.FolderName != "")
                             {
-                                sub.LocalFolderEID = ConfigInfo.DefaultFolderEntryID;
                                 news.MoveSusbcription(sub, sub.LocalFolderEID);
                             }
                         }
