@@ -397,6 +397,16 @@ namespace GarbeBex.Tests
 			Assert.Equal("Q & A", app.Session.GetFolderFromID(autoEID, newsFolder.StoreID).Name);
 			// no folder name and no auto name: the news folder itself
 			Assert.Equal(newsFolder.EntryID, postManager.GetFolderEID("", 0, false));
+
+			// the account's outline places a feed in Tech/Linux, neither of them made here yet
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml("<opml xmlns:ng='http://garbebex.com/schema/opml'><body><outline title='Tech' ng:id='901'><outline title='Linux' ng:id='902'>" +
+				Outline("Kernel", "http://example.org/kernel.xml", "ng:id='903' ng:folderID='902'") + "</outline></outline></body></opml>");
+			news.ReadFromOPML(doc);
+			string eid = postManager.GetFolderEID("Kernel", 903, true);
+			Assert.Equal(new[] { "Other", "Q & A", "Tech" }, new SortedSet<string>(SubFolders(newsFolder).Keys));
+			MAPIFolder linux = SubFolders(SubFolders(newsFolder)["Tech"])["Linux"];
+			Assert.Equal(eid, SubFolders(linux)["Kernel"].EntryID);
 		}
 
 		[Fact]
@@ -432,30 +442,6 @@ namespace GarbeBex.Tests
 			sub1.Delete();
 			Assert.Equal(new[] { "renamed Feed>Renamed", "moved Renamed to Other", "created Sub", "deleted Sub" }, seen);
 			Assert.Equal(feed.EntryID, monitor.FindFolderByName("Other2\nRenamed"));
-		}
-
-		[Fact]
-		public void AFeedTwoFoldersDownTheAccountsTreeGetsBothFolders()
-		{
-			ApplicationClass app = new ApplicationClass();
-			MAPIFolder newsFolder = NewNewsFolder(app);
-			SubscriptionManager news = SubscriptionManager.CreateFromInitFile();
-			SyncData syncData = new SyncData();
-			news.SetSyncData(syncData);
-			Connect connect = NewConnect();
-			PostManager postManager = new PostManager(app, connect);
-			Assert.True(postManager.Init(new FolderMonitor(connect, news, syncData.folderSyncData), syncData));
-
-			// the account's outline places the feed in Tech/Linux, neither of them made here yet
-			XmlDocument doc = new XmlDocument();
-			doc.LoadXml("<opml xmlns:ng='http://garbebex.com/schema/opml'><body><outline title='Tech' ng:id='901'><outline title='Linux' ng:id='902'>" +
-				Outline("Kernel", "http://example.org/kernel.xml", "ng:id='903' ng:folderID='902'") + "</outline></outline></body></opml>");
-			news.ReadFromOPML(doc);
-
-			string eid = postManager.GetFolderEID("Kernel", 903, true);
-			Assert.Equal(new[] { "Tech" }, SubFolders(newsFolder).Keys);
-			MAPIFolder linux = SubFolders(SubFolders(newsFolder)["Tech"])["Linux"];
-			Assert.Equal(eid, SubFolders(linux)["Kernel"].EntryID);
 		}
 	}
 }
