@@ -45,7 +45,7 @@ namespace MapiHelp
             // leaves the last character out, as the length/2 byte count does.
             for (i = 0; i + 1 < length; i += 2)
             {                
-                pEntryID = result + (int)(i/2);
+                pEntryID = result + i/2;
                 // Digits map by subtracting 48 and letters by subtracting 55, so only '0'-'9' and
                 // uppercase 'A'-'F' give values 0-15; lowercase letters come out 32 too high.
                 if (Module.isalpha(entryID[i+1]) == 0)
@@ -74,8 +74,7 @@ namespace MapiHelp
         {
             // The string store identifier is turned into a binary store ID before the Unicode
             // check runs on it.
-            _SBinary store_id = CreateMsgStoreID(NGStoreID);
-            return CanUseUnicode(store_id);
+            return CanUseUnicode(CreateMsgStoreID(NGStoreID));
         }
 
         #endregion
@@ -178,7 +177,7 @@ unsafe public static extern int ProcessBuffer(void * lpvData, uint ulSize, void 
 /// </summary>
 [DllImport("MAPI32.DLL", CallingConvention = CallingConvention.StdCall)]
 [SuppressUnmanagedCodeSecurity]
-unsafe public static extern int WrapCompressedRTFStream(IStream* lpsstrmComrpressed, uint ulFlags, IStream * * lpsstrmUncompressed);
+unsafe public static extern int WrapCompressedRTFStream(IStream* lpsstrmCompressed, uint ulFlags, IStream * * lpsstrmUncompressed);
 
 #endregion
 
