@@ -31,10 +31,10 @@ namespace GarbeBex.Syndication
 			{
 				// Only double-quoted type and href values are recognised; single-quoted or
 				// unquoted attributes are not matched.
-				Regex r1 = new Regex(@"type=""text/xml""", RegexOptions.Singleline|RegexOptions.IgnoreCase);
-				Regex r2 = new Regex(@"type=""application/rss\+xml""", RegexOptions.Singleline|RegexOptions.IgnoreCase);
-				Regex r3 = new Regex(@"type=""application/atom\+xml""", RegexOptions.Singleline|RegexOptions.IgnoreCase);
-				if (r1.Match(linkmatches[i].Value).Success || r2.Match(linkmatches[i].Value).Success || r3.Match(linkmatches[i].Value).Success)
+				Regex xmlTypeRegex = new Regex(@"type=""text/xml""", RegexOptions.Singleline|RegexOptions.IgnoreCase);
+				Regex rssTypeRegex = new Regex(@"type=""application/rss\+xml""", RegexOptions.Singleline|RegexOptions.IgnoreCase);
+				Regex atomTypeRegex = new Regex(@"type=""application/atom\+xml""", RegexOptions.Singleline|RegexOptions.IgnoreCase);
+				if (xmlTypeRegex.Match(linkmatches[i].Value).Success || rssTypeRegex.Match(linkmatches[i].Value).Success || atomTypeRegex.Match(linkmatches[i].Value).Success)
 				{
 					Regex hrefRegex = new Regex("href=\"([^\"]*)\"", RegexOptions.Singleline|RegexOptions.IgnoreCase);
 					Match m = hrefRegex.Match(linkmatches[i].Value);
@@ -60,12 +60,12 @@ namespace GarbeBex.Syndication
 			}
 			
 			// if we didn't find any try a couple of best guess candidates and return those
-			if ((feedUrls.Count == 0)) 
+			if (feedUrls.Count == 0) 
 			{
 				if (includeBestGuessFeeds) 
 				{
-					Uri nUrl = new Uri(url);
-					string urlNoFileName = new Uri(nUrl, "./").AbsoluteUri;
+					Uri pageUri = new Uri(url);
+					string urlNoFileName = new Uri(pageUri, "./").AbsoluteUri;
 					feedUrls.Add(urlNoFileName + "rss.xml");
 					feedUrls.Add(urlNoFileName + "index.xml");
 					feedUrls.Add(urlNoFileName + "index.rdf");

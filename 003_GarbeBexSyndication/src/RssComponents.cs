@@ -259,8 +259,7 @@ namespace GarbeBex.Syndication
                 itemNode.AppendChild(importedNode);
 
                 // Note that we must import the spooled node.
-				XmlNode n = parentDoc.ImportNode(originalNode, true);
-				importedNode.AppendChild(n);
+				importedNode.AppendChild(parentDoc.ImportNode(originalNode, true));
 
 				return itemNode;
 			}
@@ -290,8 +289,7 @@ namespace GarbeBex.Syndication
 			string data = title_+link_+description_;
 			byte[] dataAsBytes = System.Text.Encoding.UTF8.GetBytes(data);
 			byte[] hash = hasher.ComputeHash(dataAsBytes);
-			string signature = ConvertOld(hash);
-			return signature;
+			return ConvertOld(hash);
 		}
 
 		public string GetSignature(System.Security.Cryptography.HashAlgorithm hasher)
@@ -299,8 +297,7 @@ namespace GarbeBex.Syndication
 			string data = title_+link_+description_;
 			byte[] dataAsBytes = System.Text.Encoding.UTF8.GetBytes(data);
 			byte[] hash = hasher.ComputeHash(dataAsBytes);
-			string signature = Convert(hash);
-			return signature;
+			return Convert(hash);
 		}
 
 		/// <summary>
@@ -329,11 +326,9 @@ namespace GarbeBex.Syndication
 				return "";
 			}
 
-			string data = postguid_;
-			byte[] dataAsBytes = System.Text.Encoding.UTF8.GetBytes(data);
+			byte[] dataAsBytes = System.Text.Encoding.UTF8.GetBytes(postguid_);
 			byte[] hash = hasher.ComputeHash(dataAsBytes);
-			string signature = ConvertOld(hash);
-			return signature;
+			return ConvertOld(hash);
 		}
 
 		/// <summary>
@@ -346,11 +341,9 @@ namespace GarbeBex.Syndication
 				return "";
 			}
 
-			string data = postguid_;
-			byte[] dataAsBytes = System.Text.Encoding.UTF8.GetBytes(data);
+			byte[] dataAsBytes = System.Text.Encoding.UTF8.GetBytes(postguid_);
 			byte[] hash = hasher.ComputeHash(dataAsBytes);
-			string signature = Convert(hash);
-			return signature;
+			return Convert(hash);
 		}
 
 		public bool IsRead

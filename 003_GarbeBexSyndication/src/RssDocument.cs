@@ -435,10 +435,10 @@ namespace GarbeBex.Syndication
                     // FormatException and fails the whole Load.
                     isRead = Convert.ToBoolean(isReadStr);
                 }
-				string isPermeLink = "";
+				string isPermaLink = "";
 				if(itemGuidIsPermalinkPath_.Length > 0)
 				{
-					isPermeLink = StringUtils.GetChildAsText(nsm_, item, itemGuidIsPermalinkPath_);
+					isPermaLink = StringUtils.GetChildAsText(nsm_, item, itemGuidIsPermalinkPath_);
 				}
 				string author = StringUtils.GetChildAsText(nsm_, item, itemAuthorPath_);
 				string categories = StringUtils.GetMultiChildAsCSV(nsm_, item, itemCategoryPath_);
@@ -472,7 +472,7 @@ namespace GarbeBex.Syndication
 					{
 						// A missing isPermaLink is empty and so counts as true. Only "false" in
 						// any case, or "0", stops the guid from becoming the link.
-						if(isPermeLink.ToLower() != "false" && isPermeLink != "0")
+						if(isPermaLink.ToLower() != "false" && isPermaLink != "0")
 						{
 							link = postguid;
 							permalinkFlag = true;

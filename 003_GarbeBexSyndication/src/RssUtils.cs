@@ -22,8 +22,7 @@ namespace GarbeBex.Syndication
             byte[] toHash = System.Text.Encoding.UTF8.GetBytes(strToHash);
 
             byte[] hash = hasher.ComputeHash(toHash);
-            string hashOutput = Convert(hash);
-            return hashOutput;
+            return Convert(hash);
         }
 
         /// <summary>
@@ -38,8 +37,7 @@ namespace GarbeBex.Syndication
             byte[] hash = hasher.ComputeHash(toHash);
 
             // This must stay on the old digit format so identifiers stored earlier still match.
-            string hashOutput = ConvertOld(hash);
-            return hashOutput;
+            return ConvertOld(hash);
         }
 
         /// <summary>this is the normal Signature function; 
@@ -52,8 +50,7 @@ namespace GarbeBex.Syndication
             byte[] toHash = System.Text.Encoding.UTF8.GetBytes(strToHash);
             byte[] hash = hasher.ComputeHash(toHash);
 
-            string hashOutput = Convert(hash);
-            return hashOutput;
+            return Convert(hash);
         }
 
         /// <summary>this is the old Signature function; 
@@ -65,8 +62,7 @@ namespace GarbeBex.Syndication
             byte[] toHash = System.Text.Encoding.UTF8.GetBytes(strToHash);
             byte[] hash = hasher.ComputeHash(toHash);
 
-            string hashOutput = ConvertOld(hash);
-            return hashOutput;
+            return ConvertOld(hash);
             
         }
 

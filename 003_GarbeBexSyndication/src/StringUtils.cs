@@ -317,8 +317,7 @@ namespace GarbeBex.Syndication
 		// Passing false keeps the reader from replacing the encoding chosen above with one it
 		// detects itself.
 		StreamReader sr = new StreamReader(stream, encoding, false);
-		string retVal = sr.ReadToEnd();
-		return retVal;
+		return sr.ReadToEnd();
 		}
 
 		/// <summary>
@@ -388,14 +387,14 @@ namespace GarbeBex.Syndication
             while (docIndex < docSize)
             {
                 int oldDocIndex = docIndex;
-                int naIndex = entireDoc.IndexOf('&', oldDocIndex);
-                if (naIndex < 0) naIndex = docSize;
+                int ampersandIndex = entireDoc.IndexOf('&', oldDocIndex);
+                if (ampersandIndex < 0) ampersandIndex = docSize;
                 // CDATA is looked for only before the next '&', so an ampersand inside a CDATA
                 // section is reached first and may still be rewritten.
-                int nidx2 = entireDoc.IndexOf("<![CDATA[", oldDocIndex, naIndex - oldDocIndex);
-                if (nidx2 < 0) nidx2 = docSize;
+                int cdataIndex = entireDoc.IndexOf("<![CDATA[", oldDocIndex, ampersandIndex - oldDocIndex);
+                if (cdataIndex < 0) cdataIndex = docSize;
 
-                docIndex = Math.Min(naIndex, nidx2); // Increment docIndex to point to first interesting thing..
+                docIndex = Math.Min(ampersandIndex, cdataIndex); // Increment docIndex to point to first interesting thing..
 
                 if (docIndex == docSize) // Didn't find anything, so copy the rest
                 {
@@ -411,13 +410,13 @@ namespace GarbeBex.Syndication
                 {
                     // An unterminated CDATA section copies everything to the end; otherwise the
                     // copy ends with "]]>" and the scan goes on after it.
-                    int cx3 = entireDoc.IndexOf("]]>", docIndex);
-                    if (cx3 < 0)
-                        cx3 = docSize;
+                    int cdataEnd = entireDoc.IndexOf("]]>", docIndex);
+                    if (cdataEnd < 0)
+                        cdataEnd = docSize;
                     else
-                        cx3 += 3;
-                    eBuf.Append(entireDoc, docIndex, cx3 - docIndex);
-                    docIndex = cx3;
+                        cdataEnd += 3;
+                    eBuf.Append(entireDoc, docIndex, cdataEnd - docIndex);
+                    docIndex = cdataEnd;
                 }
                 else if (entireDoc[docIndex] == '&')
                 {
