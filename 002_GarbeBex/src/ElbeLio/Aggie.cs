@@ -313,8 +313,7 @@ namespace ElbeLio
 		public static Aggie CreateFromInitFile() 
 		{
 			AggieConfig config = AggieConfig.Create();
-			Aggie ag = CreateFromInitFileImpl(ref config);
-			return ag;
+			return CreateFromInitFileImpl(ref config);
 		}
 
 		public bool Init() {
@@ -534,11 +533,11 @@ namespace ElbeLio
 					byte[] buf = new byte[8192];
 					do {
 						bool completed = false;
-						IAsyncResult res2 = istream.BeginRead(buf, 0, 8192, null, null);
+						IAsyncResult readResult = istream.BeginRead(buf, 0, 8192, null, null);
 						// read with a timeout
-						completed = res2.AsyncWaitHandle.WaitOne(60000, true);
+						completed = readResult.AsyncWaitHandle.WaitOne(60000, true);
 						if (completed) {
-							bytesRead = istream.EndRead(res2);
+							bytesRead = istream.EndRead(readResult);
 						} else {
 							istream.Close();
 							return false;

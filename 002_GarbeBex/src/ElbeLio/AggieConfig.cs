@@ -49,8 +49,7 @@ namespace ElbeLio {
 		}
 
 		public static AggieConfig Create() {
-			AggieConfig info = new AggieConfig();
-			return info;
+			return new AggieConfig();
 		}
 	}
 }

@@ -117,7 +117,7 @@ namespace ElbeLio
 
             if (null != atts)
             {
-                XmlAttribute att = (XmlAttribute) n.Attributes ["xml:base"];
+                XmlAttribute att = n.Attributes ["xml:base"];
                 if (null != att)
                     return att.Value;
             }
@@ -128,8 +128,7 @@ namespace ElbeLio
             // instead.
             if (XmlNodeType.Attribute == n.NodeType)
             {
-                XmlAttribute attribute = ((XmlAttribute) n);
-                parent = attribute.OwnerElement;
+                parent = ((XmlAttribute) n).OwnerElement;
             }
             else
             {
@@ -306,9 +305,7 @@ namespace ElbeLio
             stream.Position = 0;
 
             StreamReader reader = new StreamReader (stream, encoding, false);
-            string xml = reader.ReadToEnd ();
-
-            return xml;
+            return reader.ReadToEnd ();
         }
 
         public static string LoadXmlHtmlCombo (ref XmlDocument doc, Stream stream)

@@ -107,7 +107,7 @@ namespace ElbeLio
 				if (url.Length > 0) 
 				{
 					res.Close();
-					((IDisposable)res).Dispose();
+					res.Dispose();
 				}
 				attempts++;
 			}
@@ -123,7 +123,7 @@ namespace ElbeLio
 				// check for matching If-Modified-Since or matching Etag
 				if (hres.StatusCode == HttpStatusCode.NotModified) {
 					res.Close();
-					((IDisposable)res).Dispose();
+					res.Dispose();
 					return true;
 				}
 			}
@@ -174,7 +174,7 @@ namespace ElbeLio
 				return false;
 			} finally {
 				res.Close();
-				((IDisposable)res).Dispose();
+				res.Dispose();
 			}
 		}
 

@@ -30,18 +30,18 @@ namespace ElbeLio
 					XmlTextWriter writer = new XmlTextWriter(fs, null);
 					writer.Formatting = Formatting.Indented;
 					writer.WriteStartDocument();
-					writer.WriteStartElement("httpCache"); // <httpCache>
+					writer.WriteStartElement(HttpCacheConsts.ROOT); // <httpCache>
 					// A null entry writes an item that has a URL only; the reader loads it with
 					// empty validators.
 					foreach(string curUrl in cache.Keys)
 					{
-						writer.WriteStartElement("item"); // <item>
-						writer.WriteElementString("url", curUrl);
+						writer.WriteStartElement(HttpCacheConsts.ITEM); // <item>
+						writer.WriteElementString(HttpCacheConsts.URL, curUrl);
 						HttpCacheInfo info = (HttpCacheInfo)cache[curUrl];
 						if(info != null)
 						{
-							writer.WriteElementString("etag", info.ETag);
-							writer.WriteElementString("lastModified", info.LastModified);
+							writer.WriteElementString(HttpCacheConsts.ETAG, info.ETag);
+							writer.WriteElementString(HttpCacheConsts.LASTMOD, info.LastModified);
 						}
 						writer.WriteEndElement();
 					}
@@ -69,16 +69,16 @@ namespace ElbeLio
 					XmlTextReader reader = new XmlTextReader(fs);
 					reader.XmlResolver = null;
 					reader.WhitespaceHandling = WhitespaceHandling.Significant;
-					reader.ReadStartElement("httpCache");
+					reader.ReadStartElement(HttpCacheConsts.ROOT);
 					do
 					{
-						reader.ReadStartElement("item");
-						string url = reader.ReadElementString("url");
-						string etag = readElementStringIfExists(reader, "etag", "");
-						string lastmod = readElementStringIfExists(reader, "lastModified", "");
+						reader.ReadStartElement(HttpCacheConsts.ITEM);
+						string url = reader.ReadElementString(HttpCacheConsts.URL);
+						string etag = readElementStringIfExists(reader, HttpCacheConsts.ETAG, "");
+						string lastmod = readElementStringIfExists(reader, HttpCacheConsts.LASTMOD, "");
 						mgr.Add(url, new HttpCacheInfo(etag, lastmod));
 						reader.ReadEndElement();
-					} while(reader.LocalName == "item");
+					} while(reader.LocalName == HttpCacheConsts.ITEM);
 				}
 			}
 			catch(Exception)

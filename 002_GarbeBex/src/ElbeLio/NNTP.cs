@@ -72,7 +72,7 @@ namespace ElbeLio
 				// The QUIT is written but its reply is never read before the socket closes.
 				connection.Close();
 				if( connection != null )
-					((IDisposable)connection).Dispose();
+					connection.Dispose();
 				connection = null;
 			}
 			catch( Exception )
@@ -176,8 +176,7 @@ namespace ElbeLio
 				}
 				catch( System.OverflowException e )
 				{
-					string msg = String.Format( "Error retrieving group information; response: {0}", response );
-					throw new ApplicationException( msg, e );
+					throw new ApplicationException( String.Format( "Error retrieving group information; response: {0}", response ), e );
 				}
 			}
 			else

@@ -28,14 +28,14 @@ namespace ElbeLio
 		{
 			int maxMessages = GarbeBex.ConfigInfo.MaxNNTPMessages;
 
-			string serverName = url.Remove( 0, 7 );
+			string restOfUrl = url.Remove( 0, 7 );
 			//NNTP urls do not obey the standard convention, they look like this:
 			//  nntp://news.example/dotnet.languages.csharp
 
 			//split on '/'
 			//  first portion is server name
 			//  second portion is the newsgroup name
-			string[] server_group = serverName.Split( new char[] { '/' }, 2 );
+			string[] server_group = restOfUrl.Split( new char[] { '/' }, 2 );
 			string server = server_group[ 0 ];
 			// A url without a '/' has no group and throws IndexOutOfRangeException here.
 			string group = server_group[ 1 ];
@@ -106,14 +106,14 @@ namespace ElbeLio
 					if( i > mostRecentId )
 						mostRecentId = i;
 
-					string found = Encoding.GetEncoding( "iso-8859-1" ).GetString( retrieved );
+					string rawArticle = Encoding.GetEncoding( "iso-8859-1" ).GetString( retrieved );
 
 					//look for the end of the headers
-					int headerEnd = found.IndexOf( "\r\n\r\n" );
+					int headerEnd = rawArticle.IndexOf( "\r\n\r\n" );
 					// An article with no blank line gives -1 here, and Substring throws, which
 					// aborts the whole download.
-					string headers = found.Substring( 0, headerEnd );
-					string tempbody = found.Substring( headerEnd + 4 );
+					string headers = rawArticle.Substring( 0, headerEnd );
+					string tempbody = rawArticle.Substring( headerEnd + 4 );
 
 					string body = "";
 					ByteString bytes = new ByteString( retrieved );
@@ -137,9 +137,8 @@ namespace ElbeLio
 					{
 						// The pattern has no "filename" group, so this value is always empty.
 						string filename = m.Groups[ "filename" ].Value;
-						string data = m.Value;
 						Uuencode uu = new Uuencode();
-						uu.AsciiChars = new ByteString( data );
+						uu.AsciiChars = new ByteString( m.Value );
 						uu.Decode();
 						Attachment att = new Attachment();
 						att.FileName = uu.FileName.ToString();
@@ -173,43 +172,43 @@ namespace ElbeLio
 					string from = "";
 					// Each header regex takes the first match anywhere in the headers, and ".*"
 					// stops at the line end, so the trailing CR is kept.
-					Regex fromRegex = new Regex( @"From: (?<from>.*)", RegexOptions.IgnoreCase );
-					Match m2 = fromRegex.Match( headers );
-					if( m2.Success )
+					Regex regex = new Regex( @"From: (?<from>.*)", RegexOptions.IgnoreCase );
+					Match match = regex.Match( headers );
+					if( match.Success )
 					{
-						from = m2.Groups[ "from" ].Value;
+						from = match.Groups[ "from" ].Value;
 					}
 
 					string subjectHdr = "";
-					fromRegex = new Regex( @"Subject: (?<subject>.*)", RegexOptions.IgnoreCase );
-					m2 = fromRegex.Match( headers );
-					if( m2.Success )
+					regex = new Regex( @"Subject: (?<subject>.*)", RegexOptions.IgnoreCase );
+					match = regex.Match( headers );
+					if( match.Success )
 					{
-						subjectHdr = m2.Groups[ "subject" ].Value;
+						subjectHdr = match.Groups[ "subject" ].Value;
 					}
 
 					string guid = "";
-					fromRegex = new Regex( @"Message-ID: (?<id>.*)", RegexOptions.IgnoreCase );
-					m2 = fromRegex.Match( headers );
-					if( m2.Success )
+					regex = new Regex( @"Message-ID: (?<id>.*)", RegexOptions.IgnoreCase );
+					match = regex.Match( headers );
+					if( match.Success )
 					{
-						guid = m2.Groups[ "id" ].Value;
+						guid = match.Groups[ "id" ].Value;
 					}
 
 					DateTime date = new DateTime();
-					fromRegex = new Regex( @"Date: (?<date>.*)", RegexOptions.IgnoreCase );
-					m2 = fromRegex.Match( headers );
-					if( m2.Success )
+					regex = new Regex( @"Date: (?<date>.*)", RegexOptions.IgnoreCase );
+					match = regex.Match( headers );
+					if( match.Success )
 					{
 						try
 						{
-							string strDate = m2.Groups[ "date" ].Value;
+							string strDate = match.Groups[ "date" ].Value;
 
 							//strip parenthesized comments
-							fromRegex = new Regex( @"\([^)]*\)" );
+							regex = new Regex( @"\([^)]*\)" );
 							// Comments such as "(PST)" are removed so that the suffix checks see
 							// the real zone.
-							strDate = fromRegex.Replace( strDate, "" );
+							strDate = regex.Replace( strDate, "" );
 							strDate = strDate.Trim();
 							
 							//dates are handled in four ways:
@@ -356,7 +355,7 @@ namespace ElbeLio
 				// exception propagates.
 				ms.Close();
 				if( ms != null )
-					((IDisposable)ms).Dispose();
+					ms.Dispose();
 
 				throw;
 			}

@@ -21,7 +21,7 @@ namespace ElbeLio
             {
                 // The items are copied into a new array, so an Add after this call does not change
                 // an array already returned. With no items the result is an empty array, not null.
-                RssItemInfo[] infos = new RssItemInfo[(uint)items_.Count];
+                RssItemInfo[] infos = new RssItemInfo[items_.Count];
                 if (infos.Length > 0)
                 {
                     int i = 0;

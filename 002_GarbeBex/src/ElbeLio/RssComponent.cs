@@ -146,8 +146,7 @@ namespace ElbeLio
 			string s = title_ + link_ + description_;
 			byte[] b = System.Text.Encoding.UTF8.GetBytes(s);
 			byte[] h = hasher.ComputeHash(b);
-			string sig = ConvertOld(h);
-			return sig;
+			return ConvertOld(h);
 		}
 
 		//Same as above, except using Base 64 conversion instead of the old decimal conversion
@@ -156,8 +155,7 @@ namespace ElbeLio
 			string s = title_ + link_ + description_;
 			byte[] b = System.Text.Encoding.UTF8.GetBytes(s);
 			byte[] h = hasher.ComputeHash(b);
-			string sig = Convert(h);
-			return sig;
+			return Convert(h);
 		}
 
 		//deprecated conversion routine
@@ -188,11 +186,9 @@ namespace ElbeLio
 			{
 				return "";
 			}
-			string s = postguid_;
-			byte[] b = System.Text.Encoding.UTF8.GetBytes(s);
+			byte[] b = System.Text.Encoding.UTF8.GetBytes(postguid_);
 			byte[] h = hasher.ComputeHash(b);
-			string sig = ConvertOld(h);
-			return sig;
+			return ConvertOld(h);
 		}
 
 		//Same as above, using Base64 conversion
@@ -202,11 +198,9 @@ namespace ElbeLio
 			{
 				return "";
 			}
-			string s = postguid_;
-			byte[] b = System.Text.Encoding.UTF8.GetBytes(s);
+			byte[] b = System.Text.Encoding.UTF8.GetBytes(postguid_);
 			byte[] h = hasher.ComputeHash(b);
-			string sig = Convert(h);
-			return sig;
+			return Convert(h);
 		}
 	}
 

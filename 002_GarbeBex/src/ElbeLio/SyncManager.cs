@@ -122,9 +122,7 @@ namespace ElbeLio
                 XmlElement subsElement = sync.GetChanges(this.machineId);             
                 // False as the last argument means the list is updated in place, not rebuilt, and
                 // full RSS data is not re-read when download-all is on.
-                bool hadItems = ProcessReadSites(subsElement, siteList, false);
-
-                return hadItems;
+                return ProcessReadSites(subsElement, siteList, false);
             }
             catch (Exception ex)
             {
@@ -362,8 +360,8 @@ namespace ElbeLio
             // Makes the returned element the document root so the absolute XPath "/ngopml/outline"
             // can match it.
             doc.AppendChild(subsElement);
-            XmlNamespaceManager xmlns2 = new XmlNamespaceManager(doc.NameTable);
-            xmlns2.AddNamespace("ng", "http://garbebex.com/schema/opml");
+            XmlNamespaceManager outlineNs = new XmlNamespaceManager(doc.NameTable);
+            outlineNs.AddNamespace("ng", "http://garbebex.com/schema/opml");
             XmlNodeList subsList = doc.DocumentElement.SelectNodes("/ngopml/outline");
             bool hadItems = (subsList != null && subsList.Count > 0);
 
@@ -417,7 +415,7 @@ namespace ElbeLio
                 }
                 else
                 {
-                    string foo = sub.OuterXml;
+                    string outlineXml = sub.OuterXml;
 
                     bool foundSite = false;
 
