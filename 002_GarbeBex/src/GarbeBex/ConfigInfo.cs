@@ -392,16 +392,15 @@ namespace GarbeBex
 				int proxyType = ReadCurrentUserInt("ProxyServerType", -1);
 				if (proxyType == -1)
 				{
-					bool useDefaultProxy = UseDefaultProxy;
-					if (useDefaultProxy)
-						proxyType = 0;
+					if (UseDefaultProxy)
+						proxyType = (int)ProxyType.DefaultProxy;
 					else if (ProxyAddress.Trim().Length > 0)
-						proxyType = 1;
+						proxyType = (int)ProxyType.CustomProxy;
 					else
-						proxyType = 2;
+						proxyType = (int)ProxyType.NoProxy;
 				}
 				if (proxyType == -1)
-					proxyType = 0;
+					proxyType = (int)ProxyType.DefaultProxy;
 				return (ProxyType)proxyType; 
 			}
 			set { WriteCurrentUser("ProxyServerType", (int)value); }
@@ -659,9 +658,9 @@ namespace GarbeBex
 			}
 		}
 
-		private static void WriteCurrentUser(string valueName, bool defValue)
+		private static void WriteCurrentUser(string valueName, bool newVal)
 		{
-			WriteCurrentUser(valueName, (defValue) ? 1 : 0);
+			WriteCurrentUser(valueName, (newVal) ? 1 : 0);
 		}
 		private static void WriteCurrentUser(string valueName, string newVal)
 		{

@@ -111,7 +111,7 @@ namespace GarbeBex
                 if ( url.Length > 0 )
                 {
                     res.Close();
-                    ( (IDisposable)res ).Dispose();
+                    res.Dispose();
                 }
 
                 numRedirects++;
@@ -126,7 +126,7 @@ namespace GarbeBex
             if ( (httpRes != null) && (httpRes.StatusCode == HttpStatusCode.NotModified) )
             {
                 res.Close();
-                ( (IDisposable)res ).Dispose();
+                res.Dispose();
 
                 return true;
             }
@@ -191,7 +191,7 @@ namespace GarbeBex
             finally
             {
                 res.Close();
-                ( (IDisposable)res ).Dispose();
+                res.Dispose();
             }
 
             return false;
@@ -246,7 +246,7 @@ namespace GarbeBex
                 inf = new HttpCacheInfo();
             }
 
-            string tempStr = "";
+            string redirectUrl = "";
 
             Uri reqUri = new Uri( req.RequestUri.ToString() );
 
@@ -263,14 +263,14 @@ namespace GarbeBex
             switch ( status )
             {
                 case HttpStatusCode.Moved:
-                    tempStr = new Uri( reqUri, res.Headers[ "location" ] ).ToString();
-                    newPermUrl = tempStr;
+                    redirectUrl = new Uri( reqUri, res.Headers[ "location" ] ).ToString();
+                    newPermUrl = redirectUrl;
                     redirServer = httpRes.ResponseUri.AbsoluteUri;
                     break;
                 case HttpStatusCode.Redirect:
                 case HttpStatusCode.MultipleChoices:
                 case HttpStatusCode.TemporaryRedirect:
-                    tempStr = new Uri( reqUri, res.Headers[ "location" ] ).ToString();
+                    redirectUrl = new Uri( reqUri, res.Headers[ "location" ] ).ToString();
                     break;
                 case HttpStatusCode.NotModified:
                     break;
@@ -301,7 +301,7 @@ namespace GarbeBex
             // update in cache (bcas it may be that it wasn't before if added with this download)
             Hashtable.Synchronized( cacheInfo )[ key ] = inf;
 
-            return tempStr;
+            return redirectUrl;
         }
 
         public void Add( string url, HttpCacheInfo i )

@@ -69,7 +69,7 @@ namespace GarbeBex
 		public void Connect(string address, int port)
 		{
 			// Connect to the NNTP server
-			connection = new TcpClient(address, (Int32) port);
+			connection = new TcpClient(address, port);
             connection.ReceiveTimeout = timeout;
 			NetworkStream stream = connection.GetStream();
 			StreamReader reader = new StreamReader(stream);
@@ -98,8 +98,7 @@ namespace GarbeBex
                 writer.Flush();
             
                 connection.Close();
-                IDisposable id = (IDisposable) connection;
-                if (id != null) id.Dispose();
+                connection.Dispose();
                 connection = null;
             }
             catch (Exception)
@@ -209,8 +208,7 @@ namespace GarbeBex
 				catch (OverflowException ovExcep)
 				{
 					// Oops. Strange.
-					string message = string.Format("Error retrieving group information; response: {0}", response);
-					throw new ApplicationException(message, ovExcep);
+					throw new ApplicationException(string.Format("Error retrieving group information; response: {0}", response), ovExcep);
 				}
 			}
 			else
@@ -466,10 +464,10 @@ namespace GarbeBex
 
 		    int bufPos = 0;
 		    int parsePos = 0;
-			int lineStart;
-            int lineEnd;
+			int responseStart;
+            int responseEnd;
 
-			String response = ReadLineFromStream(networkStream, ref buf, ref bufPos, buf.Length, ref parsePos, out lineStart, out lineEnd);
+			String response = ReadLineFromStream(networkStream, ref buf, ref bufPos, buf.Length, ref parsePos, out responseStart, out responseEnd);
 
 			if (response.StartsWith(expectedResponse))
 			{
@@ -480,9 +478,9 @@ namespace GarbeBex
 				do
 				{
 					// Read a line...
-				    int lineStart2;
-				    int lineEnd2;
-				    string line = ReadLineFromStream(networkStream, ref buf, ref bufPos, buf.Length, ref parsePos, out lineStart2, out lineEnd2);
+				    int lineStart;
+				    int lineEnd;
+				    string line = ReadLineFromStream(networkStream, ref buf, ref bufPos, buf.Length, ref parsePos, out lineStart, out lineEnd);
 
 					if (line == ".")
 					{
@@ -494,11 +492,11 @@ namespace GarbeBex
 
 						if (line.StartsWith(".."))
 						{
-							body.Append(buf, lineStart2 + 1, lineEnd2 - lineStart2);	// Remove 1 period at position 1...
+							body.Append(buf, lineStart + 1, lineEnd - lineStart);	// Remove 1 period at position 1...
 						}
 						else
 						{
-							body.Append(buf, lineStart2, lineEnd2 - lineStart2 + 1);
+							body.Append(buf, lineStart, lineEnd - lineStart + 1);
 						}
 					}
 				} while (!finished);

@@ -140,17 +140,14 @@ namespace GarbeBex
 					foreach (Match attachment in attachments)
 					{
 						// decode it
-                        string b = attachment.Value;
-
-
-						Uuencode encoder = new Uuencode();
-                        encoder.AsciiChars = new ByteString(b);
-						encoder.Decode();
+						Uuencode decoder = new Uuencode();
+                        decoder.AsciiChars = new ByteString(attachment.Value);
+						decoder.Decode();
 						
 						// add it
 						Attachment mimeAttachment = new Attachment();
-						mimeAttachment.FileName = encoder.FileName.ToString();
-						mimeAttachment.Content = encoder.Bytes;
+						mimeAttachment.FileName = decoder.FileName.ToString();
+						mimeAttachment.Content = decoder.Bytes;
 						
 						// add it to the mime attachment
 						mimeMessage.AddAttachment(mimeAttachment);						
@@ -380,7 +377,7 @@ namespace GarbeBex
 			{
 				outStream.Close();
 					if (outStream != null)
-						((IDisposable)outStream).Dispose();
+						outStream.Dispose();
 
 				throw;
 			} 
