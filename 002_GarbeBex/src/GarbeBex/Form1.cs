@@ -16,10 +16,6 @@ namespace GarbeBex
 	/// </summary>
 	public class Form1 : GlobalizedForm
 	{
-		private delegate void Action0();
-		private delegate void Action1(object a);
-		private delegate object Func0();
-
 		private PostManager postManager;
 		private NGNotifyIcon notifyIcon = null;
 		private Status progressDlg = null;
@@ -77,7 +73,7 @@ namespace GarbeBex
 		{
 			if (InvokeRequired)
 			{
-				Invoke(new Action0(ResetStats));
+				Invoke(new Action(ResetStats));
 				return;
 			}
 			lock (feedNames)
@@ -95,7 +91,7 @@ namespace GarbeBex
 		{
 			if (InvokeRequired)
 			{
-				Invoke(new Action1(AddFeedsObj), new object[] {names});
+				Invoke(new Action<object>(AddFeedsObj), new object[] {names});
 				return;
 			}
 			lock (feedNames)
@@ -124,7 +120,7 @@ namespace GarbeBex
 		{
 			if (InvokeRequired)
 			{
-				Invoke(new Action1(SetFeedDispositionObj), new object[] {new object[] {index, text, done}});
+				Invoke(new Action<object>(SetFeedDispositionObj), new object[] {new object[] {index, text, done}});
 				return;
 			}
 			if (index < 0)
@@ -154,7 +150,7 @@ namespace GarbeBex
 		{
 			if (InvokeRequired)
 			{
-				Invoke(new Action0(RetrieveComplete));
+				Invoke(new Action(RetrieveComplete));
 				return;
 			}
 			try
@@ -175,7 +171,7 @@ namespace GarbeBex
 		{
 			if (InvokeRequired)
 			{
-				Invoke(new Action0(ShowProgressDlg));
+				Invoke(new Action(ShowProgressDlg));
 				return;
 			}
 			if (progressDlg == null || progressDlg.IsDisposed)
@@ -207,7 +203,7 @@ namespace GarbeBex
 		{
 			if (InvokeRequired)
 			{
-				Invoke(new Action1(ShowBusyIconObj), new object[] {new object[] {busy, newPosts}});
+				Invoke(new Action<object>(ShowBusyIconObj), new object[] {new object[] {busy, newPosts}});
 				return;
 			}
 			if (busy)
@@ -264,7 +260,7 @@ namespace GarbeBex
 		{
 			if (InvokeRequired)
 			{
-				return (string)Invoke(new Func0(delegate {
+				return (string)Invoke(new Func<object>(delegate {
 					return AddItems(folderName, localFolderEID, items, ext, siteIndex, disposition, subscriptionId, autoFolderName);
 				}));
 			}
@@ -287,7 +283,7 @@ namespace GarbeBex
 		{
 			if (InvokeRequired)
 			{
-				Invoke(new Action1(SyncItemStatesObj), new object[] {states});
+				Invoke(new Action<object>(SyncItemStatesObj), new object[] {states});
 				return;
 			}
 			postManager.SyncItemStates(states);
@@ -306,7 +302,7 @@ namespace GarbeBex
 		{
 			if (InvokeRequired)
 			{
-				Invoke(new Action0(SyncFolders));
+				Invoke(new Action(SyncFolders));
 				return;
 			}
 			postManager.SyncFolders();
@@ -317,7 +313,7 @@ namespace GarbeBex
 		{
 			if (InvokeRequired)
 			{
-				Invoke(new Action0(UpdateItemsInCurrentFolder));
+				Invoke(new Action(UpdateItemsInCurrentFolder));
 				return;
 			}
 			postManager.UpdateItemsInCurrentFolder();
@@ -330,7 +326,7 @@ namespace GarbeBex
 		{
 			if (InvokeRequired)
 			{
-				return (bool)Invoke(new Func0(delegate {
+				return (bool)Invoke(new Func<object>(delegate {
 					return OKToMoveSubscription(title, url, redirectUrl, redirectingServer);
 				}));
 			}

@@ -88,9 +88,9 @@ namespace GarbeBex
 			GarbeBex.Util.Logger.Level level = GarbeBex.Util.Logger.Level.INFO;
 			if (icon == MessageBoxIcon.Error)
 				level = GarbeBex.Util.Logger.Level.FATAL;
-			else if (icon == MessageBoxIcon.Error || icon == MessageBoxIcon.Error)
+			else if (icon == MessageBoxIcon.Hand || icon == MessageBoxIcon.Stop)
 				level = GarbeBex.Util.Logger.Level.ERROR;
-			else if (icon == MessageBoxIcon.Warning || icon == MessageBoxIcon.Warning)
+			else if (icon == MessageBoxIcon.Warning || icon == MessageBoxIcon.Exclamation)
 				level = GarbeBex.Util.Logger.Level.WARN;
 
 			GarbeBex.Util.Logger.Log(

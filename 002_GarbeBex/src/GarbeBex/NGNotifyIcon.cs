@@ -129,7 +129,7 @@ namespace GarbeBex {
 				nidv1.hwnd = notifyWnd.Handle;
 				nidv1.uFlags = NIF_MESSAGE | NIF_ICON | NIF_TIP;
 				// The shell posts this message to notifyWnd's handle for mouse events on the icon.
-				nidv1.uCallbackMessage = 1026;
+				nidv1.uCallbackMessage = NGNotifyWindow.WM_NOTIFYICON;
 				nidv1.szTip = "";
 				nidv1.uID = 0;
 			} else {
@@ -137,7 +137,7 @@ namespace GarbeBex {
 				nid.hwnd = notifyWnd.Handle;
 				nid.uFlags = NIF_MESSAGE | NIF_ICON | NIF_TIP;
 				nid.uVersion = NOTIFYICON_VERSION;
-				nid.uCallbackMessage = 1026;
+				nid.uCallbackMessage = NGNotifyWindow.WM_NOTIFYICON;
 				nid.szTip = "";
 				nid.uID = 0;
 			}
@@ -290,7 +290,7 @@ namespace GarbeBex {
 			hideTimer.Start();
 		}
 
-		private void OnTimerTick(Object obj, EventArgs args) {
+		private void OnTimerTick(Object sender, EventArgs args) {
 			// The timer is disposed before hiding so it fires only once.
 			if (hideTimer != null) {
 				hideTimer.Dispose();

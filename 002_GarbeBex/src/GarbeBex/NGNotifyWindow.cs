@@ -11,7 +11,7 @@ namespace GarbeBex
 	/// </summary>
 	public class NGNotifyWindow : Form
 	{
-		private const int WM_NOTIFYICON = 1026;
+		internal const int WM_NOTIFYICON = 1026;
 		private const int WM_LBUTTONUP = 0x0202;
 		private const int WM_LBUTTONDBLCLK = 0x0203;
 		private const int WM_RBUTTONUP = 0x0205;

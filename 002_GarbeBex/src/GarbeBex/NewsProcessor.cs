@@ -487,11 +487,11 @@ namespace GarbeBex
             string oldSyncToken = s.SyncToken;
             try
             {
-                // The debug argument is true for every mode except Specific.
-                bool debug = (retrieveMode != RetrieveMode.Specific);
+                // The updateRetrieveTime argument is true for every mode except Specific.
+                bool updateRetrieveTime = (retrieveMode != RetrieveMode.Specific);
                 XmlDocument subResult = news.RetrieveAndParseSubscription(s,
                     retrieveTime, ConfigInfo.ShowOldItems || forceDownloadOldItems,
-                    forceDownload, true, this, debug);
+                    forceDownload, true, this, updateRetrieveTime);
 
                 // If a status redirect occurred, and we wanted to accept the redirect,
                 // then update the feed location. Currently we do this
@@ -1054,8 +1054,7 @@ namespace GarbeBex
 				// match, the exception reaches the caller.
 				string[] formatStrings = {"ddd, d MMM yyyy HH:mm:ss zzz","d MMM yyyy HH:mm:ss zzz",
 											 "ddd, d MMM yyyy HH:mm zzz","d MMM yyyy HH:mm zzz"};
-				DateTime res = DateTime.ParseExact(str.Trim(),formatStrings,CultureInfo.InvariantCulture,DateTimeStyles.None);
-			    return res;
+				return DateTime.ParseExact(str.Trim(),formatStrings,CultureInfo.InvariantCulture,DateTimeStyles.None);
 			}
 		}
 

@@ -188,8 +188,7 @@ namespace GarbeBex
                 string newText = _C(controlName, className);
                 if (newText != null)
                 {
-                    System.Reflection.PropertyInfo tField = obj.GetType().GetProperty("Text");
-                    tField.SetValue(obj, newText, null);
+                    obj.GetType().GetProperty("Text").SetValue(obj, newText, null);
                 }
             }
             catch (Exception)
