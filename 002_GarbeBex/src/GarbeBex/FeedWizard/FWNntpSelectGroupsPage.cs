@@ -209,9 +209,7 @@ namespace GarbeBex.FeedWizard
 			// ItemCheck fires before the new state is applied, so e.NewValue, not the item's
 			// current state, gives the user's choice.
 			string s = lstNntpGroups.Items[e.Index].ToString();
-			bool state =  (e.NewValue == CheckState.Checked);
-
-			if (state)
+			if (e.NewValue == CheckState.Checked)
 			{
 				if (selectedGroups.IndexOf(s) < 0)
 				{

@@ -252,12 +252,12 @@ namespace GarbeBex.FeedWizard
 
 					// This URL must be built exactly as in btnRelatedAdd_Click, or the match below
 					// finds no pending add to drop.
-					string rforUrl = ConfigInfo.NORLAZABaseURL + "ngws/svc/RelatedRSS.aspx?fid=" + krfi.FeedID;
-					InternalData.DeleteFeedUrls.Add(new FeedUrlInfo(rforUrl, true));
+					string relatedRssUrl = ConfigInfo.NORLAZABaseURL + "ngws/svc/RelatedRSS.aspx?fid=" + krfi.FeedID;
+					InternalData.DeleteFeedUrls.Add(new FeedUrlInfo(relatedRssUrl, true));
 					lstRelatedFeeds.Items.Remove(krfi);
 					foreach(FeedUrlInfo fui in InternalData.FeedUrls)
 					{
-						if (fui.Url.Equals(rforUrl))
+						if (fui.Url.Equals(relatedRssUrl))
 						{
 							InternalData.FeedUrls.Remove(fui);
 							// The break is required because removing from FeedUrls while the
@@ -316,8 +316,8 @@ namespace GarbeBex.FeedWizard
 
 				// For example, fid 42 gives the base URL followed by
 				// ngws/svc/RelatedRSS.aspx?fid=42, which is recorded for subscription.
-				string rforUrl = ConfigInfo.NORLAZABaseURL + "ngws/svc/RelatedRSS.aspx?fid=" + result;
-				InternalData.FeedUrls.Add(new FeedUrlInfo(rforUrl, true));
+				string relatedRssUrl = ConfigInfo.NORLAZABaseURL + "ngws/svc/RelatedRSS.aspx?fid=" + result;
+				InternalData.FeedUrls.Add(new FeedUrlInfo(relatedRssUrl, true));
 			}
 			catch (Exception ex) 
 			{

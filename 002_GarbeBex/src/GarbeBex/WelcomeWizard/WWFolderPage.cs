@@ -152,13 +152,12 @@ namespace GarbeBex.WelcomeWizard
             {
                 bool PickAgain = true;
 
-                ns = (NameSpace)((Microsoft.Office.Interop.Outlook._Application)
-                    (Wizard as WelcomeWizardForm).InternalData.idApp).GetNamespace("MAPI");
+                ns = (Wizard as WelcomeWizardForm).InternalData.idApp.GetNamespace("MAPI");
 
                 while (PickAgain)
                 {
                     PickAgain = false;
-					mapiFolder = (MAPIFolder) ns.PickFolder();
+					mapiFolder = ns.PickFolder();
 
 					if (mapiFolder != null)
 					{
@@ -271,8 +270,8 @@ namespace GarbeBex.WelcomeWizard
 			string ver = idApp.Version;
 			bool isNewUI = ver.StartsWith("10") || ver.StartsWith("11");
 
-			string url = System.Reflection.Assembly.GetExecutingAssembly().Location;
-			string dirName = System.IO.Path.GetDirectoryName(url);
+			string assemblyPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+			string dirName = System.IO.Path.GetDirectoryName(assemblyPath);
 
 			// Appends a separator only when one is missing, so a root such as "C:\" does not get a
 			// doubled backslash.

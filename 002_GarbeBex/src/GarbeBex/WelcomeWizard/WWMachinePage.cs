@@ -118,7 +118,7 @@ namespace GarbeBex.WelcomeWizard
             this.headerSeparator,
             this.headerPanel});
             this.Name = "WWMachinePage";
-            this.Enter += new System.EventHandler(this.WWMachinePage_Activated);
+            this.Enter += new System.EventHandler(this.WWMachinePage_Enter);
             this.ResumeLayout(false);
 
         }
@@ -138,11 +138,9 @@ namespace GarbeBex.WelcomeWizard
         {
             if (!base.OnSetActive())
                 return false;
-            bool popMachines = PopulateMachineList();
-            if (popMachines)
+            if (PopulateMachineList())
             {
-                string machine = Dns.GetHostName();
-                txtMachineName.Text = machine;
+                txtMachineName.Text = Dns.GetHostName();
                 if (lstMachines.Items.Count == 0)
                     skipPage = true;
             }
@@ -152,7 +150,7 @@ namespace GarbeBex.WelcomeWizard
         /// <summary>
         /// Wired to Enter. When skipPage is set, Next is triggered without user input.
         /// </summary>
-        private void WWMachinePage_Activated(object sender, EventArgs e)
+        private void WWMachinePage_Enter(object sender, EventArgs e)
         {
             if (skipPage)
                 (Wizard as GarbeBex.WizardBase.WizardForm).OnClickNext(sender, e);
@@ -282,11 +280,11 @@ namespace GarbeBex.WelcomeWizard
                 string[] machines = InternalData.News.GetSyncManager().GetSyncMachines();
 
                 lstMachines.Items.Clear();
-                foreach (string tmpS in machines)
+                foreach (string machineName in machines)
                 {
-                    if (tmpS.IndexOf("GarbeBex ", 0) < 0 && tmpS.ToString() != "")
+                    if (machineName.IndexOf("GarbeBex ", 0) < 0 && machineName != "")
                     {
-                        lstMachines.Items.Add(tmpS);
+                        lstMachines.Items.Add(machineName);
                     }
                 }
                 return true;
@@ -307,8 +305,7 @@ namespace GarbeBex.WelcomeWizard
         {
             // SelectedItem is null when nothing is selected, and setting Text to null leaves the
             // box empty.
-            string sMachineName = (string)lstMachines.SelectedItem;
-            txtMachineName.Text = sMachineName;
+            txtMachineName.Text = (string)lstMachines.SelectedItem;
         }
 	}
 }
