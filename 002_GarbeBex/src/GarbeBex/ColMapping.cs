@@ -270,10 +270,9 @@ namespace GarbeBex
         public string[] GetColumnTypeStrings()
         {
             // The order and text match the three values TypeFromString accepts.
-            string[] s = new string[] {_S("PropTypeText"),
+            return new string[] {_S("PropTypeText"),
 									   _S("PropTypeNumber"),
 								       _S("PropTypeDateTime")};
-            return s;
         }
 
         public string StringFromType(OlUserPropertyType propType)
@@ -363,11 +362,11 @@ namespace GarbeBex
         }
 
         //retrieve shared or user namespaces loaded earlier
-        public ParsingNamespace[] GetNamespaces(bool includePublic)
+        public ParsingNamespace[] GetNamespaces(bool shared)
         {
             ArrayList tempList = new ArrayList();
             // True returns only the shared list, not both; false returns only the private list.
-            if (includePublic)
+            if (shared)
                 tempList.AddRange(sharedNamespaces);
             else
                 tempList.AddRange(privateNamespaces);
@@ -388,10 +387,10 @@ namespace GarbeBex
         /// <summary>
         /// Like GetNamespaces, true returns only the shared list and false only the private one.
         /// </summary>
-        public PostItemCustomFieldInternal[] GetCustomFields(bool includePublic)
+        public PostItemCustomFieldInternal[] GetCustomFields(bool shared)
         {
             ArrayList tempList = new ArrayList();
-            if (includePublic)
+            if (shared)
                 tempList.AddRange(sharedColumns);
             else
                 tempList.AddRange(privateColumns);
@@ -494,8 +493,7 @@ namespace GarbeBex
         //returns a PostItemCustomField with the given data
         public PostItemCustomField GetNewCustomField(object data)
         {
-            PostItemCustomField field = new PostItemCustomField(FieldName, PropType, data);
-            return field;
+            return new PostItemCustomField(FieldName, PropType, data);
         }
 
 		public override bool Equals(object obj)

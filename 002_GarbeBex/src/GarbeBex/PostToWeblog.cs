@@ -276,8 +276,7 @@ namespace GarbeBex
             // Without the Multiline option, ^ means the start of the whole string, so only one
             // leading link tag is removed.
             Regex regex = new Regex( "^<link[^>]*>" );
-            string newBody = regex.Replace( body, "" );
-            return newBody;
+            return regex.Replace( body, "" );
         }
 
         /// <summary>
@@ -370,24 +369,23 @@ namespace GarbeBex
         /// </summary>
         private IBlogExtension LoadPlugin()
         {
-			string pi = ConfigInfo.PostingPlugInPath;
-			if (pi.Length == 0)
+			string plugInPath = ConfigInfo.PostingPlugInPath;
+			if (plugInPath.Length == 0)
 				return null;
 
 			string dir = GetPlugInDirectory();
-            string assemblyPath = dir + pi;
+            string assemblyPath = dir + plugInPath;
 
             System.Type interfaceType = typeof(IBlogExtension);
 
-			Assembly a = Assembly.LoadFrom(assemblyPath);
+			Assembly assembly = Assembly.LoadFrom(assemblyPath);
 
-			Type[] types = a.GetTypes();
-            foreach (System.Type t in types)
+			Type[] types = assembly.GetTypes();
+            foreach (System.Type type in types)
             {
-                if (interfaceType.IsAssignableFrom(t) )
+                if (interfaceType.IsAssignableFrom(type) )
                 {
-                    IBlogExtension extension = (IBlogExtension)Activator.CreateInstance(t);
-                    return(extension);
+                    return (IBlogExtension)Activator.CreateInstance(type);
                 }
             }
 
@@ -406,8 +404,7 @@ namespace GarbeBex
             {
                 dir = dir + "\\";
             }
-            string pluginDir = dir + "plugins\\";
-            return pluginDir;
+            return dir + "plugins\\";
         }
 
         /// <summary>
@@ -417,9 +414,9 @@ namespace GarbeBex
         protected string ProcessDescription(string desc)
         {
             if (desc.Length == 0) return desc;
-            Regex body = new Regex(@"<body[^>]*>(?<content>[\s\S]*)</body>", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+            Regex regex = new Regex(@"<body[^>]*>(?<content>[\s\S]*)</body>", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 
-            Match m = body.Match(desc);
+            Match m = regex.Match(desc);
             if (m.Success)
                 desc = m.Groups["content"].Value;
 
@@ -428,62 +425,62 @@ namespace GarbeBex
             {
                 // Quoted face values are stripped first. The unquoted pattern below then catches
                 // the remaining face=value forms. The same order is used for size.
-                body = new Regex(@"(?<start><font[^>]*)(?<face>face=['""][^'""]*['""][^ >]*)(?<end>[ >])", RegexOptions.Multiline | RegexOptions.IgnoreCase);
-                desc = body.Replace(desc, "${start}${end}");
+                regex = new Regex(@"(?<start><font[^>]*)(?<face>face=['""][^'""]*['""][^ >]*)(?<end>[ >])", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+                desc = regex.Replace(desc, "${start}${end}");
 
-                body = new Regex(@"(?<start><font[^>]*)(?<face>face=[^ >]*)(?<end>[ >])", RegexOptions.Multiline | RegexOptions.IgnoreCase);
-                desc = body.Replace(desc, "${start}${end}");
+                regex = new Regex(@"(?<start><font[^>]*)(?<face>face=[^ >]*)(?<end>[ >])", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+                desc = regex.Replace(desc, "${start}${end}");
 
-                body = new Regex(@"(?<start><font[^>]*)(?<size>size=['""][^'""]*['""][^ >]*)(?<end>[ >])", RegexOptions.Multiline | RegexOptions.IgnoreCase);
-                desc = body.Replace(desc, "${start}${end}");
+                regex = new Regex(@"(?<start><font[^>]*)(?<size>size=['""][^'""]*['""][^ >]*)(?<end>[ >])", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+                desc = regex.Replace(desc, "${start}${end}");
 
-                body = new Regex(@"(?<start><font[^>]*)(?<size>size=[^ >]*)(?<end>[ >])", RegexOptions.Multiline | RegexOptions.IgnoreCase);
-                desc = body.Replace(desc, "${start}${end}");
+                regex = new Regex(@"(?<start><font[^>]*)(?<size>size=[^ >]*)(?<end>[ >])", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+                desc = regex.Replace(desc, "${start}${end}");
 
                 // Removes one font-size or font-face declaration from an inline style attribute
                 // and keeps the quote or semicolon that follows it.
-                body = new Regex(@"(?<start><[^>]*style=['""][^'"";]*)(?<size>font-size:[^'"";]*)(?<end>['"";][^>]*[ >])", RegexOptions.Multiline | RegexOptions.IgnoreCase);
-                desc = body.Replace(desc, "${start}${end}");
+                regex = new Regex(@"(?<start><[^>]*style=['""][^'"";]*)(?<size>font-size:[^'"";]*)(?<end>['"";][^>]*[ >])", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+                desc = regex.Replace(desc, "${start}${end}");
 
-                body = new Regex(@"(?<start><[^>]*style=['""][^'"";]*)(?<size>font-face:[^'"";]*)(?<end>['"";][^>]*[ >])", RegexOptions.Multiline | RegexOptions.IgnoreCase);
-                desc = body.Replace(desc, "${start}${end}");
+                regex = new Regex(@"(?<start><[^>]*style=['""][^'"";]*)(?<size>font-face:[^'"";]*)(?<end>['"";][^>]*[ >])", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+                desc = regex.Replace(desc, "${start}${end}");
 
                 // Unwraps font tags left without attributes and keeps their content. The DEPTH
                 // group balances nested font tags so the match ends at the matching close tag.
-                body = new Regex(
+                regex = new Regex(
                     @"<font\s*>
                           (?<middle> (?> <font (?<DEPTH>) | </font (?<-DEPTH>) | .? )*? )
                           (?(DEPTH)(?!)) </font>",
                     RegexOptions.Singleline | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
-                string b = "";
-                string n = desc;
+                string previous = "";
+                string current = desc;
                 int repConstraint=0;
                 // Each pass can expose a newly bare outer tag, so the replace repeats until
                 // nothing changes, with a cap of five passes.
-                while ((b != n) && (repConstraint<5))
+                while ((previous != current) && (repConstraint<5))
                 {
-                    b = n;
-                    n = body.Replace(b, "${middle}");
+                    previous = current;
+                    current = regex.Replace(previous, "${middle}");
                     repConstraint++;
                 }
-                desc = n;
+                desc = current;
 
                 // The same unwrapping for span tags that have no attributes or an empty style.
-                body = new Regex(
+                regex = new Regex(
                     @"<span\ +(style=(''|""""))?\s*>
                           (?<middle> (?> <span (?<DEPTH>) | </span (?<-DEPTH>) | .? )*? )
                           (?(DEPTH)(?!)) </span>",
                     RegexOptions.Singleline | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
-                b = "";
-                n = desc;
+                previous = "";
+                current = desc;
                 repConstraint = 0;
-                while ((b != n) && (repConstraint<5))
+                while ((previous != current) && (repConstraint<5))
                 {
-                    b = n;
-                    n = body.Replace(b, "${middle}");
+                    previous = current;
+                    current = regex.Replace(previous, "${middle}");
                     repConstraint++;
                 }
-                desc = n;
+                desc = current;
             }
 
             if (ConfigInfo.PostCleanHtml)
@@ -492,35 +489,35 @@ namespace GarbeBex
                 {
                     // Removes any tag whose name has a prefix, such as o:p, including closing
                     // tags.
-                    body = new Regex(@"<[\s]*/?\w*:[^>]*>");
-                    desc = body.Replace(desc, "");
+                    regex = new Regex(@"<[\s]*/?\w*:[^>]*>");
+                    desc = regex.Replace(desc, "");
                 }
 
                 if (ConfigInfo.PostCleanRemoveSpans)
                 {
                     // Unwraps spans whose class is nine digits, a dash and eight digits, looping
                     // with the same five-pass cap.
-                    body = new Regex(
+                    regex = new Regex(
                         @"<span\s+class=['""]?[0-9]{9}-[0-9]{8}['""]?\s*>
                               (?<middle> (?> <span (?<DEPTH>) | </span (?<-DEPTH>) | .? )*? )
                               (?(DEPTH)(?!)) </span>",
                         RegexOptions.Singleline | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
-                    string b = "";
-                    string n = desc;
+                    string previous = "";
+                    string current = desc;
                     int repConstraint = 0;
-                    while ((b != n) && (repConstraint < 5))
+                    while ((previous != current) && (repConstraint < 5))
                     {
-                        b = n;
-                        n = body.Replace(b, "${middle}");
+                        previous = current;
+                        current = regex.Replace(previous, "${middle}");
                         repConstraint++;
                     }
-                    desc = n;
+                    desc = current;
                 }
 
                 if (ConfigInfo.PostCleanRemoveXmlns)
                 {
-                    body = new Regex(@"< *\?xml:namespace[^>]*?>");
-                    desc = body.Replace(desc, "");
+                    regex = new Regex(@"< *\?xml:namespace[^>]*?>");
+                    desc = regex.Replace(desc, "");
                 }
 
                 if (ConfigInfo.PostCleanUseTidy)
@@ -540,15 +537,15 @@ namespace GarbeBex
             // Collapses the text onto one line. Each pre block is kept whole with its line breaks,
             // and every other non-empty line, up to a pre block that begins on it, is joined with
             // a single space. For example, "a\r\n\r\nb" becomes "a b".
-            body = new Regex(@"(<pre\s*>(?> <pre (?<DEPTH>) | </pre (?<-DEPTH>) | .? )* (?(DEPTH)(?!))</pre\s*>) | ((?!<pre\s*>)[^\r\n])+", RegexOptions.Singleline | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
-            MatchCollection amatch = body.Matches(desc);
-            string desc2 = "";
-            for (int i = 0; i < amatch.Count; i++)
+            regex = new Regex(@"(<pre\s*>(?> <pre (?<DEPTH>) | </pre (?<-DEPTH>) | .? )* (?(DEPTH)(?!))</pre\s*>) | ((?!<pre\s*>)[^\r\n])+", RegexOptions.Singleline | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
+            MatchCollection matches = regex.Matches(desc);
+            string joined = "";
+            for (int i = 0; i < matches.Count; i++)
             {
-                if (desc2.Length > 0) desc2 += " ";
-                desc2 += amatch[i].Value;
+                if (joined.Length > 0) joined += " ";
+                joined += matches[i].Value;
             }
-            desc = desc2;
+            desc = joined;
  
             return desc;
         }
@@ -560,12 +557,12 @@ namespace GarbeBex
         public static void Cleanup() 
         {
             // We're cleaning up.
-            foreach (PostToWeblog thePost in pendingList) 
+            foreach (PostToWeblog pending in pendingList) 
             {
-                if (thePost != null) 
+                if (pending != null) 
                 {
-                    thePost.RemovePostItemHandler();
-                    thePost.Dispose();
+                    pending.RemovePostItemHandler();
+                    pending.Dispose();
                 }
             }
         }
