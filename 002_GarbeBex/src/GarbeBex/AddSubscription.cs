@@ -733,7 +733,7 @@ namespace GarbeBex
 								//need to wait until we add the feed to server
 								//so that we don't try moving the subscription
 								//before it's on the server
-								news.MoveSusbcription(subscrip, mFolder.EntryID);
+								news.MoveSubscription(subscrip, mFolder.EntryID);
 							}
 
 							//if the folder is manually specified we need to make sure
@@ -1052,9 +1052,9 @@ namespace GarbeBex
 					mFolder = tempFolder;
 				}
 			}
-			catch (Exception e4)
+			catch (Exception ex)
 			{
-				Logger.Log(Logger.Level.ERROR, "Exception picking folder", e4);
+				Logger.Log(Logger.Level.ERROR, "Exception picking folder", ex);
 			}
 			finally 
 			{

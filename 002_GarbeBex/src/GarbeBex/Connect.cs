@@ -186,9 +186,7 @@ namespace GarbeBex
 					// Closing releases this process's handle on the per-user mutex, so a later
 					// instance no longer sees one as running.
 					appMutex.Close();
-					IDisposable iDisposable = appMutex;
-					if (iDisposable != null)
-						iDisposable.Dispose();
+					appMutex.Dispose();
 
 					appMutex = null;
                 }
@@ -566,8 +564,8 @@ namespace GarbeBex
 				scheduler.UpdateLastChecked (-1);
 
 				// retrieve the initial set of news.
-				NewsProcessor np2 = new NewsProcessor (postManager, news);
-				np2.StartRetrieve (NewsProcessor.RetrieveMode.All);		
+				NewsProcessor np = new NewsProcessor (postManager, news);
+				np.StartRetrieve (NewsProcessor.RetrieveMode.All);		
 			}
 						
 			// Notify all explorers to change the toolbar state for activation
@@ -957,7 +955,7 @@ namespace GarbeBex
                                     {
                                         // With subscription sync on, the move is also recorded on
                                         // the sync side so the chosen folder carries over.
-                                        news.MoveSusbcription(sub, folder.EntryID);
+                                        news.MoveSubscription(sub, folder.EntryID);
                                     }
                                 }
                                 // The folder is released only after its Name and EntryID have been
@@ -1171,8 +1169,7 @@ namespace GarbeBex
 
 			// go through each new URL and add them to the list
 
-			int newFeedCount = feedWizard.FeedUrls.Count;
-			if (newFeedCount > 0)
+			if (feedWizard.FeedUrls.Count > 0)
 			{
 				System.Collections.ArrayList newAdds = new System.Collections.ArrayList ();
 				try
@@ -1226,7 +1223,7 @@ namespace GarbeBex
 										sub.LocalFolderEID = folder.EntryID;
 										if (ConfigInfo.NORLAZASyncSubscriptions)
 										{
-											news.MoveSusbcription(sub, folder.EntryID);
+											news.MoveSubscription(sub, folder.EntryID);
 										}
 									}
 									if (folder != null)
@@ -1436,13 +1433,13 @@ namespace GarbeBex
 			bool isWin2kOrXp			= (os.Platform == PlatformID.Win32NT) && !(os.Version.Major < 5);
 			// This is true for every NT version. The else-if below therefore catches only NT with
 			// a major version below 5, because 5 and up are taken by the first branch.
-			bool isWin2k				= (os.Platform == PlatformID.Win32NT);
+			bool isWinNT				= (os.Platform == PlatformID.Win32NT);
 			string mutexName			= "";
 			if (isWin2kOrXp)
 			{
 				mutexName = "Global\\GarbeBex__" + System.Environment.UserDomainName + "__" + System.Environment.UserName;
 			}
-			else if (isWin2k) // setting is NT(2), XP(3), 2003(4)
+			else if (isWinNT) // setting is NT(2), XP(3), 2003(4)
 			{
 				mutexName = "GarbeBex__" + System.Environment.UserDomainName + "__" + System.Environment.UserName;
 			}
@@ -1512,11 +1509,11 @@ namespace GarbeBex
 					// Convert the long file name and location stripped of any parameters
 					// to the short form for comparison.
 					System.Text.StringBuilder buffer;
-					string gavAssemDir=NGUtils.GetAssemblyDir();
+					string assemblyDir=NGUtils.GetAssemblyDir();
 					buffer = new System.Text.StringBuilder(4096);
 					// Buffers of 4096 characters are passed with their matching capacity. The
 					// return value is not checked, so a failed call leaves the builder empty.
-					GetShortPathName(gavAssemDir + @"NGFeedExt.exe",buffer,4096);
+					GetShortPathName(assemblyDir + @"NGFeedExt.exe",buffer,4096);
 
 					// only take the necessary length, strip 
 					string dir = location.Substring( 0, location.Length - 3 );
@@ -1624,7 +1621,7 @@ namespace GarbeBex
 		public void CreateDiagEmail (System.Exception exc)
 		{
              // create the message
-            Microsoft.Office.Interop.Outlook.MailItem diagnostics = (Microsoft.Office.Interop.Outlook.MailItem) (Microsoft.Office.Interop.Outlook.MailItem) applicationObject.CreateItem(Microsoft.Office.Interop.Outlook.OlItemType.olMailItem);
+            Microsoft.Office.Interop.Outlook.MailItem diagnostics = (Microsoft.Office.Interop.Outlook.MailItem) applicationObject.CreateItem(Microsoft.Office.Interop.Outlook.OlItemType.olMailItem);
 			// set the recipients
 		    diagnostics.Recipients.Add("support@feedreader.example");
 			// set the subject

@@ -635,7 +635,7 @@ namespace GarbeBex
                     txtUrl.ReadOnly = true;
 
                     bool AutoPlacement = EditSites[0].AutoFolderName;
-                    string FolderEid = EditSites[0].FolderName;
+                    string FolderName = EditSites[0].FolderName;
                     bool SameFolder = true;
                     chkSynchronize.Checked = false;
                     bool hasPrivate = false;
@@ -650,7 +650,7 @@ namespace GarbeBex
                             SameFolder = false;
                         }
                         if(!AutoPlacement)
-                            if(EditSites[i].FolderName != FolderEid)
+                            if(EditSites[i].FolderName != FolderName)
                             {
                                 SameFolder = false;
                             }
@@ -693,13 +693,13 @@ namespace GarbeBex
                     {
                         if(AutoPlacement)
                             chkAuto.Checked = true;
-                        else if(FolderEid.Length == 0)
+                        else if(FolderName.Length == 0)
                             chkBase.Checked = true;
                         else
                         {
                             chkSpecific.Checked = true;
                             txtFolderName.Enabled = true;
-                            txtFolderName.Text = FolderEid;
+                            txtFolderName.Text = FolderName;
                         }
                     }
 
@@ -781,19 +781,19 @@ namespace GarbeBex
                     }
 
                     //Set ModifiedPosts status
-                    bool UseGuidStatus = !(EditSites[0].UseGuid);
-                    bool SameUseGuidStatus = true;
+                    bool ModifiedPosts = !(EditSites[0].UseGuid);
+                    bool SameModifiedPosts = true;
                     for(int i=1; i<EditSites.Length; i++)
                     {
-                        if(EditSites[i].UseGuid == UseGuidStatus)
+                        if(EditSites[i].UseGuid == ModifiedPosts)
                         {
-                            SameUseGuidStatus = false;
+                            SameModifiedPosts = false;
                             break;
                         }
                     }
 
-                    if(SameUseGuidStatus)
-                        chkModifiedPosts.Checked = UseGuidStatus;
+                    if(SameModifiedPosts)
+                        chkModifiedPosts.Checked = ModifiedPosts;
                     else
                         chkModifiedPosts.CheckState = CheckState.Indeterminate;
 
@@ -1076,10 +1076,10 @@ namespace GarbeBex
                 // has its SyncUrl cleared.
                 for (int i=0; i<EditSites.Length;i++)
                 {
-                    bool AreWeNNTP = Subscription.SubscriptionIsPrivate(EditSites[i].url);
+                    bool IsPrivateUrl = Subscription.SubscriptionIsPrivate(EditSites[i].url);
                     EditSites[i].IsPrivate = (EditSites[i].IsNNTPSubscription())
                         ||(chkSynchronize.CheckState == CheckState.Indeterminate ? EditSites[i].IsPrivate : !chkSynchronize.Checked)
-                        || (AreWeNNTP);
+                        || (IsPrivateUrl);
                     if(EditSites[i].IsPrivate == true)
                         EditSites[i].SyncUrl = "";
                 }
@@ -1138,7 +1138,7 @@ namespace GarbeBex
                 // The local folder ID is only rewritten when placement or folder name actually
                 // changed. A folder picked for the specific placement takes priority. A base
                 // placement (not auto, empty name) maps to the configured news folder. Otherwise
-                // the ID is cleared, and an empty ID is never sent to MoveSusbcription.
+                // the ID is cleared, and an empty ID is never sent to MoveSubscription.
                 if(changed)
                 {
                     if(mFolder != null && chkSpecific.Checked)
@@ -1149,7 +1149,7 @@ namespace GarbeBex
                         EditSites[i].LocalFolderEID = "";
                     if(ConfigInfo.NORLAZASyncSubscriptions)
                         if(EditSites[i].LocalFolderEID != "")
-                            news.MoveSusbcription(EditSites[i],EditSites[i].LocalFolderEID);
+                            news.MoveSubscription(EditSites[i],EditSites[i].LocalFolderEID);
                 }
             }
 
@@ -1239,7 +1239,7 @@ namespace GarbeBex
         }
 
         /// <summary>
-        /// The current folder is kept in temp so it can be restored if the pick is rejected or
+        /// The current folder is kept in previousFolder so it can be restored if the pick is rejected or
         /// cancelled. A rejected pick is one outside the news folder tree. The MAPI namespace COM
         /// object is always released.
         /// </summary>
@@ -1247,7 +1247,7 @@ namespace GarbeBex
         {
             NameSpace ns = this.postManager.Application.GetNamespace("MAPI");
 
-            MAPIFolder temp = mFolder;
+            MAPIFolder previousFolder = mFolder;
             mFolder = null;
 
             try
@@ -1260,13 +1260,13 @@ namespace GarbeBex
                     {
                         MsgBox(MessageBoxButtons.OK, MessageBoxIcon.Error, "SelectedFolderNoUnderNews");
                         NGUtils.ReleaseComObject(mFolder);
-                        mFolder = temp;
+                        mFolder = previousFolder;
                     }
                     else
                     {
-                        if(temp != null)	//Not likely, but handle it anyway
+                        if(previousFolder != null)	//Not likely, but handle it anyway
                         {
-                            NGUtils.ReleaseComObject(temp);
+                            NGUtils.ReleaseComObject(previousFolder);
                         }
 
                         txtFolderName.Text = mFolder.Name;
@@ -1275,7 +1275,7 @@ namespace GarbeBex
                 }
                 else
                 {
-                    mFolder = temp;
+                    mFolder = previousFolder;
                 }
 
             }

@@ -38,7 +38,7 @@ namespace GarbeBex
             outlookApp = app;
             // isOutlookXP is true only for version strings starting "10" or "11", and every
             // version-specific branch below depends on it.
-            string versionNumber = ((_Application)app).Version;
+            string versionNumber = app.Version;
             isOutlookXP = (versionNumber.StartsWith("10") ||
                 versionNumber.StartsWith("11"));
 			
@@ -223,7 +223,6 @@ namespace GarbeBex
 				    if (newsFolder != null)
 				    {
 					    int count = newsFolder.Folders.Count;
-					    string oldEID = ConfigInfo.NewsFolderStoreID;
 					    NGUtils.ReleaseComObject(newsFolder);
 				    }
 
@@ -410,12 +409,8 @@ namespace GarbeBex
 
         protected MAPIFolder PromptForFolder(NameSpace ns)
         {
-            MAPIFolder rv = null;
-
             SelectFolder selectFolder = new SelectFolder(IsOutlookXP());
-            rv = selectFolder.PromptForFolder(ns);
-            
-            return rv;
+            return selectFolder.PromptForFolder(ns);
         }
 
         public void UnlockNewPosts()
@@ -714,11 +709,11 @@ namespace GarbeBex
 
                     if (tableRecord.entryId != "")
                     {
-                        if (tableRecord.state < 2)
+                        if (tableRecord.state < (int)PostSyncData.MaskStates.Deleted)
                         {
                             MarkPostRead(ns, ConfigInfo.NewsFolderStoreID, tableRecord.entryId, (tableRecord.state != 0));
                         }
-                        else if ((tableRecord.state | 2) != 0)
+                        else if ((tableRecord.state | (int)PostSyncData.MaskStates.Deleted) != 0)
                         {
                             PostItem post = null;
                             try
@@ -1073,8 +1068,8 @@ namespace GarbeBex
                         SyncFolders(ngFolderID, SyncedFolderIDs);
                     }
 
-                    folderSyncData.RestAllMoved();
-                    folderSyncData.RestAllRenamed();
+                    folderSyncData.ResetAllMoved();
+                    folderSyncData.ResetAllRenamed();
 
                     folderSyncData.SaveFolderData();
                 }
@@ -1487,7 +1482,7 @@ namespace GarbeBex
 			MAPIFolder parentFolder = null;
 
 
-			string newFolderEID = "";
+			string newFolderID = "";
 
             // The lock is taken before the try and released in finally with the folder lock, so
             // the early return for a blank name also unlocks.
@@ -1512,7 +1507,7 @@ namespace GarbeBex
                     {
                         Logger.Log(Logger.Level.WARN, "PostManager.GetFolderEID - folderSyncData is empty - find folder using FolderInfos failed - creating folder in base news folder");
                         subFolders = newsFolder.Folders;
-                        folderSyncData.InsertFolderData(newFolderEID,
+                        folderSyncData.InsertFolderData(newFolderID,
                             folderName, "0", "", "",
                             1, 0, 0);
                         folder = subFolders.Add(folderName,
@@ -1530,22 +1525,22 @@ namespace GarbeBex
                 {
                     if (subscriptionID != 0)
                     {
-                        newFolderEID = subscriptionID.ToString();
+                        newFolderID = subscriptionID.ToString();
                     }
-                    if (newFolderEID == "")
+                    if (newFolderID == "")
                     {
                         Logger.Error("Could not find folder '{0}' in sync.db using subscription ID - looking by name, subscription ID = {1}, autoFolder = {2}",
                             folderName, subscriptionID, AutoFolder);
-                        newFolderEID = folderSyncData.GetFolderIDFromFolderName(folderName);
+                        newFolderID = folderSyncData.GetFolderIDFromFolderName(folderName);
                     }
 
-                    folderSyncData.LockFolder(newFolderEID);
-                    parentFolderEID = folderSyncData.GetParentEIDFromChildID(newFolderEID);
+                    folderSyncData.LockFolder(newFolderID);
+                    parentFolderEID = folderSyncData.GetParentEIDFromChildID(newFolderID);
                     if (parentFolderEID == "")
                     {
                         Logger.Error("Could not find a parent folder EID for folder '{0}' - will build backwards from this point, subscription ID = {1}, autoFolder = {2}",
                             folderName, subscriptionID, AutoFolder);
-                        parentFolderEID = BuildFolderTree(newFolderEID);
+                        parentFolderEID = BuildFolderTree(newFolderID);
                     }
                     parentFolder = GetFolderFromEID(parentFolderEID, false);
                     if (parentFolder == null)
@@ -1589,11 +1584,11 @@ namespace GarbeBex
                     {
                         // An ID of "0" or "" is replaced by "-1"; "0" is also the parent ID given
                         // to top-level folders.
-                        if (newFolderEID == "0" || newFolderEID == "")
-                            newFolderEID = "-1";			// -1 means always rebuild this folder
-                        if (!folderSyncData.HasFolderId(newFolderEID))
+                        if (newFolderID == "0" || newFolderID == "")
+                            newFolderID = "-1";			// -1 means always rebuild this folder
+                        if (!folderSyncData.HasFolderId(newFolderID))
                         {
-                            folderSyncData.InsertFolderData(newFolderEID,
+                            folderSyncData.InsertFolderData(newFolderID,
                                 folderName, "0", "", "",
                                 1, 0, 0);
                         }
@@ -1604,9 +1599,9 @@ namespace GarbeBex
                     }
 
                     currentEID = folder.EntryID;
-                    folderSyncData.SetFolderEID(newFolderEID, currentEID);
-                    folderSyncData.SetFolderAsSubscription(newFolderEID);
-                    if (newFolderEID == "-1")
+                    folderSyncData.SetFolderEID(newFolderID, currentEID);
+                    folderSyncData.SetFolderAsSubscription(newFolderID);
+                    if (newFolderID == "-1")
                     {
                         folderSyncData.SetFolderID(folder.EntryID, folder.EntryID);
                     }
@@ -1634,7 +1629,7 @@ namespace GarbeBex
 				{
 					NGUtils.ReleaseComObject(parentFolder);
 				}
-				folderSyncData.UnlockFolder(newFolderEID);
+				folderSyncData.UnlockFolder(newFolderID);
                 folderSyncData.UnlockFolderSyncData();
 			}
 

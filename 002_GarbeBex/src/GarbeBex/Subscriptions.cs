@@ -67,21 +67,19 @@ namespace GarbeBex
 
 				int width = 0;
 				int height = 0;
-				// The names are crossed: "width" takes the saved height (part 3) and "height"
-				// takes the saved width (part 2). Each is clamped against the matching screen
-				// side, and the Size below swaps them back. For example, a saved height of 1200 on
-				// a 1080-pixel-high virtual screen becomes 1005.
-				width = Convert.ToInt32(parts[3]);
-				height = Convert.ToInt32(parts[2]);
+				// Each side is clamped against the matching screen side. For example, a saved
+				// height of 1200 on a 1080-pixel-high virtual screen becomes 1005.
+				height = Convert.ToInt32(parts[3]);
+				width = Convert.ToInt32(parts[2]);
 
 				Rectangle r = SystemInformation.VirtualScreen;
-				if(r.Height < width)
-					width = r.Height - 75;
+				if(r.Height < height)
+					height = r.Height - 75;
 
-				if(r.Width < height)
-					height = r.Width - 75;
+				if(r.Width < width)
+					width = r.Width - 75;
 
-				restoredSize = new Size(height, width); 
+				restoredSize = new Size(width, height); 
 			}
 			
 			this.news = news; 
@@ -435,14 +433,14 @@ namespace GarbeBex
 		}
 
 		/// <summary>
-		/// The argument is compared with LocalFolderEID, despite its name. The comparison is
+		/// The argument is compared with LocalFolderEID. The comparison is
 		/// case-sensitive, and subscriptions with a null EID never match a non-empty value.
 		/// </summary>
-		private bool SiteUsingFolder(string folderName)
+		private bool SiteUsingFolder(string folderEID)
 		{
 			foreach(Subscription sub in news.localSubscriptionList)
 			{
-				if(String.Compare(sub.LocalFolderEID, folderName) == 0)
+				if(String.Compare(sub.LocalFolderEID, folderEID) == 0)
 				{
 					return true;
 				}
@@ -467,8 +465,8 @@ namespace GarbeBex
 				// The sync token is captured before the import so it can be put back after the
 				// merge sync.
 				string token = news.GlobalSyncToken; 
-				ImportSubs subs = new ImportSubs(news);
-				DialogResult dr = subs.ShowDialog(this); 
+				ImportSubs importDialog = new ImportSubs(news);
+				DialogResult dr = importDialog.ShowDialog(this); 
 				if(dr == DialogResult.OK)
 				{
 					Cursor.Current = Cursors.WaitCursor; 
@@ -502,7 +500,7 @@ namespace GarbeBex
                         {
                             if (sub.AutoFolderName == false && sub.FolderName != "")
                             {
-                                news.MoveSusbcription(sub, sub.LocalFolderEID);
+                                news.MoveSubscription(sub, sub.LocalFolderEID);
                             }
                         }
                     }
@@ -571,14 +569,14 @@ namespace GarbeBex
 					{
 						ListViewItem lvi = lstSubscriptions.SelectedItems[i];
 						
-						string sLocalFolderEID = subs[i].FolderName;
+						string sFolderName = subs[i].FolderName;
 						if(subs[i].AutoFolderName == true)
 						{
-							sLocalFolderEID = _S("FolderAuto");
+							sFolderName = _S("FolderAuto");
 						}
-						else if(sLocalFolderEID.Length == 0)
+						else if(sFolderName.Length == 0)
 						{
-							sLocalFolderEID = _S("FolderBase");
+							sFolderName = _S("FolderBase");
 						}
 
 						// Read the old URL from the list row, not from subs[i].url: the editor
@@ -588,7 +586,7 @@ namespace GarbeBex
 
 						//update the listview
 						lvi.SubItems[1].Text = subs[i].url; 
-						lvi.SubItems[2].Text = sLocalFolderEID;
+						lvi.SubItems[2].Text = sFolderName;
 
 						news.NotifySubscriptionEdited(subs[i], sOldUrl, subMode[i], startUsernames[i], startPasswords[i], startDomains[i], false);  
 					} 
@@ -918,7 +916,7 @@ namespace GarbeBex
                                                 if (ConfigInfo.NORLAZASyncSubscriptions == true)
                                                 {
                                                     //move the sub to the correct folder if NORLAZA sync is on
-                                                    news.MoveSusbcription(newSub, destinationFolder.EntryID);
+                                                    news.MoveSubscription(newSub, destinationFolder.EntryID);
                                                 }
 											}
 											// Release the Outlook folder after its Name and
@@ -1007,8 +1005,7 @@ namespace GarbeBex
 		private void Subscriptions_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			// The field order must match the parsing in the constructor.
-			string bounds = string.Format("{0},{1},{2},{3}", this.Location.X, this.Location.Y, this.Width, this.Height); 
-			ConfigInfo.SubscriptionsDialogBounds = bounds; 
+			ConfigInfo.SubscriptionsDialogBounds = string.Format("{0},{1},{2},{3}", this.Location.X, this.Location.Y, this.Width, this.Height); 
 		}
 
 		private void btnClose_Click(object sender, System.EventArgs e)

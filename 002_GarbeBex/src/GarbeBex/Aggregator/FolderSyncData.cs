@@ -1043,17 +1043,16 @@ namespace GarbeBex.Aggregator
 
 		public string GetParentIDFromChildID(string folderID)
 		{
-			string parentEId = "";
+			string parentID = "";
 			lock(this)
 			{
 				_dvFldr.RowFilter = FOLDER_ID_COL + " = '" + folderID + "'";
 				if(_dvFldr.Count > 0 && !Convert.IsDBNull(_dvFldr[0][FOLDER_PARENT_ID_COL]))
 				{
-					string parentOLId  = (string)_dvFldr[0][FOLDER_PARENT_ID_COL];
-					parentEId = parentOLId;
+					parentID = (string)_dvFldr[0][FOLDER_PARENT_ID_COL];
 				}
 			}
-			return parentEId;
+			return parentID;
 		}
 
 		public string GetFolderParentFromEID(string folderEID)
@@ -1061,16 +1060,16 @@ namespace GarbeBex.Aggregator
 			if(folderEID == "")
 				return "";
 
-			string parentEId = "";
+			string parentID = "";
 			lock(this)
 			{
 				_dvFldr.RowFilter = FOLDER_LOCAL_EID_COL + " = '" + folderEID + "'";
 				if(_dvFldr.Count > 0 && !Convert.IsDBNull(_dvFldr[0][FOLDER_PARENT_ID_COL]))
 				{
-					parentEId  = (string)_dvFldr[0][FOLDER_PARENT_ID_COL];
+					parentID  = (string)_dvFldr[0][FOLDER_PARENT_ID_COL];
 				}
 			}
-			return parentEId;	
+			return parentID;	
 		}
 
 		public string[] GetAllChildFoldersForID(string ngFolderID)
@@ -1141,7 +1140,6 @@ namespace GarbeBex.Aggregator
 		/// </summary>
 		public bool SetFolderToMove(string folderId)
 		{
-			bool retVal = false;
 			lock(this)
 			{
 				_dvFldr.RowFilter = FOLDER_ID_COL + " = '" + folderId + "'";
@@ -1150,7 +1148,7 @@ namespace GarbeBex.Aggregator
 					_dvFldr[0][FOLDER_HAS_MOVED_COL] = 1;
 				}
 			}
-			return retVal;
+			return false;
 		}
 
 		/// <summary>
@@ -1346,7 +1344,7 @@ namespace GarbeBex.Aggregator
 		/// <summary>
 		/// Each write takes the row out of the filter, so the loop ends.
 		/// </summary>
-		public void RestAllMoved()
+		public void ResetAllMoved()
 		{
 			lock(this)
 			{
@@ -1359,7 +1357,7 @@ namespace GarbeBex.Aggregator
 			}
 		}
 
-		public void RestAllRenamed()
+		public void ResetAllRenamed()
 		{
 			lock(this)
 			{
@@ -1439,7 +1437,7 @@ namespace GarbeBex.Aggregator
 		/// </summary>
 		public void ToggleFolderIDs()
 		{
-			Hashtable temp = new Hashtable();
+			Hashtable outlookIdByNorlazaId = new Hashtable();
 
 			lock(this)
 			{
@@ -1454,9 +1452,9 @@ namespace GarbeBex.Aggregator
                             
 						// Hashtable.Add throws on a duplicate key, so only the first mapping for a
 						// server id is stored.
-						if(!temp.Contains(norlazaId))
+						if(!outlookIdByNorlazaId.Contains(norlazaId))
 						{
-							temp.Add(norlazaId, outlookId);
+							outlookIdByNorlazaId.Add(norlazaId, outlookId);
 						}
 					}
 				}
@@ -1474,7 +1472,7 @@ namespace GarbeBex.Aggregator
 						}
 						else
 						{
-							outlookId = (string)temp[norlazaId];
+							outlookId = (string)outlookIdByNorlazaId[norlazaId];
 						}
                         dr[FOLDER_PARENT_ID_COL] = outlookId;
 					}

@@ -157,7 +157,7 @@ namespace GarbeBex.Aggregator
 					{
 						// If reading the lock flag throws, the record is reset to unlocked and
 						// false is returned.
-						toret = (bool)GetPostDataRow(postId).locked;
+						toret = GetPostDataRow(postId).locked;
 					}
 					catch	{
 						PostSyncRecord rw = GetPostDataRow(postId);
@@ -489,14 +489,14 @@ namespace GarbeBex.Aggregator
 							{
 								if (rd.IsStartElement("post"))
 								{
-									bool b1 = rd.MoveToFirstAttribute();
+									bool hasAttribute = rd.MoveToFirstAttribute();
 									string postId = null;
 									string entryId = null;
 									string folderEID = null;
 									int state = 0;
-									DateTime lastUpdated = DateTime.MinValue, populatedate = DateTime.MinValue;
+									DateTime lastUpdated = DateTime.MinValue, publishDate = DateTime.MinValue;
 
-									while(b1)
+									while(hasAttribute)
 									{
 										if (rd.Name == POST_ID_COL) postId = rd.Value;       
 										else if (rd.Name == POST_ENTRY_ID_COL) entryId = rd.Value;       
@@ -507,18 +507,18 @@ namespace GarbeBex.Aggregator
 										else if (rd.Name == POST_STATE_COL) state = int.Parse(rd.Value);  
 										else if (rd.Name == POST_PUBLISH_DATE_COL)
 										{
-											populatedate = DateTime.ParseExact(rd.Value, DATE_TIME_FORMAT_FULL, DateTimeFormatInfo.InvariantInfo);
+											publishDate = DateTime.ParseExact(rd.Value, DATE_TIME_FORMAT_FULL, DateTimeFormatInfo.InvariantInfo);
 										}
 										else if (rd.Name == POST_FOLDER_EID_COL)
 										{
 											folderEID = rd.Value;
 										}
-										b1 = rd.MoveToNextAttribute();
+										hasAttribute = rd.MoveToNextAttribute();
 									}
 									if(postId != null)
 									{
 										_pidMap.Add(postId,NewPostDataRow(postId , state , entryId , lastUpdated , folderEID));
-										GetPostDataRow(postId).publishDate = populatedate;
+										GetPostDataRow(postId).publishDate = publishDate;
 										if(entryId != null && entryId.Length > 0)
 										{
 											// Empty entry ids are not mapped here, but the loop
@@ -571,7 +571,7 @@ namespace GarbeBex.Aggregator
 							// Only post ids that parse as integers, such as article numbers, are
 							// returned; others are skipped silently.
 							int.Parse(psr.postId);
-							toret.Add(Convert.ToString(psr.postId));
+							toret.Add(psr.postId);
 						}
 						catch {}
 					}
@@ -595,7 +595,7 @@ namespace GarbeBex.Aggregator
 						try
 						{
 							int.Parse(psr.postId);
-							toret.Add(Convert.ToString(psr.postId));
+							toret.Add(psr.postId);
 						}
 						catch {}
 					}

@@ -102,7 +102,7 @@ namespace GarbeBex.Aggregator
 			// first, see if this is a valid feed at all
 
 			// now we'll try to download the feed to see if it's valid
-			bool found = false;
+			bool needsDiscovery = false;
 
 			Stream stream = null;
 			try
@@ -117,7 +117,7 @@ namespace GarbeBex.Aggregator
 				catch( Exception )
 				{
 					// if it fails, then we should attempt to autodiscover
-					found = true;
+					needsDiscovery = true;
 				}
 			}
 			finally
@@ -125,13 +125,12 @@ namespace GarbeBex.Aggregator
 				if (stream != null)
 				{
 					stream.Close();
-					((IDisposable)stream).Dispose();
+					stream.Dispose();
 				}
 			}
 
-			// Here "found" means direct parsing failed and autodiscovery is needed, not that a
-			// feed was found.
-			if (found)
+			// Direct parsing failed, so autodiscovery is needed.
+			if (needsDiscovery)
 			{
 				// first, see if the response is a redirect
 				WebResponse response = null;
@@ -157,7 +156,7 @@ namespace GarbeBex.Aggregator
 						// that produced it.
 						location = new Uri(new Uri(location), hw.Headers["location"]).ToString();
 						response.Close();
-						((IDisposable)response).Dispose();
+						response.Dispose();
 						response = null;
 						redirected = true;
 						redirectCount++;
@@ -175,7 +174,7 @@ namespace GarbeBex.Aggregator
 					reader.Close();
 					responseStream.Close();
 					response.Close();
-					((IDisposable)response).Dispose();
+					response.Dispose();
 
 					// Candidate links are resolved against the final redirect location, where the
 					// page was read.
@@ -204,7 +203,7 @@ namespace GarbeBex.Aggregator
 							if (stream != null)
 							{
 								stream.Close();
-								((IDisposable)stream).Dispose();
+								stream.Dispose();
 							}
 						}
 					}
@@ -239,7 +238,7 @@ namespace GarbeBex.Aggregator
                 stream = null;
 
 				// track if a redirect has occurred
-				string s = url;
+				string feedUrl = url;
 				// Cleared before each download so a stale redirect is not reported;
 				// HttpCacheManager.Download refills it through its out parameter.
 				redirectUrl_ = "";
@@ -283,7 +282,7 @@ namespace GarbeBex.Aggregator
                 {
 				    // now stream contains our xml file, validated
 					noDownload = HttpCacheManager.Download(new HttpCacheManager.CreateRequestDelegate(AggregatorRequest.CreateRequest), 
-						  					  			    s, GetCredentials(), 
+						  					  			    feedUrl, GetCredentials(), 
 									  		                addToCache, forceDownload, 
 									  				        out redirectUrl_, out redirectServer_, out stream);
                 }
@@ -550,12 +549,12 @@ namespace GarbeBex.Aggregator
 
 			// Keeps at most max(50, twice the feed size) newest signatures; a 40-item feed keeps
 			// up to 80, a 10-item feed up to 50.
-			int us = Math.Min( dictionary.Count, Math.Max(50,minItems * 2));
+			int keepCount = Math.Min( dictionary.Count, Math.Max(50,minItems * 2));
 
 			// pull out our sigs into a csv
 			string result = "";
 			bool first = true;
-			for( int i = 0; i < us; i++ )
+			for( int i = 0; i < keepCount; i++ )
 			{
 				string s = (string) dictionary[i];
 

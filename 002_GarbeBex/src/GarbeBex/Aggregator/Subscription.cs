@@ -579,9 +579,9 @@ namespace GarbeBex.Aggregator
     /// </summary>
     public void ReadFromOPML(XmlReader reader, bool readLastReadInfo)
     {
-      bool ret = reader.MoveToFirstAttribute();
+      bool hasAttribute = reader.MoveToFirstAttribute();
 
-      while (ret == true)
+      while (hasAttribute == true)
       {
         if (reader.Name == "xmlurl" || reader.Name == "xmlUrl")
         {
@@ -698,7 +698,7 @@ namespace GarbeBex.Aggregator
         else //then we're probably subclassed and they want to read attributes
           HandleAttribute(reader, readLastReadInfo);
 
-        ret = reader.MoveToNextAttribute();
+        hasAttribute = reader.MoveToNextAttribute();
       }
 
       reader.MoveToElement();
@@ -846,9 +846,7 @@ namespace GarbeBex.Aggregator
 
     protected XmlDocument ParseAndPullInfo(Stream stream)
     {
-      XmlDocument doc = null;
-      doc = ParseIntoAggregateForm(stream, true, false);
-      return doc;
+      return ParseIntoAggregateForm(stream, true, false);
     }
 
     private bool ParseIntoAggregateFormError(string message)

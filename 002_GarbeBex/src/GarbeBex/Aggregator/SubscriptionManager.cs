@@ -700,10 +700,7 @@ namespace GarbeBex.Aggregator
 
 		public static SubscriptionManager CreateFromInitFile()
         {
-            AggregatorConfig config;
-            config = AggregatorConfig.Create();
-            SubscriptionManager subMan = CreateFromInitFileImpl(config);
-            return subMan;
+            return CreateFromInitFileImpl(AggregatorConfig.Create());
 		}
 
 		public void SetSyncData(SyncData syncData)
@@ -718,7 +715,7 @@ namespace GarbeBex.Aggregator
 
 		public bool Init()
 		{
-            XmlDocument oplDoc = null;
+            XmlDocument opmlDoc = null;
 
             // The list is cleared first. ReadFromOPML reverts to the list it found if reading
             // fails, so a failed read leaves no subscriptions. Init throws when both the main file
@@ -738,15 +735,15 @@ namespace GarbeBex.Aggregator
 				if (System.IO.File.Exists(config_.OriginalSubscriptionPath))
 				{
 					// A missing main file falls back to the original outline. If neither exists,
-					// oplDoc stays null and is passed on as it is.
-					oplDoc = LoadSubscriptionFile(config_.OriginalSubscriptionPath);
+					// opmlDoc stays null and is passed on as it is.
+					opmlDoc = LoadSubscriptionFile(config_.OriginalSubscriptionPath);
 				}
 			}
 			else
 			{
 				try 
 				{
-					oplDoc = LoadSubscriptionFile(GetSubscriptionFilePath());
+					opmlDoc = LoadSubscriptionFile(GetSubscriptionFilePath());
 				} 
 				catch (System.Exception ex) 
 				{
@@ -758,7 +755,7 @@ namespace GarbeBex.Aggregator
 					{
 						try 
 						{
-							oplDoc = LoadSubscriptionFile(GetBackupSubscriptionFilePath());
+							opmlDoc = LoadSubscriptionFile(GetBackupSubscriptionFilePath());
 						}
 						catch (Exception) 
 						{
@@ -774,7 +771,7 @@ namespace GarbeBex.Aggregator
 				} 
 			}
 
-			ReadFromOPML(oplDoc);			
+			ReadFromOPML(opmlDoc);			
 			return true;
 		}
 
@@ -1722,7 +1719,7 @@ namespace GarbeBex.Aggregator
 			this.syncData.postSyncData.SetParentFolderForItem(entryID, folderEID);
 		}
 
-		public void MoveSusbcription(Subscription sub, string parentEID)
+		public void MoveSubscription(Subscription sub, string parentEID)
 		{
 			string parentID = "";
             
@@ -2217,38 +2214,38 @@ namespace GarbeBex.Aggregator
                 // matched or created entry is then walked in turn, and folderIDsProcessed stops a
                 // folder from being walked twice. Any exception ends this level with a warning and
                 // leaves the deeper levels untouched.
-                Hashtable norlazaFolderIDsToEID = new Hashtable();
-                Hashtable mapiEIDToFolderID = new Hashtable();
-                ArrayList matchedFolderEIDs = new ArrayList();
+                Hashtable localEIDsByName = new Hashtable();
+                Hashtable onlineFolderIDsByName = new Hashtable();
+                ArrayList matchedFolderNames = new ArrayList();
                 ArrayList foldersToProcess = new ArrayList();
-                syncData.folderSyncData.GetChildrenForNGOSID(norlazaParentID, norlazaFolderIDsToEID, mapiEIDToFolderID);
+                syncData.folderSyncData.GetChildrenForNGOSID(norlazaParentID, localEIDsByName, onlineFolderIDsByName);
 
-                foreach (DictionaryEntry de in norlazaFolderIDsToEID)
+                foreach (DictionaryEntry de in localEIDsByName)
                 {
                     string folderName = (string)de.Key;
-                    string folderEID = (string)mapiEIDToFolderID[folderName];
+                    string onlineFolderID = (string)onlineFolderIDsByName[folderName];
 
-                    if (folderEID != null)
+                    if (onlineFolderID != null)
                     {
-                        syncData.folderSyncData.SetParentIDs(folderEID, (string)de.Value);
+                        syncData.folderSyncData.SetParentIDs(onlineFolderID, (string)de.Value);
                         // In case the parent on NORLAZA has the same name as a child, we need to make sure
                         // we associate the right ID with the right EID - doing this will over-ride the first path
-                        syncData.folderSyncData.SetFolderID(folderEID, (string)de.Value);
-                        matchedFolderEIDs.Add(folderName);
-                        mapiEIDToFolderID.Remove(folderName);
-                        foldersToProcess.Add(folderEID);
+                        syncData.folderSyncData.SetFolderID(onlineFolderID, (string)de.Value);
+                        matchedFolderNames.Add(folderName);
+                        onlineFolderIDsByName.Remove(folderName);
+                        foldersToProcess.Add(onlineFolderID);
                         Logger.Log(Logger.Level.DEBUG, "Folder exists in both places: {0}", folderName);
                     }
                 }
 
                 // Removed after the loop because a Hashtable cannot be changed while it is being
                 // enumerated.
-                foreach (string s in matchedFolderEIDs)
+                foreach (string s in matchedFolderNames)
                 {
-                    norlazaFolderIDsToEID.Remove(s);
+                    localEIDsByName.Remove(s);
                 }
 
-                foreach (DictionaryEntry de in norlazaFolderIDsToEID)
+                foreach (DictionaryEntry de in localEIDsByName)
                 {
                     try
                     {

@@ -155,7 +155,7 @@ namespace GarbeBex.Aggregator
 					}
 					finally
 					{
-						if (fs != null) ((IDisposable)(fs)).Dispose();
+						if (fs != null) fs.Dispose();
 					}//end of try/finally
 				}
 				catch (IOException _e)
