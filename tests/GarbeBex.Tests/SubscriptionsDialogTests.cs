@@ -96,8 +96,9 @@ namespace GarbeBex.Tests
 
 					ListView list = null;
 					// Add by the web page's address: the feed is found, subscribed and retrieved.
-					ui.Top("Subscriptions", f => { list = Get<ListView>(f, "lstSubscriptions"); Menu(f, "mnuAddFeed"); });
-					ui.Top("AddSubscription", f => { Set(f, "txtUrl", server.BaseUrl + "page.html"); Get<RadioButton>(f, "chkAuto").Checked = true; Click(f, "btnOk"); });
+					// a copied address fills the empty box
+					ui.Top("Subscriptions", f => { list = Get<ListView>(f, "lstSubscriptions"); Clipboard.SetText(server.BaseUrl + "copied.xml"); Menu(f, "mnuAddFeed"); });
+					ui.Top("AddSubscription", f => { Assert.Equal(server.BaseUrl + "copied.xml", Get<TextBox>(f, "txtUrl").Text); Set(f, "txtUrl", server.BaseUrl + "page.html"); Get<RadioButton>(f, "chkAuto").Checked = true; Click(f, "btnOk"); });
 					ui.Until(() => Posts(app, "Moods").Count == 2);
 					ui.Top("Subscriptions", f =>
 					{

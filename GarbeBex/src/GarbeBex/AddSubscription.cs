@@ -839,7 +839,7 @@ namespace GarbeBex
 				chkModifiedPosts.Enabled = !chkSynchronize.Checked;
 
 				IDataObject iData = Clipboard.GetDataObject();
-				if (txtUrl.Text.Length == 0 && iData != null && iData.GetDataPresent(DataFormats.Text))
+				if (txtUrl.Text == "http://" && iData != null && iData.GetDataPresent(DataFormats.Text))
 				{
 					string url = (string) iData.GetData(DataFormats.Text);
 					try
