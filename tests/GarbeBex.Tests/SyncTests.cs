@@ -228,6 +228,21 @@ namespace GarbeBex.Tests
 			SubscriptionManager news = SignIn("Desk",
 				"<outline title='Space Journal' xmlurl='" + server.BaseUrl + "feeds/space-journal.xml' ng:useDefaultCredentials='norlaza' ng:private='true' ng:folderType='auto'/>");
 			ConfigInfo.NORLAZASyncSubscriptions = false;
+			// with a wrong password the account refuses the merge, and the message says why
+			using (Options dlg = new Options(null, news, 0))
+			{
+				Ui ui = new Ui();
+				ui.Top("Options", f =>
+				{
+					OptionsTests.Find<TextBox>(f, "txtPassword").Text = "wrong-pass";
+					OptionsTests.Find<CheckBox>(f, "chkSyncSubscriptions").Checked = true;
+					Ui.Click(f, "btnOk");
+				});
+				ui.Message(text => Assert.Contains("The request failed", text), DialogResult.OK);
+				ui.Run(() => dlg.ShowDialog());
+			}
+			ConfigInfo.NORLAZAPassword = "second-pass";
+			ConfigInfo.NORLAZASyncSubscriptions = false;
 			using (Options dlg = new Options(null, news, 0))
 				Assert.Equal(DialogResult.OK, OptionsTests.Run(dlg, d =>
 				{
