@@ -96,7 +96,7 @@ namespace GarbeBex.Tests
 
 					ListView list = null;
 					// Add by the web page's address: the feed is found, subscribed and retrieved.
-					// a copied address fills the empty box
+					// a copied address takes the place of the box's starting http://
 					ui.Top("Subscriptions", f => { list = Get<ListView>(f, "lstSubscriptions"); Clipboard.SetText(server.BaseUrl + "copied.xml"); Menu(f, "mnuAddFeed"); });
 					ui.Top("AddSubscription", f => { Assert.Equal(server.BaseUrl + "copied.xml", Get<TextBox>(f, "txtUrl").Text); Set(f, "txtUrl", server.BaseUrl + "page.html"); Get<RadioButton>(f, "chkAuto").Checked = true; Click(f, "btnOk"); });
 					ui.Until(() => Posts(app, "Moods").Count == 2);
